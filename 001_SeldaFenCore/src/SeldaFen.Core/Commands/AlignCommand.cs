@@ -1,0 +1,8 @@
+using System.Numerics;
+using SeldaFen.Core.Models;
+using SeldaFen.Core.Utils.Geometry;
+
+namespace SeldaFen.Core.Commands
+{
+    public enum AlignMode { Top, Bottom, Left, Right, CenterH, CenterV, DistributeH, DistributeV }
+}

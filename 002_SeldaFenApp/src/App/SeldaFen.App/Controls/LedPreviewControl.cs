@@ -1,0 +1,3 @@
+namespace SeldaFen.App.Controls;
+
+public enum MobileButtonStyle { Filled, Tonal, Outlined, Text }

@@ -1,0 +1,15 @@
+namespace Icons;
+
+
+internal enum CompatCode
+{
+    Zero,
+    ZeroAlt,
+    One,
+    OneAlt,
+    Two,
+    TwoAlt,
+    Three,
+    ThreeAlt,
+    Four
+}
