@@ -1,5 +1,6 @@
 using Icons;
 using SeldaFen.App.Services;
+using ColorPalette = SeldaFen.App.Services.ColorPalette;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

@@ -85,6 +85,8 @@ namespace SeldaFen.App.Services
 		}
 		
 		public ColorSel GetColorSel(string key) => ColorSel.Parse(Text(key));
+		public ColorSel Sel(string key) => GetColorSel(key);
+		public ColorPalette Pal(string key) => GetPalette(key);
     }
 
     public static class FxCanvas

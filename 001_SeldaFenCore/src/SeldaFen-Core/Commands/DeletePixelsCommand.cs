@@ -38,15 +38,10 @@ public sealed class DeletePixelsCommand : ICommand
 
     public void Undo(PixelMap map)
     {
-        foreach (var pixel in _removed)
+        // theo thứ tự Index tăng dần, mỗi pixel chèn lại đúng chỗ cũ trong port của nó
+        foreach (var pixel in _removed.OrderBy(p => p.Index))
         {
-            map.AddExistingPixel(new Pixel { Id = pixel.Id, X = pixel.X, Y = pixel.Y });
-        }
-
-        foreach (var group in _removed.Where(p => p.HasPort).GroupBy(p => p.PortId))
-        {
-            var ordered = group.OrderBy(p => p.Index).Select(p => p.Id);
-            map.AssignToPort(group.Key, ordered);
+            map.AddExistingPixel(new Pixel { Id = pixel.Id, X = pixel.X, Y = pixel.Y, PortId = pixel.PortId, Index = pixel.Index });
         }
 
         foreach (var group in _removed.Where(p => p.HasGroup).GroupBy(p => p.GroupId))

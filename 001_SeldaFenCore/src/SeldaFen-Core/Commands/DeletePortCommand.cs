@@ -13,6 +13,7 @@ public sealed class DeletePortCommand : ICommand
     private ColorOrder _colorOrder;
     private readonly List<Pixel> _pixels = new();
     private bool _captured;
+    private Dictionary<int, int> _numbers = new();   // số của mọi port trước khi đánh số lại
 
     public DeletePortCommand(int portId) => _portId = portId;
 
@@ -33,6 +34,7 @@ public sealed class DeletePortCommand : ICommand
                 _pixels.Add(new Pixel { Id = pixel.Id, X = pixel.X, Y = pixel.Y, PortId = pixel.PortId, Index = pixel.Index });
         }
         _captured = true;
+        _numbers = map.Ports.ToDictionary(p => p.Id, p => p.Number);
         map.RemovePort(_portId, renumber: true);
     }
 
@@ -41,6 +43,8 @@ public sealed class DeletePortCommand : ICommand
         if (!_captured) return;
         var port = new Port { Id = _portId, Number = _number, Name = _name, LedType = _ledType, ColorOrder = _colorOrder };
         map.AddExistingPort(port);
+        foreach (var other in map.Ports)
+            if (_numbers.TryGetValue(other.Id, out var number)) other.Number = number;
         foreach (var pixel in _pixels)
             map.AddExistingPixel(new Pixel { Id = pixel.Id, X = pixel.X, Y = pixel.Y });
         map.AssignToPort(_portId, _pixels.OrderBy(p => p.Index).Select(p => p.Id));

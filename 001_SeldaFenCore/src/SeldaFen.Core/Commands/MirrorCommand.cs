@@ -1,6 +1,6 @@
 using System.Numerics;
 using SeldaFen.Core.Models;
-using SeldaFen.Core.Utils.Geometry;
+using static SeldaFen.Core.Utils.Geometry;
 
 namespace SeldaFen.Core.Commands
 {

@@ -1,7 +1,8 @@
 using System.Numerics;
-using SeldaFen.Core.Utils.Geometry;
+using static SeldaFen.Core.Utils.Geometry;
 
 namespace SeldaFen.Core.Services
 {
-    public enum FillWiring { SnakeRows, SnakeColumns, RasterRows, RasterColumns }
+    public enum FillWiring { SnakeRows, SnakeColumns, RasterRows, RasterColumns,
+        SnakeHorizontal = SnakeRows, SnakeVertical = SnakeColumns, RasterHorizontal = RasterRows, RasterVertical = RasterColumns }
 }

@@ -12,6 +12,7 @@ public sealed class JsonProjectService : IProjectService
     {
         WriteIndented = true,
         DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull,
+        IncludeFields = true,   // Vector4 (màu nhóm) chỉ có field X/Y/Z/W
     };
 
     public string Extension => "mqmap";

@@ -116,7 +116,7 @@ public sealed class ConnectPortsTool : ToolBase
         var ab = b - a;
         float lenSq = ab.LengthSquared();
         float t = lenSq > 1e-6f
-            ? Math.Clamp(Vector2.Dot(p - a, ab) / lenSq, 0f, 1f)
+            ? Math.Min(Math.Max(Vector2.Dot(p - a, ab) / lenSq, 0f), 1f)
             : 0f;
         var proj = a + ab * t;
         return (Vector2.Distance(p, proj), t);

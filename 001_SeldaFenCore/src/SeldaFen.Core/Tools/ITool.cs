@@ -3,7 +3,7 @@ using System.Numerics;
 using SeldaFen.Core.Commands;
 using SeldaFen.Core.Models;
 using SeldaFen.Core.Services;
-using SeldaFen.Core.Utils.Geometry;
+using static SeldaFen.Core.Utils.Geometry;
 
 namespace SeldaFen.Core.Tools
 {

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Numerics;
 using SeldaFen.Core.Commands;
 using SeldaFen.Core.Models;
-using SeldaFen.Core.Utils.Geometry;
+using static SeldaFen.Core.Utils.Geometry;
 
 namespace SeldaFen.Core.Tools
 {
@@ -19,13 +19,13 @@ namespace SeldaFen.Core.Tools
         float WorldPerPixel { get; }
 
         void Execute(ICommand command);
-        void SetPreviewPixels(IReadOnlyList<Vector2> positions, bool connected = true);
-        void SetPreviewSegments(IReadOnlyList<(Vector2 A, Vector2 B)> segments);
-        void SetWirePreview((Vector2 A, Vector2 B)? segment);
-        void SetSplitHint((Vector2 A, Vector2 B)? hint);
-        void SetMirrorAxis((float Pos, bool Vertical)? axis);
+        void SetPreviewPixels(IReadOnlyList<Vector2>? positions, bool pixelsOnly = true);
+        void SetPreviewSegments(IReadOnlyList<(Vector2 Start, Vector2 End)>? segments);
+        void SetWirePreview((Vector2 From, Vector2 To)? segment);
+        void SetSplitHint((Vector2 Anchor, Vector2 Endpoint)? hint);
+        void SetMirrorAxis((float Coord, bool Vertical)? axis);
         void SetSelectionRect(Bounds? rect, bool crossing = false);
-        void SetMeasure(string text, Vector2 atWorld);
+        void SetMeasure(string? text, Vector2 atWorld = default);
         /// <summary>Giấu (true) hoặc hiện (false) gizmo handles quanh selection.</summary>
         void SetGizmoHidden(bool hidden);
         void SetCursor(ToolCursor cursor);

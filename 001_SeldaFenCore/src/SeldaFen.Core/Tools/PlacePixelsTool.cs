@@ -8,7 +8,7 @@ namespace SeldaFen.Core.Tools;
 /// </summary>
 public sealed class PlacePixelsTool : ToolBase
 {
-    public override ToolType Type => ToolType.PlacePixels;
+    public override ToolType Type => ToolType.Paste;
 
     IReadOnlyList<Vector2> _relative = Array.Empty<Vector2>();
     System.Func<Vector2, IReadOnlyList<Vector2>, ICommand>? _commandFactory;
@@ -28,12 +28,12 @@ public sealed class PlacePixelsTool : ToolBase
         IReadOnlyList<Vector2> centredPositions,
         System.Func<Vector2, IReadOnlyList<Vector2>, ICommand> commandFactory,
         PointerButton commitButton,
-        bool connectedPreview)
+        bool placeAtAnchor)
     {
         _relative = centredPositions;
         _commandFactory = commandFactory;
         _commitButton = commitButton;
-        _connectedPreview = connectedPreview;
+        _connectedPreview = placeAtAnchor;   // dán có port: bóng ma hiện cả dây nối
     }
 
     public bool WantsRightClick => _relative.Count > 0 && _commitButton == PointerButton.Right;

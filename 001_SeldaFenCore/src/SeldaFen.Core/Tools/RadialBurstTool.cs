@@ -11,7 +11,7 @@ namespace SeldaFen.Core.Tools;
 /// </summary>
 public sealed class RadialBurstTool : ToolBase
 {
-    public override ToolType Type => ToolType.DrawRadial;
+    public override ToolType Type => ToolType.RadialBurst;
 
     Step _step = Step.Center;
     Vector2 _center;

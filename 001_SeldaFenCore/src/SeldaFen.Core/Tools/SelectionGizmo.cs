@@ -1,5 +1,5 @@
 using System.Numerics;
-using SeldaFen.Core.Utils.Geometry;
+using static SeldaFen.Core.Utils.Geometry;
 
 namespace SeldaFen.Core.Tools;
 
@@ -19,7 +19,7 @@ public static class SelectionGizmo
     /// Vị trí một nắm trên bao của vùng chọn; nắm xoay nằm trên cạnh trên, cách một đoạn
     /// <paramref name="rotateOffset"/>.
     /// </summary>
-    public static Vector2 Position(Bounds b, GizmoHandle h, float rotateOffset)
+    public static Vector2 Position(Bounds b, GizmoHandle h, float rotateOffset = 0f)
     {
         var c = b.Center;
         switch (h)

@@ -1,10 +1,8 @@
 namespace SeldaFen.Core.Tools
 {
-    public enum ToolCategory { Selection, Draw, Fill, Ports, Edit, Import }
+    public enum ToolCursor { Default, Crosshair, Arrow = Default }
 
-    public enum ToolCursor { Default, Cross }
-
-    public enum ToolKey { Rotate90 }
+    public enum ToolKey { RotateQuarter }
 
     public enum ToolType
     {
@@ -13,20 +11,21 @@ namespace SeldaFen.Core.Tools
         DrawLine,
         DrawRectangle,
         DrawCircle,
-        DrawRadial,
-        DrawFillSnakeH,
-        DrawFillSnakeV,
-        DrawFillRasterH,
-        DrawFillRasterV,
+        RadialBurst,
+        FillRectH,
+        FillRectV,
+        RasterH,
+        RasterV,
         AddPoint,
         ConnectPorts,
         SplitPort,
         AutoWire,
         ReversePort,
-        MirrorX,
-        MirrorY,
+        MirrorH,
+        MirrorV,
         Delete,
         ImportDxf,
-        PlacePixels
+        Paste,
+        Pan
     }
 }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using SeldaFen.App.Controls;
 using SeldaFen.App.Services;
-using SeldaFen.Core.Utils.Geometry;
+using static SeldaFen.Core.Utils.Geometry;
 
 namespace SeldaFen.App.Rendering;
 
@@ -61,16 +61,6 @@ public static class PlaybackLayerBuilder
                 double fxSpeed = ((clip.Speed <= 0) ? 1 : ((double)clip.Speed / 100.0));
                 double time = (f - clip.Start) * fxSpeed;
                 bool reverse = clip.Direction == EffectDirection.Reverse;
-                if (reverse)
-                {
-                    switch (clip.FxKind)
-                    {
-                        case MagicFxKind.Cross:
-                        case MagicFxKind.KaleidoscopeSpin:
-                            reverse = false;
-                            break;
-                    }
-                }
                 if (reverse)
                 {
                     time = 0.0 - time;

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Numerics;
-using SeldaFen.Core.Utils.Geometry;
+using static SeldaFen.Core.Utils.Geometry;
 
 namespace SeldaFen.App.Rendering;
 

@@ -84,7 +84,7 @@ public sealed class VideoFrameDecoder : IDisposable
         {
             lock (Gate)
             {
-                if (!_stream.TryGetFrame(position, ref image)) return null;
+                if (!_stream.TryGetFrame(position, out image)) return null;
                 CopyIn(image);
             }
             _hasFrame = true;

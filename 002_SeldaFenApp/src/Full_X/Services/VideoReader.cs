@@ -41,7 +41,7 @@ public sealed class VideoReader : IDisposable
     public bool TryGetFrameRgba(TimeSpan position, out byte[] rgba, out Size size)
     {
         ImageData image = default;
-        if (_file.Video.TryGetFrame(position, ref image))
+        if (_file.Video.TryGetFrame(position, out image))
         {
             rgba = image.Data.ToArray();
             size = image.ImageSize;

@@ -4,7 +4,7 @@ using SeldaFen.App.Services;
 
 namespace SeldaFen.App.Controls;
 
-public sealed class DarkSlider : Control
+public class DarkSlider : Control
 {
     public DarkSlider()
     {
@@ -72,7 +72,8 @@ public sealed class DarkSlider : Control
     private int TrackLeft   => Dpi.Dp(this, TrackPadLeft);
     private int TrackWidth  => Math.Max(1, Width - Dpi.Dp(this, TrackPadLeft + TrackPadRight) - ValueWPx);
     private int TrackRight  => TrackLeft + TrackWidth;
-    private Rectangle ValueRect => new Rectangle(Width - ValueWPx, 0, ValueWPx, Height);
+    private Rectangle ValueRect => new Rectangle(Width - ValueWPx, TopInset, ValueWPx, Height - TopInset);
+    protected virtual int TopInset => 0;   // lớp con dành phần trên cho nhãn
 
     private bool dragging;
 
@@ -240,7 +241,7 @@ public sealed class DarkSlider : Control
         var g = e.Graphics;
         g.Clear(BackColor);
         g.SmoothingMode = SmoothingMode.AntiAlias;
-        int mid = Height / 2;
+        int mid = TopInset + (Height - TopInset) / 2;
         float thickness = Dpi.DpF(this, 3f);
         using (var trackPen = new Pen(Color.FromArgb(70, 70, 76), thickness))
             g.DrawLine(trackPen, TrackLeft, mid, TrackRight, mid);
@@ -254,7 +255,7 @@ public sealed class DarkSlider : Control
         var valueRect = ValueRect;
         if (editing)
         {
-            var box = new Rectangle(valueRect.X, Dpi.Dp(this, 3), valueRect.Width - Dpi.Dp(this, 1), Height - Dpi.Dp(this, 6));
+            var box = new Rectangle(valueRect.X, valueRect.Y + Dpi.Dp(this, 3), valueRect.Width - Dpi.Dp(this, 1), valueRect.Height - Dpi.Dp(this, 6));
             using (var boxBrush = new SolidBrush(replaceOnType ? Color.FromArgb(0, 90, 158) : Color.FromArgb(37, 37, 38)))
                 g.FillRectangle(boxBrush, box);
             using (var boxPen = new Pen(Color.FromArgb(0, 122, 204)))

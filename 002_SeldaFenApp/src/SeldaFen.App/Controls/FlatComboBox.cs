@@ -2,7 +2,7 @@ namespace SeldaFen.App.Controls;
 
 /// <summary>ComboBox s plochým tmavým vzhledem, vlastní šipkou a nastavitelnou barvou
 /// rámečku a šipky.</summary>
-public sealed class FlatComboBox : ComboBox
+public class FlatComboBox : ComboBox
 {
     private const int ArrowButtonWidth = 18;
     private static readonly Color DefaultBack = Color.FromArgb(37, 37, 38);

@@ -1,5 +1,5 @@
 using System.Numerics;
-using SeldaFen.Core.Utils.Geometry;
+using static SeldaFen.Core.Utils.Geometry;
 
 namespace SeldaFen.App.Rendering;
 

@@ -1,8 +1,7 @@
 using System.Drawing.Drawing2D;
 using System.Numerics;
-using SeldaFen.Core.Collections;
 using SeldaFen.Core.Models;
-using SeldaFen.Core.Utils.Geometry;
+using static SeldaFen.Core.Utils.Geometry;
 
 namespace SeldaFen.App.Rendering;
 

@@ -46,7 +46,7 @@ public sealed class DynamicMesh : IDisposable
         }
         else
         {
-            GL.BufferSubData(BufferTarget.ArrayBuffer, nint.Zero, floatCount * sizeof(float), data);
+            GL.BufferSubData(BufferTarget.ArrayBuffer, IntPtr.Zero, floatCount * sizeof(float), data);
         }
     }
 

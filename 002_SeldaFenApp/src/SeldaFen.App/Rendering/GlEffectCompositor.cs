@@ -109,7 +109,7 @@ namespace SeldaFen.App.Rendering
             _program.SetVector2("uCenter", Vector2.Zero);
             _program.SetVector2("uHalf", Vector2.One);
             _program.SetFloat("uRot", 0f);
-            GL.BlendFunc(BlendingFactor.One, BlendingFactor.Zero);
+            GL.BlendFunc(BlendingFactorSrc.One, BlendingFactorDest.Zero);
 
             GL.BindVertexArray(_vao);
             GL.DrawArrays(PrimitiveType.Points, 0, _ledCount);
@@ -161,13 +161,13 @@ namespace SeldaFen.App.Rendering
                 _program.SetInt("uKeepAspect", layer.KeepAspect ? 1 : 0);
                 _program.SetFloat("uTexW", MathF.Max(1f, layer.Frame.Width));
                 _program.SetFloat("uTexH", MathF.Max(1f, layer.Frame.Height));
-                GL.BlendFunc(BlendingFactor.SrcAlpha, layer.Additive ? BlendingFactor.One : BlendingFactor.OneMinusSrcAlpha);
+                GL.BlendFunc(BlendingFactorSrc.SrcAlpha, layer.Additive ? BlendingFactorDest.One : BlendingFactorDest.OneMinusSrcAlpha);
                 GL.DrawArrays(PrimitiveType.Points, 0, _ledCount);
             }
             GL.BindVertexArray(0);
             GL.BindTexture(TextureTarget.Texture2D, 0);
             BindMaskUnit();
-            GL.BlendFunc(BlendingFactor.SrcAlpha, BlendingFactor.OneMinusSrcAlpha);
+            GL.BlendFunc(BlendingFactorSrc.SrcAlpha, BlendingFactorDest.OneMinusSrcAlpha);
         }
 
         /// <summary>
@@ -207,7 +207,7 @@ namespace SeldaFen.App.Rendering
             _program.SetInt("uMode", 0);
             _program.SetInt("uMaskOn", 0);
             _program.SetVector3("uOffColor", offColor);
-            GL.BlendFunc(BlendingFactor.One, BlendingFactor.Zero);
+            GL.BlendFunc(BlendingFactorSrc.One, BlendingFactorDest.Zero);
             GL.DrawArrays(PrimitiveType.Points, 0, count);
 
             if (layers.Count > 0)
@@ -243,7 +243,7 @@ namespace SeldaFen.App.Rendering
                     _program.SetInt("uKeepAspect", layer.KeepAspect ? 1 : 0);
                     _program.SetFloat("uTexW", MathF.Max(1f, layer.Frame.Width));
                     _program.SetFloat("uTexH", MathF.Max(1f, layer.Frame.Height));
-                    GL.BlendFunc(BlendingFactor.SrcAlpha, layer.Additive ? BlendingFactor.One : BlendingFactor.OneMinusSrcAlpha);
+                    GL.BlendFunc(BlendingFactorSrc.SrcAlpha, layer.Additive ? BlendingFactorDest.One : BlendingFactorDest.OneMinusSrcAlpha);
                     GL.DrawArrays(PrimitiveType.Points, 0, count);
                 }
                 GL.BindTexture(TextureTarget.Texture2D, 0);
@@ -260,7 +260,7 @@ namespace SeldaFen.App.Rendering
             GL.BindFramebuffer(FramebufferTarget.Framebuffer, prevFbo);
             GL.Viewport(vp[0], vp[1], vp[2], vp[3]);
             if (scissored) GL.Enable(EnableCap.ScissorTest);
-            GL.BlendFunc(BlendingFactor.SrcAlpha, BlendingFactor.OneMinusSrcAlpha);
+            GL.BlendFunc(BlendingFactorSrc.SrcAlpha, BlendingFactorDest.OneMinusSrcAlpha);
 
             var frame = new byte[count * 3];
             Array.Copy(_maskBuf, frame, count * 3);

@@ -22,7 +22,7 @@ public static class BorderLedFx
 		var list = new List<int>();
 		if (string.IsNullOrEmpty(s))
 			return list;
-		foreach (string part in s.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+		foreach (string part in s.Split(',', StringSplitOptions.RemoveEmptyEntries))
 			if (int.TryParse(part, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out int n) && n >= 0)
 				list.Add(n);
 		return list;
@@ -119,7 +119,7 @@ public static class BorderLedFx
 	{
 		if (string.IsNullOrWhiteSpace(s))
 			return Color.Black;
-		string[] p = s.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+		string[] p = s.Split(',').Select(x => x.Trim()).Where(x => x.Length > 0).ToArray();
 		if (p.Length is 3 or 4)
 		{
 			var n = new int[p.Length];

@@ -1,4 +1,4 @@
-using BorderLedFx;
+using static SeldaFen.App.Services.BorderLedFx;
 using System.Drawing;
 
 namespace SeldaFen.App.Services;

@@ -145,8 +145,7 @@ namespace SeldaFen.Core.Commands
             _affected = seen.Values.ToArray();
             _createdLed = createdLed;
             _createdColor = createdColor;
-            _createdPortIds = new int[_pixelIds.Length];
-            Array.Fill(_createdPortIds, -1);
+            _createdPortIds = Enumerable.Repeat(-1, _pixelIds.Length).ToArray();
         }
     }
 }

@@ -7,6 +7,7 @@ using System.Drawing.Text;
 using System.Linq;
 using System.Runtime.InteropServices;
 using SeldaFen.App.Services;
+using ColorPalette = SeldaFen.App.Services.ColorPalette;
 
 namespace MagicEffects;
 
@@ -98,7 +99,7 @@ internal sealed class TextEffect : MagicEffectBase
                 case 4: ax = (blurWidth - cue.Width) / 2f + offX; ay = (nTarget - cue.Height) / 2f + offY; break;   // Tĩnh: căn giữa, không cuộn
                 default: ax = blurWidth - loopOffset; ay = (nTarget - cue.Height) / 2f + offY; break;
             }
-            bool usePalette = colors.Kind is ColorSelKind.Gradient or ColorSelKind.Random;
+            bool usePalette = colors.Kind is ColorSelKind.Multi or ColorSelKind.Random;
             bool multiColor = animated | usePalette;
             double wavePhase = t * 0.15;
             double sweepDir = (dirSel == 1 || dirSel == 3) ? -1.0 : 1.0;

@@ -5,6 +5,7 @@ using SeldaFen.Core.Models;
 using SeldaFen.Core.Tools;
 using SeldaFen.Core.Utils;
 using OpenTK.Graphics.OpenGL4;
+using PixelMap = SeldaFen.Core.Models.PixelMap;
 
 namespace SeldaFen.App.Rendering;
 
@@ -181,7 +182,7 @@ public sealed class GlMapRenderer : IRenderer, IDisposable
 
         GL.Enable(EnableCap.ProgramPointSize);
         GL.Enable(EnableCap.Blend);
-        GL.BlendFunc(BlendingFactor.SrcAlpha, BlendingFactor.OneMinusSrcAlpha);
+        GL.BlendFunc(BlendingFactorSrc.SrcAlpha, BlendingFactorDest.OneMinusSrcAlpha);
     }
 
     public void Resize(int width, int height) => GL.Viewport(0, 0, Math.Max(1, width), Math.Max(1, height));

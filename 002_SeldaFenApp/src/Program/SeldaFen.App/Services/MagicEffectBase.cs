@@ -15,6 +15,10 @@ public abstract class MagicEffectBase : IMagicEffect {
 	protected static FxParam RadioParam(string k, string l, string[] o, int d) => new(k, l, FxControl.Radio, 0, o.Length - 1, d, o, "", "");
 	protected static FxParam TextParam(string k, string l, string d) => new(k, l, FxControl.Text, 0, 0, 0, null, d, "");
 	protected static FxParam Col(string k, string l, string defLabel) => new(k, l, FxControl.Color, 0, 0, 0, null, defLabel, "");
+	// Tên ngắn mà EffectLibrary.cs / ColorFxs.cs gọi.
+	protected static FxParam Sld(string k, string l, double mn, double mx, double d, string suf = "") => SliderParam(k, l, mn, mx, d, suf);
+	protected static FxParam Sw(string k, string l, bool d) => SwitchParam(k, l, d);
+	protected static FxParam Dd(string k, string l, string[] o, int d) => DropdownParam(k, l, o, d);
 }
 
 public static class MagicFxRegistry {
@@ -25,7 +29,7 @@ public static class MagicFxRegistry {
 				new MagicEffects.FireEffect(), new MagicEffects.RainEffect(), new MagicEffects.SnowEffect(), new MagicEffects.SpiralEffect(),
 				new MagicEffects.TextEffect(), new Effects.SwirlEffect(), new Effects.BeamsEffect(), new Effects.BlowEffect(),
 				new Effects.FireworksEffect(), new Effects.MetaballsEffect(), new Effects.ScanEffect(), new Effects.StarEffect(),
-				new Effects.WaveEffect(), new Effects.GridEffect(), new Effects.FillEffect(), new Effects.BubblesEffect(),
+				new WaveFx(), new GridFx(), new FillFx(), new BubblesFx(),
 				new Effects.RippleEffect(), new Effects.ConfettiEffect(), new Effects.MeteorEffect(), new Effects.BorderEffect()
 				}, e => e.Kind);
 				

@@ -31,7 +31,7 @@ internal static class MagicFxGdi
     /// Thu nhỏ bitmap về kích thước frame (bicubic) rồi copy BGRA vào f.Bgra;
     /// cùng kích thước thì copy thẳng.
     /// </summary>
-    public static void Downscale(Bitmap src, SeldaFen.App.EffectFrame f)
+    public static void Downscale(Bitmap src, EffectFrame f)
     {
         if (src.Width == f.Width && src.Height == f.Height)
         {

@@ -38,18 +38,18 @@ public static class ToolIcons
                 Dot(g, brush, p0, mid, -1, 0, s);
                 Dot(g, brush, p1, mid, 1, 0, s);
                 break;
-            case ToolType.Brush: // line with end points
+            case ToolType.DrawLine: // line with end points
                 g.DrawLine(acc, p0, p1, p1, p0);
                 Dot(g, accBrush, p0, p1, s, 0.07f);
                 Dot(g, accBrush, p1, p0, s, 0.07f);
                 break;
-            case ToolType.Rectangle:
+            case ToolType.DrawRectangle:
                 g.DrawRectangle(acc, p0, p0, p1 - p0, p1 - p0);
                 break;
-            case ToolType.Ellipse:
+            case ToolType.DrawCircle:
                 g.DrawEllipse(acc, p0, p0, p1 - p0, p1 - p0);
                 break;
-            case ToolType.FileRow: // radial spokes
+            case ToolType.RadialBurst: // radial spokes
                 float cr = s * 0.14f, outer = s * 0.40f;
                 for (int i = 0; i < 8; i++)
                 {
@@ -59,27 +59,27 @@ public static class ToolIcons
                     Dot(g, accBrush, mid + dir.X * cr, mid + dir.Y * cr, s, 0.07f);
                 }
                 break;
-            case ToolType.FileColumn: // horizontal snake
+            case ToolType.FillRectH: // horizontal snake
                 g.DrawLines(acc, new[] { new PointF(p0, p0), new PointF(p1, p0), new PointF(p1, mid), new PointF(p0, mid), new PointF(p0, p1), new PointF(p1, p1) });
                 break;
-            case ToolType.Chevron:
+            case ToolType.FillRectV:
                 g.DrawLines(acc, new[] { new PointF(p0, p0), new PointF(p0, p1), new PointF(mid, p1), new PointF(mid, p0), new PointF(p1, p0), new PointF(p1, p1) });
                 break;
-            case ToolType.Lines: // 3 stacked horizontal
+            case ToolType.RasterH: // 3 stacked horizontal
                 foreach (var y in new[] { p0, mid, p1 })
                 {
                     g.DrawLine(acc, p0, y, p1, y);
                     Dot(g, accBrush, p1, y, 1, 0, s);
                 }
                 break;
-            case ToolType.VerticalLines: // 3 stacked vertical
+            case ToolType.RasterV: // 3 stacked vertical
                 foreach (var x in new[] { p0, mid, p1 })
                 {
                     g.DrawLine(acc, x, p0, x, p1);
                     Dot(g, accBrush, x, p1, 0, 1, s);
                 }
                 break;
-            case ToolType.StepZig: // segment with a plus sign
+            case ToolType.AddPoint: // segment with a plus sign
                 g.DrawLine(pen, p0, p1, mid, mid);
                 Dot(g, brush, p0, p1, s);
                 Dot(g, accBrush, mid, mid, s);
@@ -87,7 +87,7 @@ public static class ToolIcons
                 g.DrawLine(acc, plusX - plus, plusY, plusX + plus, plusY);
                 g.DrawLine(acc, plusX, plusY - plus, plusX, plusY + plus);
                 break;
-            case ToolType.PixelArt: // arc bridging a gap in a base line
+            case ToolType.ConnectPorts: // arc bridging a gap in a base line
                 float baseY = s * 0.70f, x0 = s * 0.08f, x1 = s * 0.34f, x2 = s * 0.66f, x3 = s * 0.92f;
                 using (var thin = new Pen(Stroke, MathF.Max(1.3f, s * 0.055f)) { StartCap = LineCap.Round, EndCap = LineCap.Round })
                 {
@@ -109,7 +109,7 @@ public static class ToolIcons
                     Dot(g, yellowBrush, s * 0.615f, s * 0.455f, 0.325f, 0.945f, s, 0.10f);
                 }
                 break;
-            case ToolType.BitBoard: // scissors
+            case ToolType.SplitPort: // scissors
                 var pivot = new PointF(s * 0.42f, mid);
                 float ring = s * 0.11f;
                 var ringTop = new PointF(p0 + ring, s * 0.30f);
@@ -122,13 +122,13 @@ public static class ToolIcons
                 g.DrawEllipse(pen, ringBottom.X - ring, ringBottom.Y - ring, ring * 2, ring * 2);
                 Dot(g, brush, pivot.X, pivot.Y, s);
                 break;
-            case ToolType.Reverse: // two lines pointing opposite ways
+            case ToolType.ReversePort: // two lines pointing opposite ways
                 g.DrawLine(pen, p0, s * 0.38f, p1, s * 0.38f);
                 Dot(g, brush, p0, s * 0.38f, -1, 0, s);
                 g.DrawLine(acc, p0, s * 0.62f, p1, s * 0.62f);
                 Dot(g, accBrush, p1, s * 0.62f, 1, 0, s);
                 break;
-            case ToolType.Flow: // polyline through four points
+            case ToolType.AutoWire: // polyline through four points
                 PointF start = new PointF(p0, p1);
                 PointF c1 = new PointF(s * 0.42f, s * 0.34f);
                 PointF c2 = new PointF(s * 0.66f, s * 0.70f);
@@ -136,12 +136,12 @@ public static class ToolIcons
                 g.DrawLines(acc, new[] { start, c1, c2, end });
                 Dot(g, accBrush, start.X, start.Y, s); Dot(g, brush, c1.X, c1.Y, s); Dot(g, brush, c2.X, c2.Y, s); Dot(g, brush, end.X, end.Y, s);
                 break;
-            case ToolType.MirrorVertical:
+            case ToolType.MirrorH:
                 g.DrawLine(acc, mid, p0, mid, p1);
                 g.FillPolygon(brush, new[] { new PointF(p0, p0), new PointF(s * 0.4f, mid), new PointF(p0, p1) });
                 g.DrawPolygon(pen, new[] { new PointF(p1, p0), new PointF(s * 0.6f, mid), new PointF(p1, p1) });
                 break;
-            case ToolType.MirrorHorizontal:
+            case ToolType.MirrorV:
                 g.DrawLine(acc, p0, mid, p1, mid);
                 g.FillPolygon(brush, new[] { new PointF(p0, p0), new PointF(mid, s * 0.4f), new PointF(p1, p0) });
                 g.DrawPolygon(pen, new[] { new PointF(p0, p1), new PointF(mid, s * 0.6f), new PointF(p1, p1) });
@@ -153,7 +153,7 @@ public static class ToolIcons
                     g.DrawLine(movePen, p1, p0, p0, p1);
                 }
                 break;
-            case ToolType.Duplicate:
+            case ToolType.Paste:
                 g.DrawRectangle(pen, p0, p0, (p1 - p0) * 0.62f, p1 - p0);
                 g.DrawLine(acc, mid, mid, p1, mid);
                 Dot(g, accBrush, p1, mid, 1, 0, s);

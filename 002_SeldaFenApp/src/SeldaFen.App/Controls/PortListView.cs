@@ -1,0 +1,30 @@
+using System.Runtime.InteropServices;
+
+namespace SeldaFen.App.Controls;
+
+/// <summary>ListView vẽ đệm kép, đặt được khoảng cách lưới icon (LVM_SETICONSPACING).</summary>
+public sealed class PortListView : ListView
+{
+    private const int LVM_SETICONSPACING = 0x1035;
+
+    public PortListView()
+    {
+        DoubleBuffered = true;
+    }
+
+    /// <summary>Khoảng cách ô lưới ở dạng LargeIcon (px). Nơi không có user32 (Mono) thì giữ bố cục sẵn có.</summary>
+    public void SetIconSpacing(int cx, int cy)
+    {
+        if (!IsHandleCreated) return;
+        try
+        {
+            SendMessage(Handle, LVM_SETICONSPACING, IntPtr.Zero, (IntPtr)((cy << 16) | (cx & 0xFFFF)));
+            Invalidate();
+        }
+        catch (DllNotFoundException) { }
+        catch (EntryPointNotFoundException) { }
+    }
+
+    [DllImport("user32.dll")]
+    private static extern IntPtr SendMessage(IntPtr hWnd, int msg, IntPtr wParam, IntPtr lParam);
+}

@@ -1,0 +1,135 @@
+using System.Drawing;
+using System.Windows.Forms;
+using SeldaFen.App.Controls;
+using SeldaFen.App.Forms;
+using SeldaFen.App.Services;
+
+namespace SeldaFen.Tests.Controls;
+
+public class ControlsTests
+{
+    /// <summary>Timeline cho phép gửi sự kiện chuột như người dùng (toạ độ theo 96 dpi).</summary>
+    private sealed class Timeline : TimelineView
+    {
+        public Timeline(List<EffectLayer> layers) { Size = new Size(900, 200); SetLayers(layers); }
+        public Point At(double frame, int row) => new(FrameToX(frame), RowTop(row) + 14);
+        public void Drag(Point from, Point to)
+        {
+            OnMouseDown(new MouseEventArgs(MouseButtons.Left, 1, from.X, from.Y, 0));
+            OnMouseMove(new MouseEventArgs(MouseButtons.Left, 0, to.X, to.Y, 0));
+            OnMouseUp(new MouseEventArgs(MouseButtons.Left, 1, to.X, to.Y, 0));
+        }
+    }
+
+    private static EffectClip Clip(double start, double length) => new() { Name = "c", Start = start, Length = length };
+
+    [Fact]
+    public void Timeline_adds_magic_clip_to_selected_layer_at_playhead_and_selects_it()
+    {
+        var layers = new List<EffectLayer> { new() { Name = "L1" }, new() { Name = "L2" } };
+        using var tv = new Timeline(layers);
+        Assert.False(tv.AddMagicEffectToSelectedLayer(MagicFxKind.Fire, "Fire")); // chưa chọn layer
+        EffectClip? selected = null;
+        tv.ClipSelected += c => selected = c;
+        tv.SelectedLayerIndex = 1;
+        tv.CurrentFrame = 30;
+        Assert.True(tv.AddMagicEffectToSelectedLayer(MagicFxKind.Fire, "Fire"));
+        var clip = Assert.Single(layers[1].Clips);
+        Assert.Equal((30.0, EffectType.MagicFx, MagicFxKind.Fire), (clip.Start, clip.Type, clip.FxKind));
+        Assert.Same(clip, selected);
+        Assert.True(tv.AddMagicEffectToSelectedLayer(MagicFxKind.Plasma, "Plasma")); // chỗ đã có clip: đặt ngay sau
+        Assert.Equal(clip.End, layers[1].Clips[1].Start);
+    }
+
+    [Theory]
+    [InlineData(true, 100.0)]
+    [InlineData(false, 101.0)]
+    public void Timeline_drag_snaps_clip_to_neighbour_edge(bool snap, double expected)
+    {
+        var a = Clip(0, 100);
+        var b = Clip(150, 50);
+        var layers = new List<EffectLayer> { new() { Name = "L1" } };
+        layers[0].Clips.AddRange(new[] { a, b });
+        using var tv = new Timeline(layers) { SnapEnabled = snap };
+        int changed = 0;
+        tv.LayersChanged += () => changed++;
+        tv.Drag(tv.At(160, 0), tv.At(111, 0)); // thả ở 101: cách mép phải của a 1 frame
+        Assert.Equal(expected, b.Start);
+        Assert.Equal(1, changed);
+    }
+
+    [Fact]
+    public void Timeline_drag_onto_another_clip_returns_to_place()
+    {
+        var a = Clip(0, 100);
+        var b = Clip(150, 50);
+        var layers = new List<EffectLayer> { new() { Name = "L1" } };
+        layers[0].Clips.AddRange(new[] { a, b });
+        using var tv = new Timeline(layers);
+        tv.Drag(tv.At(160, 0), tv.At(60, 0));
+        Assert.Equal(150, b.Start);
+    }
+
+    [Fact]
+    public void Timeline_close_gaps_packs_clips_of_selected_layer()
+    {
+        var layers = new List<EffectLayer> { new() { Name = "L1" }, new() { Name = "L2" } };
+        layers[0].Clips.AddRange(new[] { Clip(50, 10), Clip(10, 20), Clip(100, 50) });
+        layers[1].Clips.Add(Clip(40, 10));
+        using var tv = new Timeline(layers) { SelectedLayerIndex = 0 };
+        tv.CloseGaps();
+        Assert.Equal(new[] { 0.0, 20.0, 30.0 }, layers[0].Clips.Select(c => c.Start));
+        Assert.Equal(40, layers[1].Clips[0].Start);
+        Assert.Equal(80, tv.MaxFrame);
+    }
+
+    [Fact]
+    public void Timeline_layer_commands_keep_selection_on_the_moved_layer()
+    {
+        var layers = new List<EffectLayer> { new() { Name = "Layer 1" } };
+        using var tv = new Timeline(layers);
+        var selected = new List<int>();
+        tv.LayerSelected += selected.Add;
+        tv.AddLayer();
+        tv.MoveSelectedLayer(-1);
+        Assert.Equal(new[] { "Layer 2", "Layer 1" }, layers.Select(l => l.Name));
+        tv.RemoveSelectedLayer();
+        Assert.Equal(new[] { 1, 0, 0 }, selected);
+        Assert.Equal("Layer 1", Assert.Single(layers).Name);
+    }
+
+    [Fact]
+    public void Palette_dialog_ok_hands_back_the_edited_palette()
+    {
+        var palette = new ColorPalette();
+        var before = palette.Serialize();
+        using var dialog = new ColorPaletteForm(palette, new ColorSel(ColorSelKind.Solid, 0, 0));
+        dialog.Shown += (_, _) =>
+        {
+            var all = dialog.Controls.Cast<Control>().ToList();
+            all.OfType<Button>().Single(b => b.Text == "Random màu").PerformClick();
+            all.OfType<DarkNumericBox>().Single().Value = 50;
+            all.OfType<Button>().Single(b => b.Text == "OK").PerformClick();
+        };
+        Assert.Equal(DialogResult.OK, dialog.ShowDialog());
+        Assert.Equal(before, palette.Serialize()); // hộp thoại sửa bản sao
+        palette.CopyFrom(dialog.EditedPalette);  // như frmProperties khi bấm OK
+        Assert.NotEqual(before, palette.Serialize());
+        Assert.Equal(50, palette.ChangeFrames);
+    }
+
+    [Fact]
+    public void Magic_effect_list_activates_selected_tile_on_enter()
+    {
+        var items = new[] { new MagicEffect("A", MagicFxIcon.Fire, Color.Red, MagicFxKind.Fire, false), new MagicEffect("B", MagicFxIcon.Star, Color.Blue, MagicFxKind.Star, false) };
+        using var form = new Form();
+        var list = new MagicEffectList { Dock = DockStyle.Fill };
+        form.Controls.Add(list);
+        list.SetItems(items);
+        var got = new List<string>();
+        list.Activated += m => got.Add(m.Name);
+        form.Shown += (_, _) => { list.Focus(); SendKeys.SendWait("{RIGHT}{RIGHT}{ENTER}"); form.Close(); };
+        form.ShowDialog();
+        Assert.Equal(new[] { "B" }, got);
+    }
+}
