@@ -1,5 +1,8 @@
 namespace SeldaFen.Core.Models;
 
+public enum ColorOrder { Rgb, Rbg, Grb, Gbr, Brg, Bgr,
+    RGB = Rgb, RBG = Rbg, GRB = Grb, GBR = Gbr, BRG = Brg, BGR = Bgr }
+
 /// <summary>How a port wires the R/G/B channels into a pixel's data bytes.</summary>
 public static class ColorOrders
 {
