@@ -40,6 +40,19 @@ public static class NetFxExtensions
     {
         /// <summary>Đường dẫn tệp chương trình đang chạy (assembly khởi chạy; dưới Mono tiến trình là "mono").</summary>
         public static string? ProcessPath => Reflection.Assembly.GetEntryAssembly()?.Location;
+
+        public static long TickCount64 => Diagnostics.Stopwatch.GetTimestamp() / (Diagnostics.Stopwatch.Frequency / 1000);
+    }
+
+    extension(Net.Sockets.UdpClient u)
+    {
+        /// <summary>net48 không có bản nhận token: huỷ bằng cách Dispose UdpClient.</summary>
+        public Threading.Tasks.Task<Net.Sockets.UdpReceiveResult> ReceiveAsync(Threading.CancellationToken ct) => u.ReceiveAsync();
+    }
+
+    extension(Net.Http.HttpContent c)
+    {
+        public Threading.Tasks.Task<IO.Stream> ReadAsStreamAsync(Threading.CancellationToken ct) => c.ReadAsStreamAsync();
     }
 
     extension(Math)
@@ -49,9 +62,15 @@ public static class NetFxExtensions
         public static double Clamp(double value, double min, double max) => value < min ? min : value > max ? max : value;
     }
 
+    extension(Enum)
+    {
+        public static T[] GetValues<T>() where T : struct, Enum => (T[])Enum.GetValues(typeof(T));
+    }
+
     extension(Array)
     {
         public static void Fill<T>(T[] array, T value) { for (int i = 0; i < array.Length; i++) array[i] = value; }
+        public static void Clear(Array array) => Array.Clear(array, 0, array.Length);
     }
 
     extension(BitConverter)

@@ -67,7 +67,7 @@ public class EffectRenderTests
         var cells = Enumerable.Range(0, 32).Select(i => p.Get(i / 8, i % 8)).ToHashSet();
         var now = Enumerable.Range(0, 20).Select(i => p.ResolveObject(r, i, 3)).ToList();
         var later = Enumerable.Range(0, 20).Select(i => p.ResolveObject(r, i, 13)).ToList();
-        Assert.All(now.Concat(later), c => Assert.Contains(c, cells));
+        Assert.All(now.Concat(later), c => Assert.True(cells.Contains(c)));
         Assert.True(now.Distinct().Count() >= 4);
         Assert.Equal(now, Enumerable.Range(0, 20).Select(i => p.ResolveObject(r, i, 9)));  // cùng bước → cùng màu
         Assert.NotEqual(now, later);                                                        // bước sau → đổi màu

@@ -16,7 +16,7 @@ namespace SeldaFen.App.Services.Update;
 
 public static class AutoUpdater
 {
-    public const string ManifestUrl = "https://download.vendor.example/files/Led/SeldaFen/mq.json";
+    public static readonly string ManifestUrl = Environment.GetEnvironmentVariable("SELDAFEN_UPDATE_MANIFEST") ?? "https://download.vendor.example/files/Led/SeldaFen/mq.json";
     private const string UpdateExeName = "update.exe";
 
     private sealed class UpdateManifest
@@ -110,9 +110,7 @@ public static class AutoUpdater
                 UseShellExecute = true,
                 WorkingDirectory = appDir
             };
-            start.ArgumentList.Add(dl);
-            start.ArgumentList.Add(appExe);
-            start.ArgumentList.Add(Environment.ProcessId.ToString());
+            start.Arguments = $"\"{dl}\" \"{appExe}\" {Process.GetCurrentProcess().Id}";
             Process.Start(start);
         }
         catch (Exception ex)

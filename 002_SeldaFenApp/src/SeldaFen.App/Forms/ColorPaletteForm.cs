@@ -223,7 +223,7 @@ public sealed class ColorPaletteForm : Form
     {
         if (e.Button != MouseButtons.Left) return;
         ReleaseCapture();
-        SendMessage(Handle, WmNcLeftButtonDown, HtCaption, nint.Zero);
+        SendMessage(Handle, WmNcLeftButtonDown, HtCaption, 0);
     }
 
     protected override void OnPaint(PaintEventArgs e)

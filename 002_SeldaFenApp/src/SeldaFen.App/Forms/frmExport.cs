@@ -953,7 +953,6 @@ namespace SeldaFen.App.Forms
         private void InitializeComponent()
         {
             components = new Container();
-            var resources = new ComponentResourceManager(typeof(frmExport));
             _progress = new DarkProgressBar();
             btnFlash = new Button();
             btnFile = new SplitButton();
@@ -1024,7 +1023,7 @@ namespace SeldaFen.App.Forms
             // btnSet
             //
             btnSet.Anchor = AnchorStyles.Top | AnchorStyles.Right;
-            btnSet.BackgroundImage = (Image)resources.GetObject("btnSet.BackgroundImage");
+            btnSet.BackgroundImage = MenuIcons.For(MenuIcon.Settings, 24);
             btnSet.FlatAppearance.BorderSize = 0;
             btnSet.FlatStyle = FlatStyle.Flat;
             btnSet.ForeColor = Color.White;
@@ -1044,7 +1043,6 @@ namespace SeldaFen.App.Forms
             Controls.Add(btnFlash);
             Controls.Add(_progress);
             FormBorderStyle = FormBorderStyle.FixedSingle;
-            Icon = (Icon)resources.GetObject("$this.Icon");
             KeyPreview = true;
             MaximizeBox = false;
             Name = "frmExport";

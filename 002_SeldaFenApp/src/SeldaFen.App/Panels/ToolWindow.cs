@@ -5,13 +5,10 @@ namespace SeldaFen.App.Panels;
 
 public class ToolWindow : DockContent
 {
-    private int lastDpi;
-
     protected EditorSession Session = null!;
 
     public ToolWindow()
     {
-        lastDpi = DeviceDpi;
         HideOnClose = true;
         DockAreas = DockAreas.Float | DockAreas.DockLeft | DockAreas.DockRight | DockAreas.DockTop | DockAreas.DockBottom | DockAreas.Document;
     }
@@ -22,14 +19,4 @@ public class ToolWindow : DockContent
     }
 
     protected override string GetPersistString() => GetType().FullName!;
-
-    // Proportional scaling for panes whose DeviceDpi changes at runtime.
-    protected override void OnDpiChangedAfterParent(EventArgs e)
-    {
-        base.OnDpiChangedAfterParent(e);
-        if (lastDpi == DeviceDpi || lastDpi == 0) { lastDpi = DeviceDpi; return; }
-        var factor = (float)DeviceDpi / lastDpi;
-        lastDpi = DeviceDpi;
-        Scale(new SizeF(factor, factor));
-    }
 }

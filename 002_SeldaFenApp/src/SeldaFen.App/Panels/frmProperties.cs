@@ -122,6 +122,52 @@ namespace SeldaFen.App.Panels
             }
         }
 
+        /// <summary>Properties của một hiệu ứng (clip): media, thời lượng, chiều chạy,
+        /// tốc độ/độ sáng/alpha, màu phủ và tham số riêng của Magic FX.</summary>
+        private void ShowEffectClip(EffectClip? clip)
+        {
+            if (clip == null)
+            {
+                mode = PanelTarget.None;
+                effectClip = null;
+                ShowEmpty();
+                return;
+            }
+
+            mode = PanelTarget.Clip;
+            effectClip = clip;
+            Rebuild();
+            AddTitle(string.IsNullOrEmpty(clip.Name) ? "Hiệu ứng" : clip.Name);
+            if (clip.FxKind == MagicFxKind.None)
+            {
+                AddSection("Media");
+                AddMediaRow(clip);
+                AddCapturedLength(clip, MediaFrameCount(clip));
+                AddSwitch("Lặp lại", clip.Loop, v => { clip.Loop = v; RefreshAfterClipChange(); },
+                    "Giữ tỉ lệ", clip.KeepAspect, v => { clip.KeepAspect = v; RefreshAfterClipChange(); });
+            }
+            AddSection("Thời gian");
+            AddLengthSlider(clip);
+            AddDirection(clip);
+            AddSection("Hiển thị");
+            ampSpeedSlider = AddSlider("Tốc độ", 10, 400, Math.Clamp(clip.Speed, 10, 400), "%", v => { clip.Speed = v; RefreshAfterClipChange(); });
+            AddSlider("Độ sáng", 0, 100, Math.Clamp(clip.Brightness, 0, 100), "%", v => { clip.Brightness = v; RefreshAfterClipChange(); });
+            AddSlider("Alpha", 0, 100, Math.Clamp(clip.Alpha, 0, 100), "%", v => { clip.Alpha = v; RefreshAfterClipChange(); });
+            AddColorRow("Màu phủ", clip.PaletteFor("@tint"), () => clip.TintSel ?? White, sel => { clip.TintSel = sel; RefreshAfterClipChange(); });
+            if (clip.FxKind != MagicFxKind.None)
+            {
+                AddSection("Hiệu ứng");
+                var parameters = MagicFxRegistry.Parameters(clip.FxKind);
+                var values = new FxValues(clip.FxParams, parameters, clip.PaletteFor);
+                if (clip.FxKind == MagicFxKind.Border)
+                    AddFxParams(clip, values, parameters);
+                else
+                    foreach (var param in parameters)
+                        AddItem(clip, param, values);
+            }
+            EnsureFillsWidth();
+        }
+
         /// <summary>Chọn một layer động → mở Properties:
         /// Transform · Display · Black Key · LEDs của layer.</summary>
         private void ShowEffectLayer(EffectLayer? group)

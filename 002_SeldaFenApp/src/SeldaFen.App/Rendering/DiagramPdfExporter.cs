@@ -278,14 +278,14 @@ public static class DiagramPdfExporter
             Encoding.ASCII.GetBytes("<</Type/Catalog/Pages 2 0 R>>"),
             Encoding.ASCII.GetBytes("<</Type/Pages/Kids[3 0 R]/Count 1>>"),
             page,
-            Concat(Encoding.ASCII.GetBytes($"<</Length {flate.Length}/Filter/FlateDecode>>\nstream\n"), flate, Encoding.ASCII.GetBytes("")),
+            Concat(Encoding.ASCII.GetBytes($"<</Length {flate.Length}/Filter/FlateDecode>>\nstream\n"), flate, Encoding.ASCII.GetBytes("\nendstream")),
             Encoding.ASCII.GetBytes("<</Type/Font/Subtype/Type1/BaseFont/Helvetica>>")
         };
         if (logo is not null)
             objects.Add(Concat(
                 Encoding.ASCII.GetBytes($"<</Type/XObject/Subtype/Image/Width {logo.Width}/Height {logo.Height}" +
                                         $"/ColorSpace/DeviceRGB/BitsPerComponent 8/Filter/FlateDecode/Length {logo.Flate.Length}>>\nstream\n"),
-                logo.Flate, Encoding.ASCII.GetBytes("")));
+                logo.Flate, Encoding.ASCII.GetBytes("\nendstream")));
 
         using var file = new FileStream(path, FileMode.Create, FileAccess.Write);
         void Write(byte[] bytes) => file.Write(bytes, 0, bytes.Length);

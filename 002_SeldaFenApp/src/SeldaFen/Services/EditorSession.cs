@@ -298,8 +298,8 @@ public sealed class EditorSession
 
     // ===== Scene properties =====
     /// <summary>Yêu cầu hiện panel properties cho một cảnh.</summary>
-    public event Action<Scene>? ScenePropertiesRequested;
-    public void ShowSceneProperties(Scene scene) => ScenePropertiesRequested?.Invoke(scene);
+    public event Action<Scene?>? ScenePropertiesRequested;
+    public void ShowSceneProperties(Scene? scene) => ScenePropertiesRequested?.Invoke(scene);
 
     /// <summary>Đổi tuỳ chọn render (lưới / tô liền / khử răng) hoặc hình nền của scene.</summary>
     public event Action? RenderOptionsChanged;

@@ -101,7 +101,6 @@ public sealed class frmMain : Form
         BuildPanelButtons();
         BuildDockLayout();
         ApplyDpi();
-        DpiChanged += OnDpiChanged;
 
         _usbWatcher = new UsbDeviceWatcher(AppSettings.UsbVid, AppSettings.UsbPid, 1000);
         _usbWatcher.PresenceChanged += OnUsbPresenceChanged;
@@ -140,6 +139,20 @@ public sealed class frmMain : Form
         if (keyData == (Keys.Control | Keys.E))
         {
             OnExport();
+            return true;
+        }
+        // Phím tắt dự án theo bảng trong trang hướng dẫn chính
+        Action? fileCommand = keyData switch
+        {
+            Keys.Control | Keys.N => OnNew,
+            Keys.Control | Keys.O => OnOpen,
+            Keys.Control | Keys.S => OnSave,
+            Keys.Control | Keys.Shift | Keys.S => OnSaveAs,
+            _ => null,
+        };
+        if (fileCommand != null)
+        {
+            fileCommand();
             return true;
         }
         if (keyData == Keys.Space && !_session.LayerLedPickActive && FindFocusedControl() is not TextBoxBase)
@@ -819,7 +832,7 @@ public sealed class frmMain : Form
             ? state.IconProvider(Dpi.Dp(this, state.IconDpi))
             : state.BaseImage == null
                 ? null
-                : DeviceDpi == 96 ? state.BaseImage : Dpi.ScaleImage(state.BaseImage, Dpi.Factor(this));
+                : this.DeviceDpi == 96 ? state.BaseImage : Dpi.ScaleImage(state.BaseImage, Dpi.Factor(this));
         if (image == item.Image)
         {
             return;
@@ -831,17 +844,17 @@ public sealed class frmMain : Form
 
     private void ApplyDpi()
     {
-        if (_appliedDpi == DeviceDpi)
+        if (_appliedDpi == this.DeviceDpi)
         {
             return;
         }
         int previousDpi = _appliedDpi;
-        _appliedDpi = DeviceDpi;
+        _appliedDpi = this.DeviceDpi;
 
         Size work = Screen.FromControl(this).WorkingArea.Size;
         MinimumSize = new Size(Math.Min(Dpi.Dp(this, MinClientWidth), work.Width),
                                Math.Min(Dpi.Dp(this, MinClientHeight), work.Height));
-        if (previousDpi == 0 && DeviceDpi != 96)
+        if (previousDpi == 0 && this.DeviceDpi != 96)
         {
             ClientSize = new Size(Math.Min(Dpi.Dp(this, _initClientSize.Width), work.Width),
                                   Math.Min(Dpi.Dp(this, _initClientSize.Height), work.Height));
@@ -863,7 +876,7 @@ public sealed class frmMain : Form
 
         if (previousDpi > 0)
         {
-            double ratio = (double)DeviceDpi / previousDpi;
+            double ratio = (double)this.DeviceDpi / previousDpi;
             if (_dock.DockLeftPortion >= 1) _dock.DockLeftPortion *= ratio;
             if (_dock.DockRightPortion >= 1) _dock.DockRightPortion *= ratio;
             if (_dock.DockBottomPortion >= 1) _dock.DockBottomPortion *= ratio;
@@ -893,11 +906,9 @@ public sealed class frmMain : Form
         _wifiWatcher.Dispose();
         _streamController?.Dispose();
         _usb.Dispose();
-        WorkspaceLayout.Save(_dock, WorkspaceLayout.DefaultPath, DeviceDpi);
+        WorkspaceLayout.Save(_dock, WorkspaceLayout.DefaultPath, this.DeviceDpi);
         SessionPersistence.Save(_session);
     }
-
-    private void OnDpiChanged(object? sender, DpiChangedEventArgs e) => ApplyDpi();
 
     // ---- Thanh trên cùng: nạp / lưu project ----------------------------
 
@@ -915,7 +926,7 @@ public sealed class frmMain : Form
         _session.RoundPixels = AppSettings.RoundLeds;
         _session.Scenes.Clear();
         _session.InitCurrentScene(-1);
-        _scene.ReloadFromSession(rebuildThumbnails: true);
+        _scene.ReloadFromSession(seedDefaults: true);
         OnSceneOrBuildChanged();
     }
 
@@ -930,7 +941,7 @@ public sealed class frmMain : Form
         {
             SessionPersistence.Load(_session, dlg.FileName);
             _projectPath = dlg.FileName;
-            _scene.ReloadFromSession(rebuildThumbnails: false);
+            _scene.ReloadFromSession(seedDefaults: false);
             OnSceneOrBuildChanged();
         }
         catch (Exception ex)
@@ -1245,7 +1256,7 @@ public sealed class frmMain : Form
     /// <summary>Khôi phục layout đã lưu; không có (hoặc đọc lỗi) → layout mặc định.</summary>
     private void RestoreLayout()
     {
-        bool restored = WorkspaceLayout.Load(_dock, WorkspaceLayout.DefaultPath, GetContentFromPersistString, DeviceDpi);
+        bool restored = WorkspaceLayout.Load(_dock, WorkspaceLayout.DefaultPath, GetContentFromPersistString, this.DeviceDpi);
         if (!restored)
         {
             ShowDefaultLayout();

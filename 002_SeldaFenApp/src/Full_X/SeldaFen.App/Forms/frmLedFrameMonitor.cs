@@ -275,8 +275,8 @@ public sealed class frmLedFrameMonitor : Form
         SeldaFen.Core.Models.ColorOrder.RGB => Color.FromArgb(b0, b1, b2),
         SeldaFen.Core.Models.ColorOrder.RBG => Color.FromArgb(b0, b2, b1),
         SeldaFen.Core.Models.ColorOrder.GRB => Color.FromArgb(b1, b0, b2),
-        SeldaFen.Core.Models.ColorOrder.BRG => Color.FromArgb(b2, b0, b1),
-        SeldaFen.Core.Models.ColorOrder.GBR => Color.FromArgb(b1, b2, b0),
+        SeldaFen.Core.Models.ColorOrder.BRG => Color.FromArgb(b1, b2, b0),
+        SeldaFen.Core.Models.ColorOrder.GBR => Color.FromArgb(b2, b0, b1),
         SeldaFen.Core.Models.ColorOrder.BGR => Color.FromArgb(b2, b1, b0),
         _ => Color.FromArgb(b0, b1, b2)
     };

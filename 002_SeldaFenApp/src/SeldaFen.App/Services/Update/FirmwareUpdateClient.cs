@@ -14,7 +14,7 @@ namespace SeldaFen.App.Services.Update;
 public static class FirmwareUpdateClient
 {
     /// <summary>Tôi = gốc OTA backend.</summary>
-    public const string BaseUrl = "https://ota.example";
+    public static readonly string BaseUrl = Environment.GetEnvironmentVariable("SELDAFEN_OTA_URL") ?? "https://ota.example";
 
     /// <summary>File firmware gắn liền một phiên bản (1:1).</summary>
     public sealed class FirmwareFile

@@ -226,7 +226,7 @@ public static class LedExporter
         var sw = System.Diagnostics.Stopwatch.StartNew();
         foreach (var layer in scene.Layers)
             foreach (var clip in layer.Clips)
-                if (clip.Enabled && clip.FxKind == EffectKind.LaryJ && !string.IsNullOrEmpty(clip.SourcePath))
+                if (clip.Enabled && clip.Type == EffectType.Media && !string.IsNullOrEmpty(clip.SourcePath))
                     try { EffectDecoder.Decode(clip.SourcePath, 1000); } catch { /* file hỏng → để compositor báo */ }
         sw.Stop();
 

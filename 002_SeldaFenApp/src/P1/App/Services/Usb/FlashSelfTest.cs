@@ -79,7 +79,7 @@ public static class FlashSelfTest
             for (int off = 0; off < BlockBytes; off += Chunk)
             {
                 cancel.ThrowIfCancellationRequested();
-                byte[] r = link.FlashRead((uint)(region + off), (uint)Chunk, 2000);
+                byte[] r = link.FlashRead((uint)(region + off), Chunk, 2000);
                 if (r.Length < Chunk)
                 {
                     return new Result(false, sb.ToString() +

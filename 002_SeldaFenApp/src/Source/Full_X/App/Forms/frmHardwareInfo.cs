@@ -441,7 +441,7 @@ public sealed class frmHardwareInfo : Form
             return;
         }
 
-        string text = (_deviceInfo!.IsBootloader ? "(bootloader – chưa có chương trình chính)" : _deviceInfo.FwVersionText);
+        string text = (_deviceInfo!.Value.IsBootloader ? "(bootloader – chưa có chương trình chính)" : _deviceInfo.Value.FwVersionText);
         string text2 = (string.IsNullOrWhiteSpace(latestFirmware.ReleaseNotes) ? "" : ("\n\nNội dung cập nhật:\n" + Truncate(latestFirmware.ReleaseNotes!.Trim(), 700)));
         string message = $"Có firmware mới cho mạch \"{latestFirmware.HardwareCode}\".\n\n" + $"Đang chạy:\t{text}\n" + $"Bản mới:\t\t{latestFirmware.Display}\n" + $"Phát hành:\t{latestFirmware.ReleaseDate.ToLocalTime():dd/MM/yyyy}\n" + $"Kích thước:\t{latestFirmware.File.SizeBytes:N0} byte" + text2 + "\n\n(Không rút cáp USB trong lúc cập nhật.)";
         if (MessageBox.Show(this, message, "Cập nhật firmware", MessageBoxButtons.OKCancel, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.OK)
