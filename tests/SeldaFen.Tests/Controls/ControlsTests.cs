@@ -119,17 +119,18 @@ public class ControlsTests
     }
 
     [Fact]
-    public void Magic_effect_list_activates_selected_tile_on_enter()
+    public void Magic_effect_list_activates_tile_on_click_and_enter()
     {
         var items = new[] { new MagicEffect("A", MagicFxIcon.Fire, Color.Red, MagicFxKind.Fire, false), new MagicEffect("B", MagicFxIcon.Star, Color.Blue, MagicFxKind.Star, false) };
-        using var form = new Form();
-        var list = new MagicEffectList { Dock = DockStyle.Fill };
-        form.Controls.Add(list);
+        using var list = new MagicEffectList { Size = new Size(200, 200) }; // 2 cột ô 84 px, lề trái 16
         list.SetItems(items);
         var got = new List<string>();
         list.Activated += m => got.Add(m.Name);
-        form.Shown += (_, _) => { list.Focus(); SendKeys.SendWait("{RIGHT}{RIGHT}{ENTER}"); form.Close(); };
-        form.ShowDialog();
-        Assert.Equal(new[] { "B" }, got);
+        Invoke(list, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 140, 30, 0));
+        Invoke(list, "OnKeyDown", new KeyEventArgs(Keys.Enter));
+        Assert.Equal(new[] { "B", "B" }, got);
     }
+
+    private static void Invoke(Control c, string method, EventArgs e) =>
+        c.GetType().GetMethod(method, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic, null, new[] { e.GetType() }, null)!.Invoke(c, new object[] { e });
 }

@@ -369,8 +369,8 @@ public class TimelineView : Control
             double start = Math.Max(0, Math.Round(f - grabOffset));
             if (SnapEnabled)
             {
-                double a = SnapTo(start, clip), b = SnapTo(start + clip.Length, clip) - clip.Length;
-                start = Math.Abs(a - start) <= Math.Abs(b - start) ? a : b;
+                double a = SnapTo(start, clip) - start, b = SnapTo(start + clip.Length, clip) - (start + clip.Length);
+                start += a == 0 ? b : b == 0 ? a : Math.Abs(a) <= Math.Abs(b) ? a : b; // mép nào bắt được thì theo mép đó
             }
             clip.Start = Math.Max(0, start);
             int row = RowAt(Math.Max(RulerH, e.Y));

@@ -263,7 +263,7 @@ public sealed class frmMap : Form
         if (icon is { } ic) mi.Image = MenuIcons.For(ic, Dpi.Dp(this, 16));
         if (keys != Keys.None)
         {
-            mi.ShortcutKeyDisplayString = new KeysConverter().ConvertToString(keys);
+            mi.ShortcutKeyDisplayString = new KeysConverter().ConvertToString(keys)!.Replace("Oemplus", "+").Replace("OemMinus", "-");
             _keys[keys] = action;
         }
         mi.Click += (_, _) => action();
