@@ -8,7 +8,7 @@ namespace SeldaFen.App.Controls;
 /// Timeline của hoạt cảnh: mỗi layer hiệu ứng một hàng (cột tên bên trái), các clip là khối theo frame.
 /// Thước trên cùng đặt/kéo playhead; khi phát, playhead chạy theo nhịp frame của cấu hình xuất.
 /// Kéo clip dọc thời gian và sang layer khác, kéo hai mép để đổi độ dài, bắt dính mép clip khác
-/// (<see cref="SnapEnabled"/>); Ctrl+lăn chuột để phóng to/thu nhỏ; Delete / chuột phải để xoá, nhân bản.
+/// (<see cref="SnapEnabled"/>); Ctrl+lăn chuột để phóng to/thu nhỏ.
 /// </summary>
 public class TimelineView : Control
 {
@@ -19,7 +19,6 @@ public class TimelineView : Control
     private enum Drag { None, Scrub, Move, ResizeLeft, ResizeRight }
 
     private readonly System.Windows.Forms.Timer timer = new();
-    private readonly ContextMenuStrip clipMenu = new();
     private List<EffectLayer> layers = new();
     private EffectClip? selectedClip;
     private double currentFrame, scrollFrame, pxPerFrame = 4;
@@ -50,9 +49,6 @@ public class TimelineView : Control
         BackColor = Color.FromArgb(30, 30, 32);
         ForeColor = Color.Gainsboro;
         timer.Tick += (_, _) => Step();
-        clipMenu.Items.Add("Nhân bản", null, (_, _) => DuplicateSelectedClip());
-        clipMenu.Items.Add("Xoá hiệu ứng", null, (_, _) => DeleteSelectedClip());
-        global::Icons.ControlTheme.ApplyToolStripTheme(clipMenu);
     }
 
     public bool SnapEnabled { get; set; } = true;
@@ -265,29 +261,6 @@ public class TimelineView : Control
         LayersChanged?.Invoke();
     }
 
-    private void DeleteSelectedClip()
-    {
-        var clip = selectedClip;
-        var layer = clip == null ? null : LayerOf(clip);
-        if (clip == null || layer == null || locked) return;
-        layer.Clips.Remove(clip);
-        selectedClip = null;
-        Invalidate();
-        LayersChanged?.Invoke();
-        LayerClicked?.Invoke(layer); // properties quay về layer
-    }
-
-    private void DuplicateSelectedClip()
-    {
-        var layer = selectedClip == null ? null : LayerOf(selectedClip);
-        if (layer == null || locked) return;
-        var copy = selectedClip!.Clone();
-        copy.Start = FreeStart(layer, selectedClip.End, copy.Length, null);
-        layer.Clips.Add(copy);
-        SelectClip(copy);
-        LayersChanged?.Invoke();
-    }
-
     // ===== Hình học =====
 
     private int Dp(int v) => Dpi.Dp(this, v);
@@ -340,7 +313,6 @@ public class TimelineView : Control
             return;
         }
         SelectClip(clip);
-        if (e.Button == MouseButtons.Right) { clipMenu.Show(this, e.Location); return; }
         var r = ClipRect(row, clip);
         int edge = Dp(EdgeDp);
         drag = e.X <= r.Left + edge ? Drag.ResizeLeft : e.X >= r.Right - edge ? Drag.ResizeRight : Drag.Move;
@@ -464,14 +436,6 @@ public class TimelineView : Control
         Invalidate();
     }
 
-    protected override bool IsInputKey(Keys keyData) => keyData == Keys.Delete || base.IsInputKey(keyData);
-
-    protected override void OnKeyDown(KeyEventArgs e)
-    {
-        base.OnKeyDown(e);
-        if (e.KeyCode == Keys.Delete) DeleteSelectedClip();
-    }
-
     // ===== Vẽ =====
 
     protected override void OnPaint(PaintEventArgs e)
@@ -540,7 +504,7 @@ public class TimelineView : Control
 
     protected override void Dispose(bool disposing)
     {
-        if (disposing) { timer.Dispose(); clipMenu.Dispose(); }
+        if (disposing) timer.Dispose();
         base.Dispose(disposing);
     }
 }
