@@ -13,7 +13,7 @@ namespace SeldaFen.Tests.Devices;
 public class OnlineStreamTests
 {
     /// <summary>Phiên có một hoạt cảnh: MAP 2 cổng (3 + 2 LED, RGB), clip Fill một màu dài 20 frame.</summary>
-    private static EditorSession Session(Color color)
+    internal static EditorSession Session(Color color)
     {
         var map = new PixelMap();
         foreach (int n in new[] { 3, 2 })
@@ -61,7 +61,7 @@ public class OnlineStreamTests
         online.Stop();
         Assert.False(online.IsStreaming);
         Assert.Null(board.StreamPorts);
-        Assert.Null(stopped); // dừng không lỗi
+        Assert.True(DeviceKit.Until(() => stopped == null, 3000), stopped); // báo dừng (qua UI) không lỗi
     }
 
     [Fact]

@@ -1,4 +1,9 @@
+using System.ComponentModel;
+using System.Drawing;
+using System.Reflection;
 using System.Windows.Forms;
+using SeldaFen.App.Controls;
+using SeldaFen.App.Forms;
 using SeldaFen.App.Services.Export;
 using SeldaFen.App.Services.Usb;
 using SeldaFen.Core.Models;
@@ -68,22 +73,6 @@ public class PlaylistFlashTests
     }
 
     [Fact]
-    public void Trans6_MqdFlash_EqualsExportFlashOfSameScenes()
-    {
-        var opt = new ExportOptions();
-        var fromExport = DeviceKit.Plug();
-        FlashLikeExport(opt);
-
-        var fromFile = DeviceKit.Plug();
-        var steps = new List<string>();
-        Assert.Equal(2, frmTrans6.Flash(new SeldaFenUsbLink(), Mqd(opt), (_, m) => steps.Add(m), default));
-
-        Assert.True(fromExport.Spi.SequenceEqual(fromFile.Spi));
-        Assert.Equal(fromExport.Header, fromFile.Header);
-        Assert.Equal("Hoàn tất", steps.Last());
-    }
-
-    [Fact]
     public void Trans6_BoardInBootloader_RunsAppFirst_OrRefusesWithoutApp()
     {
         var board = DeviceKit.Plug();
@@ -127,5 +116,47 @@ public class PlaylistFlashTests
         Assert.False(flash.Enabled);
         form.Close();
         File.Delete(path);
+    }
+
+    [Fact]
+    public void ExportForm_AutoFlashesOnPlug_SameAsTrans6WithItsMqdFile()
+    {
+        SimulatedBoard.Current = null;
+        var session = OnlineStreamTests.Session(Color.FromArgb(250, 5, 0));
+        string mqd = Path.Combine(Path.GetTempPath(), $"seldafen-{Guid.NewGuid():N}.mqd");
+        using (var form = new frmExport(session)) // "Xuất ra 1 file" của frmExport (việc của worker)
+        {
+            var jobType = typeof(frmExport).GetNestedType("ExportJob", BindingFlags.NonPublic)!;
+            var job = Activator.CreateInstance(jobType, true)!;
+            jobType.GetField("ToFile")!.SetValue(job, true);
+            jobType.GetField("FilePath")!.SetValue(job, mqd);
+            jobType.GetField("Options")!.SetValue(job, typeof(frmExport).GetMethod("CurrentOptions", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, null));
+            typeof(frmExport).GetMethod("DoExportWork", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(form, [job, new DoWorkEventArgs(job)]);
+        }
+
+        var fromExport = new SimulatedBoard();
+        using (var form = new frmExport(session))
+        {
+            form.Show();
+            // lỗi thì frmExport hiện MessageBox: đóng nó để test không treo
+            using var guard = new System.Threading.Timer(_ => form.BeginInvoke(new Action(() =>
+            {
+                foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f != form).ToList()) f.Close();
+            })), null, 30000, Timeout.Infinite);
+            ((CheckBox)form.Controls["chkAuto"]).Checked = true;
+            SimulatedBoard.Current = fromExport; // cắm mạch: watcher thấy → tự nạp
+            var progress = form.Controls.OfType<DarkProgressBar>().Single();
+            var flash = form.Controls["_btnFlash"];
+            Assert.True(DeviceKit.Until(() => progress.Value == 100 && flash.Enabled, 25000));
+            Assert.Equal("MQPL", System.Text.Encoding.ASCII.GetString(fromExport.Header, 0, 4));
+            form.Close();
+        }
+
+        var fromFile = DeviceKit.Plug();
+        frmTrans6.Flash(new SeldaFenUsbLink(), File.ReadAllBytes(mqd), null, default);
+        File.Delete(mqd);
+        Assert.True(fromExport.Spi.SequenceEqual(fromFile.Spi));
+        Assert.Equal(fromExport.Header, fromFile.Header);
+        Assert.Equal(new byte[] { 250, 5, 0 }, fromFile.Spi.Take(3)); // LED đầu: màu của clip Fill (RGB)
     }
 }

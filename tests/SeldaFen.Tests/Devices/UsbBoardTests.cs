@@ -62,6 +62,17 @@ public class UsbBoardTests
     }
 
     [Fact]
+    public void FlashSelfTest_PassesOnWorkingChip_KeepsPlaylistArea()
+    {
+        var board = DeviceKit.Plug();
+        using var link = DeviceKit.Open();
+        var r = FlashSelfTest.Run(link);
+        Assert.True(r.Passed, r.Report);
+        Assert.Equal(0xFF, board.Spi[0]); // chỉ thử 2 khối sát vùng header cuối chip
+        Assert.NotEqual(0xFF, board.Spi[board.Spi.Length - 12288 - 4096 - 1]);
+    }
+
+    [Fact]
     public void Stream_ConfigThenChunkedFramesThenStop()
     {
         var board = DeviceKit.Plug();

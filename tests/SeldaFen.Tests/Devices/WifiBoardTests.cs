@@ -16,7 +16,8 @@ public class WifiBoardTests
         watcher.Start();
         using var board = new DeviceKit.Py("wifi-board/wifi_board.py", $"--name ESP-T --port {port} --ports 2 --units 5 --seconds 30");
 
-        Assert.True(DeviceKit.Until(() => watcher.Devices.Any(d => d.Port == port), 10000), board.Output);
+        // SeldaFen khác đang chạy cũng nghe UDP 3233 thì có thể nhận mất gói báo danh
+        Assert.True(DeviceKit.Until(() => watcher.Devices.Any(d => d.Port == port), 10000), "không thấy báo danh: " + board.Output);
         var dev = watcher.Devices.First(d => d.Port == port);
         Assert.Equal(("ESP-T", "127.0.0.1", 2, 5), (dev.Name, dev.Host, dev.Ports, dev.Units));
 

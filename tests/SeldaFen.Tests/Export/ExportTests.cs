@@ -14,7 +14,9 @@ namespace SeldaFen.Tests.Export;
 /// <summary>
 /// Xuất .mqd qua chính frmExport (việc của worker, không hộp thoại), đọc lại bằng MqdConverter;
 /// chia board bằng frmAdvance; cấu hình xuất qua frmExportSettings; đối soát MAP giữa các hoạt cảnh.
+/// frmExport dò mạch USB lúc mở: chạy cùng nhóm với các test mạch mô phỏng, không song song.
 /// </summary>
+[Collection("SimBoard")]
 public sealed class ExportTests : IDisposable
 {
     private static readonly Color Green = Color.FromArgb(10, 200, 30), Red = Color.FromArgb(250, 5, 0);

@@ -42,9 +42,6 @@ public sealed class frmTrans6 : Form
         FormClosed += (_, _) => _watcher.Dispose();
     }
 
-    /// <summary>Đường dẫn file .mqd đang mở (null = chưa chọn).</summary>
-    public string? FilePath { get; private set; }
-
     /// <summary>Đang nạp xuống mạch.</summary>
     public bool IsBusy => _cts != null;
 
@@ -65,7 +62,6 @@ public sealed class frmTrans6 : Form
     public void LoadFile(string path)
     {
         _mqd = null;
-        FilePath = path;
         _lblFile.Text = Path.GetFileName(path);
         _progress.Value = 0;
         try
@@ -84,7 +80,7 @@ public sealed class frmTrans6 : Form
                 Line("Nhạc", s.HasMusic ? "có" : "không") +
                 Line("Mạch số", (s.BoardIndex + 1).ToString());
             _mqd = bytes;
-            SetStatus("Sẵn sàng nạp.", Color.Gainsboro);
+            SetStatus("File hợp lệ — cắm mạch qua USB rồi bấm \"Nạp xuống mạch\".", Color.Gainsboro);
         }
         catch (Exception ex)
         {
@@ -123,6 +119,7 @@ public sealed class frmTrans6 : Form
     {
         _btnPick.Enabled = !IsBusy;
         _btnFlash.Enabled = !IsBusy && _mqd != null && _watcher.IsPresent;
+        _btnFlash.BackColor = _btnFlash.Enabled ? Color.FromArgb(40, 110, 200) : Color.FromArgb(55, 55, 58);
         _btnClose.Text = IsBusy ? "Huỷ" : "Đóng";
     }
 
@@ -149,7 +146,11 @@ public sealed class frmTrans6 : Form
         var token = _cts.Token;
         try
         {
-            int scenes = await Task.Run(() => Flash(new SeldaFenUsbLink(), mqd, Report, token));
+            int scenes = await Task.Run(() =>
+            {
+                using var link = new SeldaFenUsbLink();
+                return Flash(link, mqd, Report, token);
+            });
             _progress.Value = 100;
             SetStatus($"Đã nạp {scenes} hoạt cảnh xuống chip nhớ.\nMạch sẽ chạy chương trình mới ngay (không cần rút USB).", Color.LightGreen);
             SoundEffects.PlaySendOk();
@@ -263,7 +264,7 @@ public sealed class frmTrans6 : Form
         Font = new Font("Segoe UI", 9f);
         FormBorderStyle = FormBorderStyle.FixedDialog;
         MaximizeBox = false;
-        ClientSize = new Size(480, 392);
+        ClientSize = new Size(480, 404);
 
         _lblFile.AutoEllipsis = true;
         _lblFile.Font = new Font("Segoe UI", 10f, FontStyle.Bold);
@@ -278,23 +279,23 @@ public sealed class frmTrans6 : Form
         _lblSummary.Font = new Font("Consolas", 9.5f);
         _lblSummary.Location = new Point(8, 44);
         _lblSummary.Padding = new Padding(8, 6, 8, 6);
-        _lblSummary.Size = new Size(464, 190);
+        _lblSummary.Size = new Size(464, 202);
 
         _lblBoard.AutoEllipsis = true;
-        _lblBoard.Location = new Point(8, 242);
+        _lblBoard.Location = new Point(8, 254);
         _lblBoard.Size = new Size(464, 22);
         _lblBoard.TextAlign = ContentAlignment.MiddleLeft;
 
-        _progress.Location = new Point(8, 270);
+        _progress.Location = new Point(8, 282);
         _progress.Size = new Size(464, 20);
         _progress.ShowPercentage = true;
 
-        _lblStatus.Location = new Point(8, 296);
+        _lblStatus.Location = new Point(8, 308);
         _lblStatus.Size = new Size(464, 44);
 
-        StyleButton(_btnFlash, "Nạp xuống mạch", new Point(248, 352), Color.FromArgb(40, 110, 200));
+        StyleButton(_btnFlash, "Nạp xuống mạch", new Point(248, 364), Color.FromArgb(40, 110, 200));
         _btnFlash.Width = 128;
-        StyleButton(_btnClose, "Đóng", new Point(384, 352), Color.FromArgb(55, 55, 58));
+        StyleButton(_btnClose, "Đóng", new Point(384, 364), Color.FromArgb(55, 55, 58));
 
         Controls.AddRange(new Control[] { _lblFile, _btnPick, _lblSummary, _lblBoard, _progress, _lblStatus, _btnFlash, _btnClose });
         AcceptButton = _btnFlash;

@@ -153,7 +153,9 @@ namespace SeldaFen.App.Panels
             ampSpeedSlider = AddSlider("Tốc độ", 10, 400, Math.Clamp(clip.Speed, 10, 400), "%", v => { clip.Speed = v; RefreshAfterClipChange(); });
             AddSlider("Độ sáng", 0, 100, Math.Clamp(clip.Brightness, 0, 100), "%", v => { clip.Brightness = v; RefreshAfterClipChange(); });
             AddSlider("Alpha", 0, 100, Math.Clamp(clip.Alpha, 0, 100), "%", v => { clip.Alpha = v; RefreshAfterClipChange(); });
-            AddColorRow("Màu phủ", clip.PaletteFor("@tint"), () => clip.TintSel ?? White, sel => { clip.TintSel = sel; RefreshAfterClipChange(); });
+            AddSwitch("Phủ màu", clip.TintSel.HasValue, on => { clip.TintSel = on ? White : null; RefreshAfterClipChange(); RefreshEffectClip(clip); });
+            if (clip.TintSel.HasValue)
+                AddColorRow("Màu phủ", clip.PaletteFor("@tint"), () => clip.TintSel ?? White, sel => { clip.TintSel = sel; RefreshAfterClipChange(); });
             if (clip.FxKind != MagicFxKind.None)
             {
                 AddSection("Hiệu ứng");
