@@ -280,7 +280,7 @@ namespace SeldaFen.App.Panels
                     var bitmap = await Task.Run(() => MediaThumbnailer.CreateCached(path, size));
                     if (run != generation) { bitmap.Dispose(); return; }
                     imageList.Images.Add(path, bitmap);
-                    bitmap.Dispose();
+                    // ImageList của Mono giữ chính ảnh này (không sao chép): không Dispose ở đây
                     list.Items.Add(new ListViewItem(string.Empty) { ImageKey = path, Tag = path, ToolTipText = path });
                     loadBar.Value = Math.Min(loadBar.Maximum, ++loaded);
                 }
