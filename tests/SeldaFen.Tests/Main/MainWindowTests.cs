@@ -268,13 +268,15 @@ public sealed class MainWindowTests : IDisposable
     [Fact]
     public void SceneMap_Validation_RefusesTooManyLeds_BadAndRepeatedPorts()
     {
-        MapUsageValidator.ValidateForMain(new JsonProjectService().Load(MapFile("ok", 3, 5)).Map);
-        Assert.Throws<InvalidDataException>(() => MapUsageValidator.ValidateForMain(
-            new JsonProjectService().Load(MapFile("big", 1, MapUsageValidator.MaxLedPerPort + 1)).Map));
-        Assert.Throws<InvalidDataException>(() => MapUsageValidator.ValidateForMain(
-            new JsonProjectService().Load(MapFile("zero", 2, 3, map => map.Ports.First().Number = 0)).Map));
-        Assert.Throws<InvalidDataException>(() => MapUsageValidator.ValidateForMain(
-            new JsonProjectService().Load(MapFile("twice", 2, 3, map => map.Ports.Last().Number = 1)).Map));
+        Exception? Check(string name, int ports, int perPort, Action<PixelMap>? edit = null)
+        {
+            try { MapUsageValidator.ValidateForMain(new JsonProjectService().Load(MapFile(name, ports, perPort, edit)).Map); return null; }
+            catch (Exception ex) { return ex; }
+        }
+        Assert.Null(Check("ok", 3, 5));
+        Assert.IsType<InvalidDataException>(Check("big", 1, MapUsageValidator.MaxLedPerPort + 1));
+        Assert.IsType<InvalidDataException>(Check("zero", 2, 3, map => map.Ports.First().Number = 0));
+        Assert.IsType<InvalidDataException>(Check("twice", 2, 3, map => map.Ports.Last().Number = 1));
     }
 
     // ---- 6. Thư viện ---------------------------------------------------------------
@@ -310,10 +312,10 @@ public sealed class MainWindowTests : IDisposable
         s.SelectedEffectLayer = 0;
         Assert.True(s.FitSelectedLayerToLeds());
         var list = Get<MagicEffectList>(Get<frmMagicFX>(m, "_magicFx"), "list");
-        list.Size = new Size(300, 600);
-        Call(list, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, list.Width / 2, 10, 0));
+        list.Size = new Size(252, 600);                                     // 3 cột ô 84×76
+        Call(list, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 84 + 42, 2 * 76 + 30, 0)); // ô thứ 8: Plasma
         var clip = Assert.Single(s.EffectLayers[0].Clips);
-        Assert.NotEqual(MagicFxKind.None, clip.FxKind);
+        Assert.Equal((MagicFxKind.Plasma, EffectType.MagicFx), (clip.FxKind, clip.Type));
         Assert.True(s.IsPlaying);
         double at = s.PlayheadFrame;
         Assert.True(Until(() => s.PlayheadFrame != at));
@@ -343,7 +345,7 @@ public sealed class MainWindowTests : IDisposable
         transport.Items.OfType<ToolStripButton>().First(b => b.ToolTipText == "Đưa layer đang chọn lên trên").PerformClick();
         Assert.Same(added, s.EffectLayers[layers - 1]);
         transport.Items.OfType<ToolStripButton>().First(b => b.ToolTipText == "Xoá layer đang chọn").PerformClick();
-        Assert.DoesNotContain(added, s.EffectLayers);
+        Assert.False(s.EffectLayers.Contains(added));
 
         UseMap(m, MapFile("pick", 1, 12));
         var tv = Get<TimelineView>(panel, "tv");
