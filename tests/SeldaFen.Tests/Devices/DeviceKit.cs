@@ -7,6 +7,10 @@ using System.Windows.Forms;
 using SeldaFen.App.Services.Usb;
 using SeldaFen.Stubs;
 
+// Các test chạy nối tiếp trên một luồng (kể cả khi chạy không có -parallel none): Mono chuyển mọi Post của
+// WindowsFormsSynchronizationContext về luồng UI đầu tiên, form tạo trên luồng khác không nhận được.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SeldaFen.Tests.Devices;
 
 /// <summary>Đồ nghề chung: mạch USB mô phỏng, cổng trống, chạy các chương trình thay thế (python) có giới hạn thời gian.</summary>
@@ -24,6 +28,19 @@ internal static class DeviceKit
 
     /// <summary>Cắm một mạch mô phỏng mới (trạng thái xuất xưởng).</summary>
     public static SimulatedBoard Plug() => SimulatedBoard.Current = new SimulatedBoard();
+
+    /// <summary>Hiện form; Dispose đóng rồi huỷ nó kể cả khi test hỏng giữa chừng (chỉ Dispose thì không có
+    /// FormClosed: watcher USB của form chạy tiếp và giành mạch mô phỏng của các test sau).</summary>
+    public static IDisposable Showing(Form form)
+    {
+        form.Show();
+        return new Closer(form);
+    }
+
+    private sealed class Closer(Form form) : IDisposable
+    {
+        public void Dispose() { if (!form.IsDisposed) form.Close(); form.Dispose(); }
+    }
 
     public static SeldaFenUsbLink Open()
     {

@@ -59,8 +59,10 @@ public class FirmwareUpdateTests
         Assert.Equal(plain, board.App.Take(plain.Length)); // mạch giữ bản đã giải mã
     }
 
+    // Chờ đồng bộ, không async: sau một await thật xunit chạy các test sau trên luồng khác, mà Mono gửi mọi
+    // Post của WindowsFormsSynchronizationContext về luồng UI đầu tiên → các form ở test sau không nhận được.
     [Fact]
-    public async Task UpdateFromServer_LatestIsNewer_DownloadedFileFlashes()
+    public void UpdateFromServer_LatestIsNewer_DownloadedFileFlashes()
     {
         var board = DeviceKit.Plug();
         var enc = Encrypt(PlainApp("MQ-MINI3", 700));
@@ -72,13 +74,13 @@ public class FirmwareUpdateTests
 
         using var link = DeviceKit.Open();
         var info = link.GetInfo();
-        var latest = await FirmwareUpdateClient.GetLatestAsync(info.HwCode, default);
+        var latest = FirmwareUpdateClient.GetLatestAsync(info.HwCode, default).GetAwaiter().GetResult();
         Assert.NotNull(latest);
         Assert.Equal("V1.5 + 0", latest!.Display);
         Assert.True(FirmwareUpdateClient.IsNewer(latest, info)); // mạch đang V1.4 + 435
-        Assert.Null(await FirmwareUpdateClient.GetLatestAsync("MQ-NONE", default));
+        Assert.Null(FirmwareUpdateClient.GetLatestAsync("MQ-NONE", default).GetAwaiter().GetResult());
 
-        string path = await FirmwareUpdateClient.DownloadAsync(latest, null, default);
+        string path = FirmwareUpdateClient.DownloadAsync(latest, null, default).GetAwaiter().GetResult();
         Assert.Equal(enc, File.ReadAllBytes(path));
         FlashViaBootloader(link, FirmwareImage.LoadAppImage(path));
         File.Delete(path);

@@ -99,7 +99,7 @@ public class PlaylistFlashTests
         string path = Path.Combine(Path.GetTempPath(), $"seldafen-{Guid.NewGuid():N}.mqd");
         File.WriteAllBytes(path, Mqd(new ExportOptions { FrameDelayMs = 50 }));
         using var form = new frmTrans6(path, "Nạp dữ liệu từ file");
-        form.Show();
+        using var shown = DeviceKit.Showing(form);
         var flash = form.Controls.OfType<Button>().Single(b => b.Text == "Nạp xuống mạch");
         Assert.True(DeviceKit.Until(() => flash.Enabled, 5000));
         string summary = string.Join("\n", form.Controls.OfType<Label>().Select(l => l.Text));
@@ -136,8 +136,8 @@ public class PlaylistFlashTests
 
         var fromExport = new SimulatedBoard();
         using (var form = new frmExport(session))
+        using (DeviceKit.Showing(form))
         {
-            form.Show();
             // lỗi thì frmExport hiện MessageBox: đóng nó để test không treo
             using var guard = new System.Threading.Timer(_ => form.BeginInvoke(new Action(() =>
             {

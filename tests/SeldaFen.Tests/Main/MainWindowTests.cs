@@ -18,6 +18,7 @@ namespace SeldaFen.Tests.Main;
 /// Cửa sổ chính dựng dưới Xvfb và được điều khiển qua nút, phím và phiên như người dùng.
 /// Tệp phiên tự lưu, tệp bố cục và các cài đặt của máy được cất đi rồi trả lại sau mỗi test.
 /// </summary>
+[Collection("SimBoard")] // cắm mạch mô phỏng, đổi AppSettings và nghe UDP 3233 như các test Devices/Export
 public sealed class MainWindowTests : IDisposable
 {
     private readonly string _dir = Path.Combine(Path.GetTempPath(), "seldafen-main-" + Guid.NewGuid().ToString("N"));

@@ -854,11 +854,10 @@ public sealed class frmMain : Form
         Size work = Screen.FromControl(this).WorkingArea.Size;
         MinimumSize = new Size(Math.Min(Dpi.Dp(this, MinClientWidth), work.Width),
                                Math.Min(Dpi.Dp(this, MinClientHeight), work.Height));
-        if (previousDpi == 0)
+        if (previousDpi == 0 && this.DeviceDpi != 96)
         {
-            Size frame = Size - ClientSize;     // viền + thanh tiêu đề: cả cửa sổ phải nằm gọn trong màn hình
-            ClientSize = new Size(Math.Min(Dpi.Dp(this, _initClientSize.Width), work.Width - frame.Width),
-                                  Math.Min(Dpi.Dp(this, _initClientSize.Height), work.Height - frame.Height));
+            ClientSize = new Size(Math.Min(Dpi.Dp(this, _initClientSize.Width), work.Width),
+                                  Math.Min(Dpi.Dp(this, _initClientSize.Height), work.Height));
         }
 
         _toolBar.SuspendLayout();

@@ -2,35 +2,17 @@ using SeldaFen.App.Services;
 
 namespace SeldaFen.App.Panels
 {
+    /// <summary>Panel "Effect" (PanelIcon.Effect), cùng dạng frmMask; luôn ẩn khi khởi động.</summary>
     public sealed class frmEffect : ToolWindow
     {
-        private System.ComponentModel.IContainer components;
-
         public frmEffect()
         {
-            InitializeComponent();
-
-            Dpi.ScaleDesigned(this);
-        }
-
-        protected override void Dispose(bool disposing)
-        {
-            if (disposing && components != null)
-            {
-                components.Dispose();
-            }
-            base.Dispose(disposing);
-        }
-
-        private void InitializeComponent()
-        {
-            SuspendLayout();
             AutoScaleMode = AutoScaleMode.None;
             BackColor = Color.FromArgb(45, 45, 48);
             ClientSize = new Size(280, 360);
             Name = "frmEffect";
             Text = "Effect";
-            ResumeLayout(false);
+            Dpi.ScaleDesigned(this);
         }
     }
 }
