@@ -8,17 +8,22 @@ namespace SeldaFen.Tests.Controls;
 
 public class ControlsTests
 {
-    /// <summary>Timeline cho phép gửi sự kiện chuột như người dùng (toạ độ theo 96 dpi).</summary>
-    private sealed class Timeline : TimelineView
+    private static TimelineView Timeline(List<EffectLayer> layers)
     {
-        public Timeline(List<EffectLayer> layers) { Size = new Size(900, 200); SetLayers(layers); }
-        public Point At(double frame, int row) => new(FrameToX(frame), RowTop(row) + 14);
-        public void Drag(Point from, Point to)
-        {
-            OnMouseDown(new MouseEventArgs(MouseButtons.Left, 1, from.X, from.Y, 0));
-            OnMouseMove(new MouseEventArgs(MouseButtons.Left, 0, to.X, to.Y, 0));
-            OnMouseUp(new MouseEventArgs(MouseButtons.Left, 1, to.X, to.Y, 0));
-        }
+        var tv = new TimelineView { Size = new Size(900, 200) };
+        tv.SetLayers(layers);
+        return tv;
+    }
+
+    /// <summary>Điểm giữa hàng <paramref name="row"/> tại <paramref name="frame"/> (toạ độ theo 96 dpi).</summary>
+    private static Point At(TimelineView tv, double frame, int row) =>
+        new((int)Invoke(tv, "FrameToX", frame), (int)Invoke(tv, "RowTop", row) + 14);
+
+    /// <summary>Kéo chuột trái như người dùng.</summary>
+    private static void Drag(TimelineView tv, Point from, Point to)
+    {
+        foreach (var (method, p) in new[] { ("OnMouseDown", from), ("OnMouseMove", to), ("OnMouseUp", to) })
+            Invoke(tv, method, new MouseEventArgs(MouseButtons.Left, 1, p.X, p.Y, 0));
     }
 
     private static EffectClip Clip(double start, double length) => new() { Name = "c", Start = start, Length = length };
@@ -27,7 +32,7 @@ public class ControlsTests
     public void Timeline_adds_magic_clip_to_selected_layer_at_playhead_and_selects_it()
     {
         var layers = new List<EffectLayer> { new() { Name = "L1" }, new() { Name = "L2" } };
-        using var tv = new Timeline(layers);
+        using var tv = Timeline(layers);
         Assert.False(tv.AddMagicEffectToSelectedLayer(MagicFxKind.Fire, "Fire")); // chưa chọn layer
         EffectClip? selected = null;
         tv.ClipSelected += c => selected = c;
@@ -50,10 +55,11 @@ public class ControlsTests
         var b = Clip(150, 50);
         var layers = new List<EffectLayer> { new() { Name = "L1" } };
         layers[0].Clips.AddRange(new[] { a, b });
-        using var tv = new Timeline(layers) { SnapEnabled = snap };
+        using var tv = Timeline(layers);
+        tv.SnapEnabled = snap;
         int changed = 0;
         tv.LayersChanged += () => changed++;
-        tv.Drag(tv.At(160, 0), tv.At(111, 0)); // thả ở 101: cách mép phải của a 1 frame
+        Drag(tv, At(tv, 160, 0), At(tv, 111, 0)); // thả ở 101: cách mép phải của a 1 frame
         Assert.Equal(expected, b.Start);
         Assert.Equal(1, changed);
     }
@@ -65,8 +71,8 @@ public class ControlsTests
         var b = Clip(150, 50);
         var layers = new List<EffectLayer> { new() { Name = "L1" } };
         layers[0].Clips.AddRange(new[] { a, b });
-        using var tv = new Timeline(layers);
-        tv.Drag(tv.At(160, 0), tv.At(60, 0));
+        using var tv = Timeline(layers);
+        Drag(tv, At(tv, 160, 0), At(tv, 60, 0));
         Assert.Equal(150, b.Start);
     }
 
@@ -76,7 +82,8 @@ public class ControlsTests
         var layers = new List<EffectLayer> { new() { Name = "L1" }, new() { Name = "L2" } };
         layers[0].Clips.AddRange(new[] { Clip(50, 10), Clip(10, 20), Clip(100, 50) });
         layers[1].Clips.Add(Clip(40, 10));
-        using var tv = new Timeline(layers) { SelectedLayerIndex = 0 };
+        using var tv = Timeline(layers);
+        tv.SelectedLayerIndex = 0;
         tv.CloseGaps();
         Assert.Equal(new[] { 0.0, 20.0, 30.0 }, layers[0].Clips.Select(c => c.Start));
         Assert.Equal(40, layers[1].Clips[0].Start);
@@ -87,7 +94,7 @@ public class ControlsTests
     public void Timeline_layer_commands_keep_selection_on_the_moved_layer()
     {
         var layers = new List<EffectLayer> { new() { Name = "Layer 1" } };
-        using var tv = new Timeline(layers);
+        using var tv = Timeline(layers);
         var selected = new List<int>();
         tv.LayerSelected += selected.Add;
         tv.AddLayer();
@@ -131,6 +138,6 @@ public class ControlsTests
         Assert.Equal(new[] { "B", "B" }, got);
     }
 
-    private static void Invoke(Control c, string method, EventArgs e) =>
-        c.GetType().GetMethod(method, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic, null, new[] { e.GetType() }, null)!.Invoke(c, new object[] { e });
+    private static object Invoke(Control c, string method, params object[] args) =>
+        c.GetType().GetMethod(method, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic, null, args.Select(a => a.GetType()).ToArray(), null)!.Invoke(c, args)!;
 }

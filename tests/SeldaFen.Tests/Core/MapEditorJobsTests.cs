@@ -353,6 +353,9 @@ public class MapEditorJobsTests
         int[] loose = Loose(vm, 0, 100, 10, 150, 30, 160);
         Drag(vm, -20, 85, 40, 170);
         before = Snap(vm.Map);
+        vm.Align(AlignMode.Top);   // thế giới hướng lên: Top là Y lớn nhất
+        Near(V(0, 160, 10, 160, 30, 160), Pos(vm, loose));
+        vm.Undo();
         vm.Align(AlignMode.CenterH);
         Near(V(0, 130, 10, 130, 30, 130), Pos(vm, loose));
         UndoRedo(vm, before);
@@ -401,6 +404,9 @@ public class MapEditorJobsTests
             Assert.Equal((png, bg.Center, bg.Width, bg.Height, 0.5f), (lb.Path, lb.Center, lb.Width, lb.Height, lb.Alpha));
             Assert.Equal(("map", path), (vm.Title, vm.CurrentPath));
             Assert.False(vm.Commands.CanUndo);
+
+            vm.ImportBackground(png);   // đổi ảnh nền: dự án chưa lưu
+            Assert.Equal("*map", vm.Title);
         }
         finally { Directory.Delete(dir, true); }
     }
@@ -423,8 +429,8 @@ public class MapEditorJobsTests
             Assert.Equal(7, result.PixelCount);
             Assert.Equal(ToolType.Paste, vm.ActiveToolType);
 
-            // Y lật, tâm khung bao đặt dưới con trỏ (100, 50)
-            var expected = V(80, 60, 80, 50, 100, 50, 120, 60, 120, 50, 120, 40, 100, 40);
+            // Y giữ nguyên (hướng lên), tâm khung bao đặt dưới con trỏ (100, 50)
+            var expected = V(80, 40, 80, 50, 100, 50, 120, 40, 120, 50, 120, 60, 100, 60);
             Hover(vm, 100, 50);
             Near(expected, vm.Overlay.PreviewPixels);
             var before = Snap(vm.Map);

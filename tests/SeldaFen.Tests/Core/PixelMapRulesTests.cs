@@ -107,7 +107,7 @@ public class PixelMapRulesTests
     }
 
     [Fact]
-    public void DxfImport_ReadsPointsLinesPolylinesCircles_FlippingY()
+    public void DxfImport_ReadsPointsLinesPolylinesCircles_KeepingY()
     {
         // mỗi cặp dòng: mã nhóm rồi giá trị
         static string Entity(string type, string codes) => $"0\n{type}\n{codes.Replace(' ', '\n')}\n";
@@ -129,8 +129,8 @@ public class PixelMapRulesTests
             // (10,0) là đầu mút chung của LINE và LWPOLYLINE: chỉ một LED
             var expected = new[]
             {
-                new Vector2(1.5f, -2), new Vector2(0, 0), new Vector2(10, 0), new Vector2(20, -10),
-                new Vector2(30, -10), new Vector2(50, -50), new Vector2(60, 0), new Vector2(70, 0),
+                new Vector2(1.5f, 2), new Vector2(0, 0), new Vector2(10, 0), new Vector2(20, 10),
+                new Vector2(30, 10), new Vector2(50, 50), new Vector2(60, 0), new Vector2(70, 0),
             };
             Assert.Equal(expected.Length, result.PixelCount);
             Assert.Equal(expected, result.Positions);

@@ -102,17 +102,18 @@ public class PlaylistFlashTests
         using var shown = DeviceKit.Showing(form);
         var flash = form.Controls.OfType<Button>().Single(b => b.Text == "Nạp xuống mạch");
         Assert.True(DeviceKit.Until(() => flash.Enabled, 5000));
-        string summary = string.Join("\n", form.Controls.OfType<Label>().Select(l => l.Text));
+        string Shown() => string.Join("\n", form.Controls.OfType<Label>().Select(l => l.Text));
+        string summary = Shown();
         Assert.True(summary.Contains("Số hoạt cảnh    : 2") && summary.Contains("50 ms (20 fps)") && summary.Contains("SeldaFen Mini"), summary);
 
         flash.PerformClick();
         Assert.True(DeviceKit.Until(() => !form.IsBusy, 20000));
-        Assert.StartsWith("Đã nạp 2 hoạt cảnh", form.StatusText);
+        Assert.Contains("\nĐã nạp 2 hoạt cảnh", Shown());
         Assert.Equal((byte)'M', board.Header[0]);
 
         File.WriteAllBytes(path, new byte[100]);
         form.LoadFile(path);
-        Assert.StartsWith("Không đọc được file .mqd", form.StatusText);
+        Assert.Contains("\nKhông đọc được file .mqd", Shown());
         Assert.False(flash.Enabled);
         form.Close();
         File.Delete(path);

@@ -422,14 +422,15 @@ public sealed class MainWindowTests : IDisposable
         Assert.True(Key(m, Keys.F1));                                     // F1: trang hướng dẫn (không modal)
         var help = Assert.Single(Application.OpenForms.OfType<frmHelp>());
         help.Close();
-        OnDialog<frmMap>(d => d.Close());
+        Form? opened = null;
+        OnDialog<frmMap>(d => { opened = d; d.Close(); });
         Get<ToolStripButton>(m, "_btnOpenMap").PerformClick();
-        Assert.True(m.Visible);
+        Assert.IsType<frmMap>(opened);
 
         UseMap(m, MapFile("exp", 1, 10));
-        OnDialog<frmExport>(d => d.Close());
+        OnDialog<frmExport>(d => { opened = d; d.Close(); });
         Assert.True(Key(m, Keys.Control | Keys.E));
-        Assert.True(m.Visible);
+        Assert.IsType<frmExport>(opened);
 
         DeviceKit.Plug();
         Assert.True(Until(() => Get<ToolStripButton>(m, "_btnFlashInfo").Visible, 5000));

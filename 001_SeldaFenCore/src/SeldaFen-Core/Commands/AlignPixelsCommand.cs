@@ -69,8 +69,8 @@ public sealed class AlignPixelsCommand : ICommand
                 {
                     switch (_mode)
                     {
-                        case AlignMode.Top: p.Y = minY; break;
-                        case AlignMode.Bottom: p.Y = maxY; break;
+                        case AlignMode.Top: p.Y = maxY; break;
+                        case AlignMode.Bottom: p.Y = minY; break;
                         case AlignMode.CenterH: p.Y = cy; break;
                         case AlignMode.Left: p.X = minX; break;
                         case AlignMode.Right: p.X = maxX; break;

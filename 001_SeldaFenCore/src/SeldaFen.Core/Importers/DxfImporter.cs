@@ -4,7 +4,7 @@ namespace SeldaFen.Core.Importers;
 
 /// <summary>
 /// Nhập file DXF dạng ASCII: đọc mục ENTITIES, giao từng entity cho <see cref="IDxfEntityHandler"/> theo loại,
-/// gộp các điểm trùng (đỉnh chung của các đoạn nối nhau) và lật trục Y (DXF hướng lên, bản đồ hướng xuống).
+/// gộp các điểm trùng (đỉnh chung của các đoạn nối nhau); giữ nguyên trục Y (DXF và bản đồ đều hướng lên).
 /// Loại entity không có handler thì bỏ qua.
 /// </summary>
 public sealed class DxfImporter
@@ -29,7 +29,7 @@ public sealed class DxfImporter
             if (!_handlers.TryGetValue(entity.Type, out var handler)) continue;
             foreach (var p in handler.ToPixels(entity))
                 if (seen.Add(((long)Math.Round(p.X * 1000.0), (long)Math.Round(p.Y * 1000.0))))
-                    positions.Add(new Vector2(p.X, -p.Y));
+                    positions.Add(p);
         }
         return new DxfImportResult(positions);
     }
@@ -72,7 +72,7 @@ public sealed class DxfImportResult
 {
     public DxfImportResult(IReadOnlyList<Vector2> positions) => Positions = positions;
 
-    /// <summary>Vị trí LED theo đơn vị của file DXF, đã lật Y.</summary>
+    /// <summary>Vị trí LED theo đơn vị của file DXF.</summary>
     public IReadOnlyList<Vector2> Positions { get; }
 
     public int PixelCount => Positions.Count;

@@ -10,7 +10,7 @@ namespace SeldaFen.Core.Importers
     {
         string EntityType { get; }
 
-        /// <summary>Trả về vị trí các LED suy ra từ entity (theo đơn vị DXF, flip-Y sẽ do <see cref="DxfImporter"/> thực hiện).</summary>
+        /// <summary>Trả về vị trí các LED suy ra từ entity (theo đơn vị DXF).</summary>
         IEnumerable<Vector2> ToPixels(DxfEntity entity);
     }
 }

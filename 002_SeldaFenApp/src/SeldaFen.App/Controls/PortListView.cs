@@ -12,17 +12,11 @@ public sealed class PortListView : ListView
         DoubleBuffered = true;
     }
 
-    /// <summary>Khoảng cách ô lưới ở dạng LargeIcon (px). Nơi không có user32 (Mono) thì giữ bố cục sẵn có.</summary>
+    /// <summary>Khoảng cách ô lưới ở dạng LargeIcon (px).</summary>
     public void SetIconSpacing(int cx, int cy)
     {
-        if (!IsHandleCreated) return;
-        try
-        {
-            SendMessage(Handle, LVM_SETICONSPACING, IntPtr.Zero, (IntPtr)((cy << 16) | (cx & 0xFFFF)));
-            Invalidate();
-        }
-        catch (DllNotFoundException) { }
-        catch (EntryPointNotFoundException) { }
+        SendMessage(Handle, LVM_SETICONSPACING, IntPtr.Zero, (IntPtr)((cy << 16) | (cx & 0xFFFF)));
+        Invalidate();
     }
 
     [DllImport("user32.dll")]

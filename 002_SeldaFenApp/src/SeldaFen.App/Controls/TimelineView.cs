@@ -10,7 +10,7 @@ namespace SeldaFen.App.Controls;
 /// Kéo clip dọc thời gian và sang layer khác, kéo hai mép để đổi độ dài, bắt dính mép clip khác
 /// (<see cref="SnapEnabled"/>); Ctrl+lăn chuột để phóng to/thu nhỏ.
 /// </summary>
-public class TimelineView : Control
+public sealed class TimelineView : Control
 {
     private const int HeaderDp = 110, RulerDp = 22, RowDp = 28, EdgeDp = 5, SnapDp = 8;
     /// <summary>Độ dài mặc định (frame) của clip mới khi không biết độ dài file.</summary>
@@ -268,9 +268,9 @@ public class TimelineView : Control
     private int RulerH => Dp(RulerDp);
     private int RowH => Dp(RowDp);
 
-    protected int FrameToX(double frame) => HeaderW + (int)Math.Round((frame - scrollFrame) * pxPerFrame);
-    protected double XToFrame(int x) => scrollFrame + (x - HeaderW) / pxPerFrame;
-    protected int RowTop(int row) => RulerH + row * RowH - scrollY;
+    private int FrameToX(double frame) => HeaderW + (int)Math.Round((frame - scrollFrame) * pxPerFrame);
+    private double XToFrame(int x) => scrollFrame + (x - HeaderW) / pxPerFrame;
+    private int RowTop(int row) => RulerH + row * RowH - scrollY;
 
     private int RowAt(int y)
     {

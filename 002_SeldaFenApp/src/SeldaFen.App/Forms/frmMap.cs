@@ -77,7 +77,7 @@ public sealed class frmMap : Form
         MainMenuStrip = _menu;
         WireGl();
 
-        _vm.RedrawRequested += () => _gl.Invalidate();
+        _vm.RedrawRequested += () => { _gl.Invalidate(); UpdateStatus(null); };
         _vm.StateChanged += SyncState;
         _vm.PortsChanged += RefreshPorts;
         _vm.BackgroundChanged += SyncBackground;
@@ -105,6 +105,8 @@ public sealed class frmMap : Form
         Add(file, "Lưu", () => SaveMap(), Keys.Control | Keys.S, MenuIcon.Save);
         Add(file, "Lưu thành…", () => SaveMapAs(), Keys.Control | Keys.Shift | Keys.S, MenuIcon.SaveAs);
         file.DropDownItems.Add(new ToolStripSeparator());
+        Add(file, "Nhập DXF…", ImportDxf, Keys.Control | Keys.I, MenuIcon.ImportDxf);
+        file.DropDownItems.Add(new ToolStripSeparator());
         Add(file, "Đóng", Close);
 
         var edit = Menu("Sửa");
@@ -119,7 +121,7 @@ public sealed class frmMap : Form
         Add(edit, "Tách mỗi LED một cổng", _vm.ExplodeSelectionToPorts, Keys.Control | Keys.X);
         Add(edit, "Nhóm", _vm.GroupSelected, Keys.Control | Keys.G);
         Add(edit, "Tách nhóm", _vm.UngroupSelected, Keys.Control | Keys.U);
-        var align = new ToolStripMenuItem("Căn & giãn đều") { ForeColor = ControlTheme.TextColor };
+        var align = new ToolStripMenuItem("Căn && giãn đều") { ForeColor = ControlTheme.TextColor };
         edit.DropDownItems.Add(align);
         const Keys cs = Keys.Control | Keys.Shift;
         Add(align, "Căn trên", () => _vm.Align(AlignMode.Top), cs | Keys.T);
@@ -149,8 +151,6 @@ public sealed class frmMap : Form
         State(Add(bg, "Bỏ ảnh nền", _vm.ClearBackground), () => _vm.HasBackground);
 
         var export = Menu("Xuất");
-        Add(export, "Nhập DXF…", ImportDxf, Keys.Control | Keys.I, MenuIcon.ImportDxf);
-        export.DropDownItems.Add(new ToolStripSeparator());
         Add(export, "Sơ đồ đi dây PNG…", ExportPng, icon: MenuIcon.Export);
         Add(export, "Sơ đồ đi dây PDF…", ExportPdf, icon: MenuIcon.Pdf);
 
@@ -191,7 +191,9 @@ public sealed class frmMap : Form
             if (last != null && last != def.Category) _tools.Items.Add(new ToolStripSeparator());
             last = def.Category;
             var tip = def.Title + (string.IsNullOrEmpty(def.Tooltip) ? "" : " — " + def.Tooltip) + (def.Shortcut != null ? $" ({def.Shortcut})" : "");
-            var b = new ToolStripButton(def.Title, ToolIcons.For(def.Type, Dpi.Dp(this, 22))) { DisplayStyle = ToolStripItemDisplayStyle.Image, ToolTipText = tip, Tag = def.Type };
+            // Nhập DXF (thao tác tức thời) dùng icon của nút DXF trên thanh trên
+            var icon = def.IsMomentaryAction ? MenuIcons.For(MenuIcon.ImportDxf, Dpi.Dp(this, 22)) : ToolIcons.For(def.Type, Dpi.Dp(this, 22));
+            var b = new ToolStripButton(def.Title, icon) { DisplayStyle = ToolStripItemDisplayStyle.Image, ToolTipText = tip, Tag = def.Type };
             if (def.IsMomentaryAction)
                 b.Click += (_, _) => ImportDxf();
             else

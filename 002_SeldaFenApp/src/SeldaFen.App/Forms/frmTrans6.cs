@@ -45,9 +45,6 @@ public sealed class frmTrans6 : Form
     /// <summary>Đang nạp xuống mạch.</summary>
     public bool IsBusy => _cts != null;
 
-    /// <summary>Dòng trạng thái cuối (kết quả nạp hoặc lỗi).</summary>
-    public string StatusText => _lblStatus.Text;
-
     private void PickFile()
     {
         using var dlg = new OpenFileDialog

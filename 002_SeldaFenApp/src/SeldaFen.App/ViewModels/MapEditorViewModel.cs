@@ -452,7 +452,7 @@ public sealed class MapEditorViewModel : IToolContext
     public float BackgroundAlpha
     {
         get => Background?.Alpha ?? 1f;
-        set { if (Background != null) { Background.Alpha = Math.Clamp(value, 0f, 1f); RequestRedraw(); } }
+        set { if (Background != null) { Background.Alpha = Math.Clamp(value, 0f, 1f); BackgroundEdited(); } }
     }
 
     /// <summary>Load an image (PNG/SVG/...) as a floating background reference, fit to the current view width.</summary>
@@ -473,7 +473,7 @@ public sealed class MapEditorViewModel : IToolContext
         };
         IsEditingBackground = true; // start in move mode so keyboard works immediately
         BackgroundChanged?.Invoke();
-        RequestRedraw();
+        BackgroundEdited();
     }
 
     /// <summary>Replace the background when a document is created or loaded, without touching the project dirty state.</summary>
@@ -484,8 +484,12 @@ public sealed class MapEditorViewModel : IToolContext
         BackgroundChanged?.Invoke();
     }
 
+    /// <summary>A saved background property changed: mark the project dirty (title '*', save prompt) and redraw.</summary>
+    private void BackgroundEdited() { _project.IsDirty = true; StateChanged?.Invoke(); RequestRedraw(); }
+
     public void ClearBackground()
     {
+        _project.IsDirty |= Background != null;
         Background = null;
         IsEditingBackground = false;
         BackgroundChanged?.Invoke();
@@ -507,7 +511,7 @@ public sealed class MapEditorViewModel : IToolContext
     {
         if (Background == null) return;
         Background.Center += worldDelta;
-        RequestRedraw();
+        BackgroundEdited();
     }
 
     /// <summary>Uniform scale about center (wheel or +/- keys). factor only (e.g. 1.05f or 1/1.05f).</summary>
@@ -516,7 +520,7 @@ public sealed class MapEditorViewModel : IToolContext
         if (Background == null) return;
         Background.Width = Math.Max(Background.Width * factor, 1f);
         Background.Height = Math.Max(Background.Height * factor, 1f);
-        RequestRedraw();
+        BackgroundEdited();
     }
 
     /// <summary>Set the transform explicitly (DXF-precise placement dialog), e.g. from a live preview.</summary>
@@ -527,7 +531,7 @@ public sealed class MapEditorViewModel : IToolContext
         Background.Width = Math.Max(width, 1f);
         Background.Height = Math.Max(height, 1f);
         Background.Rotation = rotation;
-        RequestRedraw();
+        BackgroundEdited();
     }
 
     /// <summary>Fit background to map content, keeping aspect ratio.</summary>
@@ -553,7 +557,7 @@ public sealed class MapEditorViewModel : IToolContext
         bg.Width = maxSpan;
         bg.Height = maxSpan * imageAspect;
 
-        RequestRedraw();
+        BackgroundEdited();
     }
 
     /// <summary>Rotate by the angle between two world points about the center.</summary>
@@ -565,7 +569,7 @@ public sealed class MapEditorViewModel : IToolContext
         if (v0.LengthSquared() < 1e-6f || v1.LengthSquared() < 1e-6f) return;
         var delta = MathF.Atan2(v1.Y, v1.X) - MathF.Atan2(v0.Y, v0.X);
         Background.Rotation += delta;
-        RequestRedraw();
+        BackgroundEdited();
     }
 
     // ------------------------------------------------------------------
