@@ -484,8 +484,13 @@ public sealed class MapEditorViewModel : IToolContext
         BackgroundChanged?.Invoke();
     }
 
-    /// <summary>A saved background property changed: mark the project dirty (title '*', save prompt) and redraw.</summary>
-    private void BackgroundEdited() { _project.IsDirty = true; StateChanged?.Invoke(); RequestRedraw(); }
+    /// <summary>A saved background property changed: mark the project dirty (title '*', save prompt) and redraw.
+    /// State is announced only when it turns dirty: gizmo drags and the opacity slider call this on every move.</summary>
+    private void BackgroundEdited()
+    {
+        if (!_project.IsDirty) { _project.IsDirty = true; StateChanged?.Invoke(); }
+        RequestRedraw();
+    }
 
     public void ClearBackground()
     {
