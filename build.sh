@@ -16,7 +16,8 @@ dotnet build tests/SeldaFen.Tests/SeldaFen.Tests.csproj -v q -nologo
 runner=$(ls -d ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48)
 out=tests/SeldaFen.Tests/bin/Debug
 set +e
-xvfb-run -a -s "-screen 0 1600x1000x24" mono "$runner/xunit.console.exe" "$out/SeldaFen.Tests.dll" -parallel none -noshadow | tee /tmp/seldafen-tests.log
+# llvmpipe của Mesa dừng một số CPU Arm bằng SIGILL khi chạy shader; softpipe chạy được trên mọi máy.
+GALLIUM_DRIVER=softpipe xvfb-run -a -s "-screen 0 1600x1000x24" mono "$runner/xunit.console.exe" "$out/SeldaFen.Tests.dll" -parallel none -noshadow | tee /tmp/seldafen-tests.log
 rc=${PIPESTATUS[0]}
 set -e
 summary=$(grep -E "Total: [0-9]+" /tmp/seldafen-tests.log | tail -1)
