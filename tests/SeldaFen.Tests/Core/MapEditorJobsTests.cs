@@ -336,6 +336,12 @@ public class MapEditorJobsTests
         var created = vm.Map.GetPort(vm.Map.GetPixel(row2[0])!.PortId)!;
         Assert.Equal(row2.OrderBy(i => i), created.PixelIds.OrderBy(i => i));
         UndoRedo(vm, before);
+        var row1 = vm.Map.GetPort(p1)!.PixelIds.ToArray();
+        vm.Map.Select(new[] { row1[1], row1[2] });   // hai LED giữa port 1: undo trả chúng về đúng chỗ cũ
+        before = Snap(vm.Map);
+        vm.CreatePortFromSelection();
+        Assert.Equal(new[] { row1[1], row1[2] }, vm.Map.GetPort(vm.Map.GetPixel(row1[1])!.PortId)!.PixelIds);
+        UndoRedo(vm, before);
 
         Drag(vm, -10, -50, 70, 10);
         before = Snap(vm.Map);

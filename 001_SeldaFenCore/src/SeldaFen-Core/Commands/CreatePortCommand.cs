@@ -11,6 +11,7 @@ public sealed class CreatePortCommand : ICommand
     private readonly string _name;
     private readonly int[] _pixelIds;
     private int _portId = -1;
+    private int _number;
     private (int OldPort, int OldIndex)[]? _previous;
 
     public CreatePortCommand(string name, IEnumerable<int> orderedPixelIds)
@@ -31,10 +32,11 @@ public sealed class CreatePortCommand : ICommand
         {
             var port = map.CreatePort(_name);
             _portId = port.Id;
+            _number = port.Number;
         }
         else
         {
-            map.AddExistingPort(new Port { Id = _portId, Number = _portId, Name = _name });
+            map.AddExistingPort(new Port { Id = _portId, Number = _number, Name = _name });
         }
 
         map.AssignToPort(_portId, _pixelIds);
@@ -52,7 +54,10 @@ public sealed class CreatePortCommand : ICommand
             .Where(t => t.Prev.OldPort != -1)
             .GroupBy(t => t.Prev.OldPort))
         {
-            map.AssignToPort(group.Key, group.OrderBy(t => t.Prev.OldIndex).Select(t => t.Id));
+            // chèn lại đúng Index cũ giữa các LED còn ở port đó (AssignToPort chỉ nối vào cuối)
+            var ids = map.GetPort(group.Key)?.PixelIds.ToList() ?? new List<int>();
+            foreach (var t in group.OrderBy(t => t.Prev.OldIndex)) ids.Insert(Math.Min(t.Prev.OldIndex, ids.Count), t.Id);
+            map.AssignToPort(group.Key, ids);
         }
     }
 }

@@ -114,6 +114,7 @@ public static class PixelGenerator
         innerRadius = MathF.Max(innerRadius, 0.001f);
         if (outerRadius < innerRadius) outerRadius = innerRadius;
         spacing = MathF.Max(spacing, 0.001f);
+        if (outerRadius - innerRadius <= float.Epsilon) return 1;   // zero-length ray: Line lays a single pixel
         return Math.Max(1, (int)MathF.Round((outerRadius - innerRadius) / spacing)) + 1;
     }
 
