@@ -35,6 +35,14 @@ public class EffectRenderTests
     }
 
     [Fact]
+    public void Fire_IsHottestAtTheBottomRows()
+    {
+        var f = MagicFxRegistry.Render(MagicFxKind.Fire, NoValues, null, 40, 1000, 600);
+        int Heat(int y0, int y1) => Enumerable.Range(y0 * f.Width * 4, (y1 - y0) * f.Width * 4).Where(i => i % 4 != 3).Sum(i => f.Bgra[i]);
+        Assert.True(Heat(f.Height / 2, f.Height) > 2 * Heat(0, f.Height / 2)); // hàng 0 là hàng trên: lửa bốc từ đáy
+    }
+
+    [Fact]
     public void Fill_TakesItsColourFromTheClipPalette()
     {
         var pal = new ColorPalette();

@@ -1,8 +1,10 @@
 using System.Drawing;
+using System.Reflection;
 using System.Windows.Forms;
 using SeldaFen.App.Controls;
 using SeldaFen.App.Rendering;
 using SeldaFen.App.Services;
+using SeldaFen.Core.Models;
 
 namespace SeldaFen.Tests.Effects;
 
@@ -64,5 +66,18 @@ public class GlCaptureTests
         renderer.EffectLedLayers = PlaybackLayerBuilder.Build(new[] { FillLayer(Color.Red) }, 5);
         renderer.CaptureLedRgb();
         Assert.Equal(new[] { 0xFF0000, 0xFF0000, 0xFF0000, 0xFF0000, 0 }, Rgb(renderer.LedRgb!));
+
+        // Đổi đường kính LED (bản đồ, vị trí, màu viền giữ nguyên): lần vẽ sau dùng đường kính mới.
+        var map = new PixelMap();
+        map.CreatePixel(new Vector2(0, 0));
+        renderer.EffectLedLayers = null;
+        float Size(string verts)
+        {
+            renderer.Render(map, new Camera2D(), new RenderOverlay());
+            return ((float[])typeof(GlMapRenderer).GetField(verts, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(renderer)!)[6];
+        }
+        Assert.Equal((12f, 12f), (Size("_mapPixelVerts"), Size("_sceneVerts")));
+        renderer.PixelDiameter = renderer.ScenePreviewDiameter = 30f;
+        Assert.Equal((30f, 30f), (Size("_mapPixelVerts"), Size("_sceneVerts")));
     }
 }

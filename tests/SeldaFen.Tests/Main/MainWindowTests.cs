@@ -5,6 +5,7 @@ using System.Windows.Forms;
 using SeldaFen.App.Controls;
 using SeldaFen.App.Forms;
 using SeldaFen.App.Panels;
+using SeldaFen.App.Rendering;
 using SeldaFen.App.Services;
 using SeldaFen.Core.Models;
 using SeldaFen.Core.Services;
@@ -401,6 +402,10 @@ public sealed class MainWindowTests : IDisposable
         var layer = s.EffectLayers[0];
         Assert.Equal(s.SceneLedBounds()!.Value, layer.Bounds);
 
+        layer.Clips.Add(new EffectClip { Type = EffectType.MagicFx, FxKind = MagicFxKind.Fill, Start = 0, Length = 100 });
+        s.IsPlaying = false;
+        s.SetPlayhead(1);
+
         var view = Get<frmViewport>(m, "_view");
         Assert.True(Key(m, Keys.F4));
         var cam = s.ViewModel.Camera;
@@ -411,6 +416,8 @@ public sealed class MainWindowTests : IDisposable
         Call(view, "OnGlMouseUp", null, new MouseEventArgs(MouseButtons.Left, 1, (int)c.X + 40, (int)c.Y, 0));
         Assert.True(layer.Bounds.X > before.X);
         Assert.Equal(before.Y, layer.Bounds.Y, 3);
+        // Playhead đứng yên: bản xem LED vẫn dựng lại theo chỗ mới của layer.
+        Assert.Equal(LayerGeometry.Center(layer.Bounds), Get<List<GlEffectCompositor.Layer>>(view, "_effectLayers")[0].Center);
     }
 
     // ---- 11/12. Phím tắt và thanh công cụ --------------------------------------------

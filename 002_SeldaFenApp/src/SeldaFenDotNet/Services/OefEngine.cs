@@ -401,7 +401,7 @@ internal static class OefEngine
                 for (int k = 0; k < cnt + 1; k++)
                 {
                     Off(m, k);
-                    Off(m, n - k);
+                    Off(m, n - k - 1);
                 }
             }
             f.Add(m);

@@ -24,7 +24,7 @@ internal sealed class FireEffect : MagicEffectBase
             for (int x = 0; x < f.Width; x++)
             {
                 float u = (x + 0.5f) / f.Width;
-                float w = (y + 0.5f) / f.Height;
+                float w = 1f - (y + 0.5f) / f.Height;   // 0 ở đáy, 1 ở đỉnh (hàng 0 của khung là hàng trên)
                 float n = FxCanvas.Noise2(u * 6f, w * 8f - flow) * 0.6f
                         + FxCanvas.Noise2(u * 12f, w * 16f - flow * 1.7f) * 0.4f;
                 float h = Math.Clamp(n * (1f - w) * intensity * 2.4f, 0f, 1f);

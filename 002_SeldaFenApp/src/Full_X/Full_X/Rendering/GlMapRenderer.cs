@@ -80,6 +80,7 @@ public sealed class GlMapRenderer : IRenderer, IDisposable
 
     private PixelMap? _cachedMap;
     private long _cachedVersion = -1;
+    private float _cachedPixelDiameter;
     private int _pixelVertexCount;
     private int _lineVertexCount;
     private int _groupVertexCount;
@@ -91,6 +92,8 @@ public sealed class GlMapRenderer : IRenderer, IDisposable
     private IReadOnlyList<Vector2>? _sceneCached;
     private IReadOnlyList<Vector4>? _sceneColorsCache;
     private Vector4 _sceneCachedOutline;
+    private float _sceneCachedDiameter;
+    private IReadOnlyList<Vector2>? _sceneColorsPositions;
     private int _sceneVertexCount;
 
     private static readonly Vector4 LabelColor = new(0.55f, 1f, 0.15f, 1f);
@@ -210,14 +213,15 @@ public sealed class GlMapRenderer : IRenderer, IDisposable
         DrawPickPath(); // capture / selection pick trail (Scene-space LEDs)
         DrawPickGeometry(); // live capture pick line + rectangle
 
-        // Rebuild the pixel/line geometry only when the map actually changed.
-        if (!ReferenceEquals(map, _cachedMap) || map.Version != _cachedVersion)
+        // Rebuild the pixel/line geometry only when the map or the pixel diameter actually changed.
+        if (!ReferenceEquals(map, _cachedMap) || map.Version != _cachedVersion || PixelDiameter != _cachedPixelDiameter)
         {
             RebuildPixels(map);
             RebuildLines(map);
             RebuildGroups(map);
             _cachedMap = map;
             _cachedVersion = map.Version;
+            _cachedPixelDiameter = PixelDiameter;
         }
 
         _program.SetInt("uRound", 0);
@@ -391,7 +395,8 @@ public sealed class GlMapRenderer : IRenderer, IDisposable
         var colors = ScenePreviewColors;
         if (colors is not null && colors.Count == positions.Count)
         {
-            if (!ReferenceEquals(colors, _sceneColorsCache))
+            if (!ReferenceEquals(colors, _sceneColorsCache) || !ReferenceEquals(positions, _sceneColorsPositions)
+                || ScenePreviewDiameter != _sceneCachedDiameter)
             {
                 EnsureCapacity(ref _sceneVerts, positions.Count * PointVertexFloats);
                 var q = 0;
@@ -400,6 +405,8 @@ public sealed class GlMapRenderer : IRenderer, IDisposable
                 _sceneVertexCount = q / PointVertexFloats;
                 _scenePixels.Upload(_sceneVerts, q);
                 _sceneColorsCache = colors;
+                _sceneColorsPositions = positions;
+                _sceneCachedDiameter = ScenePreviewDiameter;
                 _sceneCached = null;
             }
             _program.SetInt("uRound", RoundPixels ? 1 : 0);
@@ -408,7 +415,8 @@ public sealed class GlMapRenderer : IRenderer, IDisposable
             _program.SetInt("uRound", 1);
             return;
         }
-        if (!ReferenceEquals(positions, _sceneCached) || ScenePreviewOutline != _sceneCachedOutline)
+        if (!ReferenceEquals(positions, _sceneCached) || ScenePreviewOutline != _sceneCachedOutline
+            || ScenePreviewDiameter != _sceneCachedDiameter)
         {
             // Points in the scene outline color.
             EnsureCapacity(ref _sceneVerts, positions.Count * PointVertexFloats);
@@ -419,6 +427,7 @@ public sealed class GlMapRenderer : IRenderer, IDisposable
             _scenePixels.Upload(_sceneVerts, p);
             _sceneCached = positions;
             _sceneCachedOutline = ScenePreviewOutline;
+            _sceneCachedDiameter = ScenePreviewDiameter;
             _sceneColorsCache = null;
         }
         _program.SetInt("uRound", RoundPixels ? 1 : 0);

@@ -189,7 +189,7 @@ namespace SeldaFen.App.Panels
             Session.RenderOptionsChanged += OnRedrawRequested;
             // Redraw on a fresh scene preview, and refit once the canvas has a real size.
             Session.ScenePreviewChanged += OnScenePreviewChanged;
-            Session.EffectLayersChanged += OnRedrawRequested;
+            Session.EffectLayersChanged += OnEffectLayersChanged;
             Session.EffectLayerSelectionChanged += OnEffectLayerSelectionChanged;
             Session.LayerPropertiesRequested += OnLayerPropertiesRequested;
             // Rebuild the color background whenever the preview frame changes.
@@ -218,7 +218,7 @@ namespace SeldaFen.App.Panels
                 Session.ViewModel.RedrawRequested -= OnRedrawRequested;
                 Session.RenderOptionsChanged -= OnRedrawRequested;
                 Session.ScenePreviewChanged -= OnScenePreviewChanged;
-                Session.EffectLayersChanged -= OnRedrawRequested;
+                Session.EffectLayersChanged -= OnEffectLayersChanged;
                 Session.EffectLayerSelectionChanged -= OnEffectLayerSelectionChanged;
                 Session.LayerPropertiesRequested -= OnLayerPropertiesRequested;
                 Session.Preview.FrameChanged -= OnPreviewFrameChanged;
@@ -349,6 +349,9 @@ namespace SeldaFen.App.Panels
             _effectLayers = scene != null && scene.Count > 0 ? buildLayers(f) : null;
             OnRedrawRequested();
         }
+
+        // A layer moved, resized, rotated or changed its clips: rebuild the stack at the same playhead.
+        private void OnEffectLayersChanged() => OnPlayheadChanged(Session.PlayheadFrame);
 
         /// <summary>
         /// Composites the effect-layer stack at <paramref name="t"/> into the GL stack used for frame
