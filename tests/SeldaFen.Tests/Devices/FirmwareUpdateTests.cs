@@ -115,4 +115,15 @@ public class FirmwareUpdateTests
         // vượt vùng APP 24 KB
         Assert.IsType<UsbLinkException>(DeviceKit.Fails(() => FirmwareImage.LoadAppImage(WriteTemp(new byte[0x6001]))));
     }
+
+    [Fact]
+    public void LoadAppImage_HexWithDamagedOrCutRecord_FailsAsFirmwareError()
+    {
+        string Hex(params string[] lines) => WriteTemp(Encoding.ASCII.GetBytes(string.Join("\n", lines)), ".hex");
+        const string rec = ":104000000050002005121F2C394653606D7A8794AA"; // 16 byte tại 0x4000, checksum đúng
+        Assert.Equal(new byte[] { 0x00, 0x50, 0x00, 0x20 }, FirmwareImage.LoadAppImage(Hex(rec, ":00000001FF")).Take(4));
+        Assert.IsType<UsbLinkException>(DeviceKit.Fails(() => FirmwareImage.LoadAppImage(Hex(rec.Replace("0512", "0510"), ":00000001FF")))); // 1 byte lật
+        Assert.IsType<UsbLinkException>(DeviceKit.Fails(() => FirmwareImage.LoadAppImage(Hex(rec, rec.Substring(0, 15))))); // dòng cụt
+        Assert.IsType<UsbLinkException>(DeviceKit.Fails(() => FirmwareImage.LoadAppImage(Hex(rec, ":1040")))); // cụt dưới 11 ký tự
+    }
 }

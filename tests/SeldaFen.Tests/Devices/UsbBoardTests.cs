@@ -69,6 +69,15 @@ public class UsbBoardTests
         Assert.True(r.Passed, r.Report);
         Assert.Equal(0xFF, board.Spi[0]); // chỉ thử 2 khối sát vùng header cuối chip
         Assert.NotEqual(0xFF, board.Spi[board.Spi.Length - 12288 - 4096 - 1]);
+
+        // vài byte hỏng rải rác trong cả 2 khối (lật ngay trước lúc đọc lại): khuyên tốc độ SPI / dây, không phải cỡ trang
+        r = FlashSelfTest.Run(link, (pct, _) =>
+        {
+            if (pct % 50 == 35)
+                foreach (int k in new[] { 100, 1000, 3000 }) board.Spi[board.Spi.Length - 12288 - 8192 + pct / 50 * 4096 + k] ^= 0x10;
+        });
+        Assert.False(r.Passed);
+        Assert.Contains("FLASH_SPI_PRESCALER", r.Report);
     }
 
     [Fact]

@@ -110,7 +110,7 @@ public static class AutoUpdater
                 UseShellExecute = true,
                 WorkingDirectory = appDir
             };
-            start.Arguments = $"\"{dl}\" \"{appExe}\" {Process.GetCurrentProcess().Id}";
+            start.Arguments = $"\"{new Uri(dl).AbsoluteUri}\" \"{appExe}\" {Process.GetCurrentProcess().Id}"; // Uri mã hoá dấu nháy/khoảng trắng: link không chèn thêm được tham số
             Process.Start(start);
         }
         catch (Exception ex)
@@ -142,7 +142,7 @@ public static class AutoUpdater
                     using var o = new FileStream(outPath, FileMode.Create, FileAccess.Write, FileShare.None);
                     s.CopyTo(o);
                 }
-                catch (IOException) { /* đã có (đang chạy từ lần cập nhật trước) — dùng lại */ }
+                catch (IOException) { File.Delete(outPath); /* chép dở (đầy đĩa) hay bản cũ đang khoá: không dùng, xoá rồi theo fallback dưới */ }
                 if (File.Exists(outPath)) return outPath;
             }
         }

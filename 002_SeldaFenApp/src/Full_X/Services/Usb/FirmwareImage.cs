@@ -72,11 +72,14 @@ public static class FirmwareImage
         {
             // Intel HEX record: ":"+LL(2)+AAAA(4)+TT(2)+DD×LL+CC(2) — tối thiểu 11 ký tự.
             var line = raw.Trim();
-            if (line.Length < 11 || line[0] != ':') continue;
+            if (line.Length == 0 || line[0] != ':') continue;
             var len = (line.Length - 1) / 2;
             var rec = new byte[len];
             for (int i = 0; i < len; i++)
                 rec[i] = byte.Parse(line.AsSpan(1 + i * 2, 2), NumberStyles.HexNumber);
+            // Dòng cụt (chép dở) hay byte hỏng: độ dài phải khớp LL, tổng mọi byte kể cả CC phải là 0 (mod 256).
+            if (len < 5 || line.Length != 11 + rec[0] * 2 || rec.Sum(b => (int)b) % 256 != 0)
+                throw new UsbLinkException($"File hex hỏng (sai độ dài hoặc checksum) ở dòng: {line}");
             int n = rec[0];
             uint addr = (uint)((rec[1] << 8) | rec[2]);
             int type = rec[3];

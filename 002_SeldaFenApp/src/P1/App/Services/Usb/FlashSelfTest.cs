@@ -230,7 +230,7 @@ public static class FlashSelfTest
         {
             sb.AppendLine("• Chỉ phần ĐẦU mỗi trang được ghi, phần đuôi rơi mất -> firmware gom dữ liệu\n  vào trang KHÔNG thành công. Kiểm W25_Sync()/W25_Write trong w25.c: phải gom\n  đủ một trang rồi nạp bằng MỘT lệnh PROGRAM LOAD (0x02) + PROGRAM EXECUTE (0x10);\n  đừng dựa vào PROGRAM LOAD RANDOM (0x84) — PN26G02 không nhận kiểu đó.");
         }
-        else if (verdicts.Any(v => v.Contains("biên trang")))
+        else if (verdicts.Any(v => v.Contains("lỗi biên trang"))) // "không theo biên trang" là sai rải rác
         {
             sb.AppendLine("• Hỏng từ đúng biên trang -> NAND_PAGE_SIZE trong w25.h không khớp chip thật.");
         }
