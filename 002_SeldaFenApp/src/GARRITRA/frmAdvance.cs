@@ -135,7 +135,7 @@ namespace SeldaFen.App.Forms
             var del = new Button { Text = "✕", Width = Dpi.Dp(this, 26), Height = Dpi.Dp(this, 26), Location = new Point(Dpi.Dp(this, 112) + stripe.Width + Dpi.Dp(this, 6), Dpi.Dp(this, 3)) };
             StyleSmall(del);
             var row2 = new BoardRow { Caption = tag, CountBox = count, Stripe = stripe, RemoveButton = del, RowPanel = row };
-            del.Click += (_, _) => { if (_cur.Count <= 1) return; _rows.Controls.Remove(row); _cur.Remove(row2); UpdateAllocation(); };
+            del.Click += (_, _) => { if (_cur.Count <= 1) return; _rows.Controls.Remove(row); _cur.Remove(row2); UpdateAllocation(); row.Dispose(); tag.Font.Dispose(); };
             row.Controls.Add(tag); row.Controls.Add(count); row.Controls.Add(stripe); row.Controls.Add(del);
             row.Width = del.Right + Dpi.Dp(this, 4);
             _rows.Controls.Add(row);

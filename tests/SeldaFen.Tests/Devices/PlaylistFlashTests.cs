@@ -139,7 +139,7 @@ public class PlaylistFlashTests
         using (var form = new frmExport(session))
         using (DeviceKit.Showing(form))
         {
-            // lỗi thì frmExport hiện MessageBox: đóng nó để test không treo
+            // frmExport báo kết quả (hay lỗi) bằng MessageBox: đóng nó để test không treo
             using var guard = new System.Threading.Timer(_ => form.BeginInvoke(new Action(() =>
             {
                 foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f != form).ToList()) f.Close();

@@ -915,6 +915,10 @@ namespace SeldaFen.App.Forms
 
             _progress.Value = 100;
             SoundEffects.PlaySendOk();
+            if (e.Result is string done)
+            {
+                MessageBox.Show(this, done, "SeldaFen", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            }
         }
 
         /// <summary>

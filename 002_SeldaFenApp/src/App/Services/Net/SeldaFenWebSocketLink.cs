@@ -38,11 +38,10 @@ public sealed class SeldaFenWebSocketLink : ILedTransport
         Close();
         try
         {
-            var ws = new ClientWebSocket();
+            var ws = _ws = new ClientWebSocket(); // gán ngay: kết nối lỗi thì Close() trong catch giải phóng nó
             var uri = new Uri($"ws://{host}:{port}/");
             using var cts = new CancellationTokenSource(timeoutMs);
             ws.ConnectAsync(uri, cts.Token).GetAwaiter().GetResult();
-            _ws = ws;
         }
         catch (Exception ex)
         {

@@ -256,7 +256,7 @@ public sealed class LedStreamController : IDisposable
             this.thread = null;
             if (old!.IsAlive && old != Thread.CurrentThread)
             {
-                try { old.Join(1000); } catch { /* bỏ qua */ }
+                try { old.Join(); } catch { /* bỏ qua */ } // đợi hẳn: frame đang gửi có timeout 2 s, không để lệnh STOP chen vào
             }
             this.IsStreaming = false;
         }
