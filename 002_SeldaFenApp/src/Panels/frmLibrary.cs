@@ -236,8 +236,6 @@ namespace SeldaFen.App.Panels
 
         private void BindRoot(string path, bool updateSettings = true)
         {
-            rootDir = path;
-            if (updateSettings) AppSettings.LibraryRoot = path;
             combo.Items.Clear();
             try
             {
@@ -250,6 +248,8 @@ namespace SeldaFen.App.Panels
                 return;
             }
 
+            rootDir = path;
+            if (updateSettings) AppSettings.LibraryRoot = path;
             if (combo.Items.Count > 0) combo.SelectedIndex = 0;
             else LoadFolderAsync();
         }
@@ -317,7 +317,7 @@ namespace SeldaFen.App.Panels
             }
             return result;
         }
-        protected override void Dispose(bool disposing) { if (disposing) components?.Dispose(); base.Dispose(disposing); }
+        protected override void Dispose(bool disposing) { if (disposing) { components?.Dispose(); imageList.Dispose(); } base.Dispose(disposing); }
 
         private void InitializeComponent()
         {

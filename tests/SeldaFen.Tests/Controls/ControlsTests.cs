@@ -138,6 +138,20 @@ public class ControlsTests
         Assert.Equal(new[] { "B", "B" }, got);
     }
 
+    [Fact]
+    public void Split_button_clicks_main_part_after_drop_down_was_opened()
+    {
+        using var menu = new ContextMenuStrip();
+        using var button = new SplitButton { Size = new Size(48, 35), DropDownMenu = menu };
+        int clicks = 0;
+        button.Click += (_, _) => clicks++;
+        Invoke(button, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 40, 17, 0)); // tam giác: mở menu, Windows không gửi Click
+        menu.Close();
+        Invoke(button, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 10, 17, 0)); // rồi bấm phần chính
+        Invoke(button, "OnClick", EventArgs.Empty);
+        Assert.Equal(1, clicks);
+    }
+
     private static object Invoke(Control c, string method, params object[] args) =>
         c.GetType().GetMethod(method, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic, null, args.Select(a => a.GetType()).ToArray(), null)!.Invoke(c, args)!;
 }

@@ -32,8 +32,8 @@ public static class MenuIcons
             case MenuIcon.Open: DrawOpen(g, pen, s); break;
             case MenuIcon.Save: DrawSave(g, pen, s); break;
             case MenuIcon.SaveAs: DrawSave(g, pen, s); DrawPlus(g, pen2, s * 0.3f, s * 0.3f, s * 0.1f); break;
-            case MenuIcon.Undo: DrawCurvedArrow(g, pen, baseFill, s, left: false); break;
-            case MenuIcon.Redo: DrawCurvedArrow(g, pen, baseFill, s, left: true); break;
+            case MenuIcon.Undo: DrawCurvedArrow(g, pen, baseFill, s, left: true); break;
+            case MenuIcon.Redo: DrawCurvedArrow(g, pen, baseFill, s, left: false); break;
             case MenuIcon.Delete: DrawTrash(g, s, w); break;
             case MenuIcon.ZoomIn: DrawMagnifier(g, pen, pen2, s, plus: true); break;
             case MenuIcon.ZoomOut: DrawMagnifier(g, pen, pen2, s, plus: false); break;
@@ -281,7 +281,7 @@ public static class MenuIcons
         var p1 = new PointF(px + ah * MathF.Cos(tangent), py + ah * MathF.Sin(tangent));
         var p2 = new PointF(px + aw * MathF.Cos(tangent + 2.3f), py + aw * MathF.Sin(tangent + 2.3f));
         var p3 = new PointF(px + aw * MathF.Cos(tangent - 2.3f), py + aw * MathF.Sin(tangent - 2.3f));
-        g.FillPolygon(p.Brush, new[] { p1, p2, p3 });
+        using (var fill = new SolidBrush(p.Color)) g.FillPolygon(fill, new[] { p1, p2, p3 });
     }
 
     private static void DrawGear(Graphics g, Pen p, float s)

@@ -26,6 +26,7 @@ public class DarkSlider : Control
             minimum = value;
             if (maximum <= minimum)
                 maximum = minimum + 1;
+            current = Math.Clamp(current, minimum, maximum);
             Invalidate();
         }
     }
@@ -37,6 +38,7 @@ public class DarkSlider : Control
         set
         {
             maximum = Math.Max(value, minimum + 1);
+            current = Math.Clamp(current, minimum, maximum);
             Invalidate();
         }
     }

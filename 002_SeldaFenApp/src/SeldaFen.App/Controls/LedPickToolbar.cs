@@ -92,6 +92,12 @@ public sealed class LedPickToolbar : Control
         if (p != null && p == HitTest(e.Location)) p.RaiseClick();
     }
 
+    protected override void Dispose(bool disposing)
+    {
+        if (disposing) tip.Dispose();
+        base.Dispose(disposing);
+    }
+
     protected override void OnPaint(PaintEventArgs e)
     {
         var g = e.Graphics;

@@ -40,6 +40,7 @@ public sealed class SplitButton : Button
             DropDownMenu!.Show(this, new Point(0, Height));
             return;
         }
+        menuClick = false; // Windows không gửi Click sau lần bấm tam giác: đừng để cờ nuốt lần bấm thật này
         base.OnMouseDown(e);
     }
 
