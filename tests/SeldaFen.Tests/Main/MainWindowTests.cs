@@ -256,6 +256,7 @@ public sealed class MainWindowTests : IDisposable
         Assert.Equal(new[] { "Scene 1", "Scene 3", "Scene 2" }, s.Scenes.Select(x => x.Name));
         Get<Button>(panel, "btnDelete").PerformClick();
         Assert.Equal(new[] { "Scene 1", "Scene 2" }, s.Scenes.Select(x => x.Name));
+        Assert.Same(s.Scenes[1], Get<Scene>(Get<frmProperties>(m, "_props"), "sceneTarget")); // Properties sang cảnh còn lại
 
         var list = Get<ListView>(panel, "list");
         list.Items[0].Selected = true;
@@ -263,6 +264,16 @@ public sealed class MainWindowTests : IDisposable
         Assert.Equal(0, s.CurrentSceneIndex);
         Assert.Equal(20, s.ScenePreview!.Count);                        // LED của MAP hiện trong viewport
         Assert.Equal("Scene", PanelTargetOf(m));
+
+        s.SelectedEffectLayer = 0;
+        s.RequestMagicEffect(MagicFxKind.Border, "Viền");              // chọn LED viền rồi đổi cảnh
+        var clip = s.EffectLayers[0].Clips.Single();
+        s.BeginLedPick(clip);
+        s.LedPickAdd(3);
+        list.Items[1].Selected = true;
+        Pump();
+        Assert.False(s.LedPickActive);                                  // LED của MAP cảnh mới không vào clip cũ
+        Assert.Equal("3", clip.FxParams["leds"]);
     }
 
     private static string PanelTargetOf(frmMain m) => Get<object>(Get<frmProperties>(m, "_props"), "mode").ToString()!;
@@ -387,6 +398,28 @@ public sealed class MainWindowTests : IDisposable
         s.SelectEffectClip(null!);
         Assert.Equal("None", PanelTargetOf(m));
         Assert.Empty(root.Controls);
+    }
+
+    [Fact]
+    public void Properties_ColourRows_ReopenWithColourJustChosen()
+    {
+        var m = Open();
+        var s = Session(m);
+        s.SelectedEffectLayer = 0;
+        s.RequestMagicEffect(MagicFxKind.Border, "Viền");
+        var root = Get<FlowLayoutPanel>(Get<frmProperties>(m, "_props"), "root");
+        var previews = root.Controls.Cast<Control>().SelectMany(r => r.Controls.Cast<Control>())
+            .Where(c => c.GetType() == typeof(Panel) && c.Cursor == Cursors.Hand).ToList();
+        Assert.Equal(2, previews.Count);                                   // Màu LED, Màu đầu
+        foreach (var preview in previews)
+        {
+            OnDialog<ColorPaletteForm>(d => { Get<Button>(d, "mBtn").PerformClick(); d.DialogResult = DialogResult.OK; });
+            Call(preview, "OnClick", EventArgs.Empty);
+            string? seen = null;
+            OnDialog<ColorPaletteForm>(d => { seen = d.Choice.ToString(); d.DialogResult = DialogResult.Cancel; });
+            Call(preview, "OnClick", EventArgs.Empty);
+            Assert.Equal("M0", seen);                                      // mở lại từ màu vừa chọn
+        }
     }
 
     // ---- 10. Viewport ---------------------------------------------------------------

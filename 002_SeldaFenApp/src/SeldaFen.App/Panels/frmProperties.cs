@@ -39,6 +39,7 @@ namespace SeldaFen.App.Panels
         private readonly ToolTip toolTip = new();
         private int redrawSuspendCount;
         private System.ComponentModel.IContainer? components = null;
+        private Font? titleFont, sectionFont;
         private FlowLayoutPanel root = null!;
 
         [DllImport("user32.dll", EntryPoint = "SendMessage")]
@@ -432,7 +433,7 @@ namespace SeldaFen.App.Panels
             {
                 Text = text,
                 ForeColor = ControlTheme.TextColor,
-                Font = new Font(Font, FontStyle.Bold),
+                Font = titleFont ??= new Font(Font, FontStyle.Bold),
                 AutoSize = false,
                 Height = ControlHeight(22),
                 Margin = Dpi.DpPad(this, 0, 0, 0, 6)
@@ -446,7 +447,7 @@ namespace SeldaFen.App.Panels
             {
                 Text = text.ToUpperInvariant(),
                 ForeColor = Color.FromArgb(120, 170, 230),
-                Font = new Font(Font.FontFamily, Font.Size - 0.5f, FontStyle.Bold),
+                Font = sectionFont ??= new Font(Font.FontFamily, Font.Size - 0.5f, FontStyle.Bold),
                 AutoSize = false,
                 Height = ControlHeight(17),
                 Margin = Dpi.DpPad(this, 0, 10, 0, 1)
@@ -752,6 +753,7 @@ namespace SeldaFen.App.Panels
                 var current = ColorSel.Parse(clip.FxParams.TryGetValue("color", out var s) ? s : colorParam.TextDefault);
                 var color = AddColorRow(colorParam.Label, clip.PaletteFor("color"), () => current, sel =>
                 {
+                    current = sel;
                     clip.FxParams["color"] = sel.ToString();
                     RefreshAfterClipChange();
                 });
@@ -818,7 +820,7 @@ namespace SeldaFen.App.Panels
                 case FxControl.Color:
                     {
                         var current = ColorSel.Parse(clip.FxParams.TryGetValue(param.Key, out var s) ? s : param.TextDefault);
-                        AddColorRow(param.Label, clip.PaletteFor(param.Key), () => current, sel => { clip.FxParams[param.Key] = sel.ToString(); RefreshAfterClipChange(); });
+                        AddColorRow(param.Label, clip.PaletteFor(param.Key), () => current, sel => { current = sel; clip.FxParams[param.Key] = sel.ToString(); RefreshAfterClipChange(); });
                         break;
                     }
             }
@@ -862,6 +864,11 @@ namespace SeldaFen.App.Panels
             if (disposing && components != null)
                 components.Dispose();
             base.Dispose(disposing);
+            if (disposing)
+            {
+                titleFont?.Dispose();
+                sectionFont?.Dispose();
+            }
         }
 
         private void InitializeComponent()

@@ -235,7 +235,8 @@ public sealed class EditorSession
             catch { ClearScenePreview(); }
         }
         else ClearScenePreview();
-        // đóng chế độ chọn LED của clip cũ — đã chuyển sang cảnh khác
+        // đóng chế độ chọn LED của clip / layer cũ — đã chuyển sang cảnh khác
+        EndLedPick();
         EndLayerLedPick();
         VideoStreamCache.DisposeAll();
         SceneChanged?.Invoke();

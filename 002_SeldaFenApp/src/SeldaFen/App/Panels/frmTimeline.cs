@@ -65,7 +65,7 @@ public sealed class frmTimeline : ToolWindow {
 
     private void UpdateSnapIcon() {
         bool on = tv.SnapEnabled;
-        _btnSnap.Image = IconRenderer.CreateIcon(CompatCode.TwoAlt, 18, on ? DColor.FromArgb(0, 122, 204) : null);
+        _btnSnap.Image = IconRenderer.CreateIcon(CompatCode.TwoAlt, Dpi.Dp(this, 18), on ? DColor.FromArgb(0, 122, 204) : null);
         _btnSnap.ToolTipText = on ? "Tắt bắt dính (snap)" : "Bật bắt dính (snap)";
     }
 
@@ -77,7 +77,7 @@ public sealed class frmTimeline : ToolWindow {
 
     private void UpdateRepeatIcon() {
         bool on = tv.RepeatSelected;
-        _btnRepeat.Image = IconRenderer.CreateIcon(CompatCode.Two, 18, on ? DColor.FromArgb(0, 122, 204) : null);
+        _btnRepeat.Image = IconRenderer.CreateIcon(CompatCode.Two, Dpi.Dp(this, 18), on ? DColor.FromArgb(0, 122, 204) : null);
         _btnRepeat.ToolTipText = on ? "Tắt lặp hiệu ứng" : "Lặp lại hiệu ứng đang chọn";
     }
 
@@ -87,7 +87,7 @@ public sealed class frmTimeline : ToolWindow {
 
     private void UpdatePlayIcon() {
         bool playing = tv.IsPlaying;
-        _btnPlay.Image = IconRenderer.CreateIcon(playing ? CompatCode.ZeroAlt : CompatCode.Zero);
+        _btnPlay.Image = IconRenderer.CreateIcon(playing ? CompatCode.ZeroAlt : CompatCode.Zero, Dpi.Dp(this, 18));
         _btnPlay.ToolTipText = playing ? "Tạm dừng" : "Phát";
     }
 

@@ -247,7 +247,11 @@ public sealed class frmScene : ToolWindow
         int next = Math.Min(idx, list.Items.Count - 1);
         if (next >= 0) list.Items[next].Selected = true;
         suppress = false;
-        if (next >= 0) Session.SwitchScene(next);
+        if (next >= 0)
+        {
+            Session.SwitchScene(next);
+            Session.ShowSceneProperties(Session.Scenes[next]);
+        }
         else
         {
             Session.SwitchScene(-1);
