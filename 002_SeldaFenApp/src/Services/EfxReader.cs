@@ -38,22 +38,14 @@ namespace SeldaFen.App.Services
 
             var n = Math.Min(frameCount, Math.Max(0, maxFrames));
             var frames = new List<Bitmap>(n);
-            try
+            for (var i = 0; i < n; i++)
             {
-                for (var i = 0; i < n; i++)
-                {
-                    if (lengths[i] < 0 || lengths[i] > data.Length - pos)
-                        throw new InvalidDataException("Frame length exceeds the file.");
-                    var buf = new byte[lengths[i]];
-                    Array.Copy(data, pos, buf, 0, lengths[i]);
-                    frames.Add(Decode(buf, key));
-                    pos += lengths[i];
-                }
-            }
-            catch
-            {
-                foreach (var bmp in frames) bmp.Dispose(); // frames already decoded must not leak their GDI handles
-                throw;
+                if (lengths[i] < 0 || lengths[i] > data.Length - pos)
+                    throw new InvalidDataException("Frame length exceeds the file.");
+                var buf = new byte[lengths[i]];
+                Array.Copy(data, pos, buf, 0, lengths[i]);
+                frames.Add(Decode(buf, key));
+                pos += lengths[i];
             }
 
             return frames;

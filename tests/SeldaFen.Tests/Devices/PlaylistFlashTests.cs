@@ -140,10 +140,11 @@ public class PlaylistFlashTests
         using (DeviceKit.Showing(form))
         {
             // frmExport báo kết quả (hay lỗi) bằng MessageBox: đóng nó để test không treo
-            using var guard = new System.Threading.Timer(_ => form.BeginInvoke(new Action(() =>
+            using var guard = new System.Windows.Forms.Timer { Interval = 500, Enabled = true };
+            guard.Tick += (_, _) =>
             {
                 foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f != form).ToList()) f.Close();
-            })), null, 30000, Timeout.Infinite);
+            };
             ((CheckBox)form.Controls["chkAuto"]).Checked = true;
             SimulatedBoard.Current = fromExport; // cắm mạch: watcher thấy → tự nạp
             var progress = form.Controls.OfType<DarkProgressBar>().Single();

@@ -249,7 +249,7 @@ public sealed class MapEditorViewModel : IToolContext
         var specs = selection.Ports
             .Select(static p => new PastePixelsCommand.PortSpec(p.Name, p.Number, p.LedType, p.ColorOrder, p.PixelIndexes.ToArray()))
             .ToArray();
-        _pasteTool.Load(relative, (delta, rel) => new PastePixelsCommand(rel.Select(q => q - delta).ToArray(), specs, delta),
+        _pasteTool.Load(relative, (delta, rel) => new PastePixelsCommand(relative, specs, delta),
             PointerButton.Left, placeAtAnchor: specs.Length > 0);
         SetActiveTool(ToolType.Paste);
         RequestRedraw();
