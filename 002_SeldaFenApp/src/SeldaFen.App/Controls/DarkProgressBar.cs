@@ -17,8 +17,8 @@ public sealed class DarkProgressBar : Control
     public Color TrackColor { get; set; } = Color.FromArgb(37, 37, 38);
     public bool ShowPercentage { get; set; }
 
-    public int Minimum { get => minimum; set { minimum = value; this.value = Math.Max(minimum, Math.Min(maximum, this.value)); Invalidate(); } }
-    public int Maximum { get => maximum; set { maximum = value; this.value = Math.Max(minimum, Math.Min(maximum, this.value)); Invalidate(); } }
+    public int Minimum { get => minimum; set { minimum = value; Value = this.value; } }
+    public int Maximum { get => maximum; set { maximum = value; Value = this.value; } }
     public int Value
     {
         get => value;
