@@ -12,10 +12,10 @@ public sealed class SplitPortTool : ToolBase
     {
         var hit = ctx.Map.HitTest(p.World, ctx.HitRadiusWorld);
         if (hit != null && hit.HasPort && hit.Index > 0 && ctx.Map.GetPort(hit.PortId!) is { } port
-            && ctx.Map.GetPixel(port.PixelIds[hit.Index - 1]) is { } pixelAfterCut)
+            && ctx.Map.GetPixel(port.PixelIds[hit.Index - 1]) is { } pixelBeforeCut)
         {
             // hint: segment n -> n-1 to be split
-            ctx.SetSplitHint((hit.Position, pixelAfterCut.Position));
+            ctx.SetSplitHint((hit.Position, pixelBeforeCut.Position));
         }
         else
         {
