@@ -74,7 +74,7 @@ public sealed class SelectTool : ToolBase
         if (p.Ctrl && hit != null)
         {
             // toggle the whole port, whether or not the click landed on its head
-            var port = hit.HasPort ? ctx.Map.GetPort(hit.PortId!) : null;
+            var port = hit.HasPort ? ctx.Map.GetPort(hit.PortId) : null;
             var members = port != null ? port.PixelIds.ToArray() : new[] { hit.Id };
             if (hit.IsSelected) ctx.Map.Deselect(members); else ctx.Map.Select(members, add: true);
             _mode = Mode.None; ctx.RequestRedraw(); return;

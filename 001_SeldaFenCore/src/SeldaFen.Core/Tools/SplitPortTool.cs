@@ -11,7 +11,7 @@ public sealed class SplitPortTool : ToolBase
     public override void PointerMove(IToolContext ctx, ToolPointer p)
     {
         var hit = ctx.Map.HitTest(p.World, ctx.HitRadiusWorld);
-        if (hit != null && hit.HasPort && hit.Index > 0 && ctx.Map.GetPort(hit.PortId!) is { } port
+        if (hit != null && hit.HasPort && hit.Index > 0 && ctx.Map.GetPort(hit.PortId) is { } port
             && ctx.Map.GetPixel(port.PixelIds[hit.Index - 1]) is { } pixelBeforeCut)
         {
             // hint: segment n -> n-1 to be split
@@ -30,7 +30,7 @@ public sealed class SplitPortTool : ToolBase
         var hit = ctx.Map.HitTest(p.World, ctx.HitRadiusWorld);
         if (hit == null || !hit.HasPort) return;
         if (hit.Index <= 0) return;          // nothing to cut before the first pixel
-        ctx.Execute(new SplitPortCommand(hit.PortId!, hit.Index));
+        ctx.Execute(new SplitPortCommand(hit.PortId, hit.Index));
         ctx.SetSplitHint(null);
     }
 }
