@@ -304,7 +304,7 @@ public sealed class PixelMap
     /// "Đảo" của pixel cho SelectTool: mọi pixel của port nó nối vào (chuỗi dây liền), hoặc chỉ nó
     /// khi chưa nối. Nhóm LED chỉ để tô màu nên không tính.
     /// </summary>
-    public int[] GroupMembersOf(int pixelId)
+    public int[] IslandOf(int pixelId)
     {
         if (GetPixel(pixelId) is not { } pixel) return Array.Empty<int>();
         return GetPort(pixel.PortId) is { } port ? port.PixelIds.ToArray() : new[] { pixel.Id };

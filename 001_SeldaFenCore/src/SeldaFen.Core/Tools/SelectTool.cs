@@ -89,7 +89,7 @@ public sealed class SelectTool : ToolBase
             _candidateId = hit.Id;
             // Either grab what is already selected together, or take the island under the cursor
             // in full — clicking any LED of an island never leaves it half-moved.
-            _moveIds = hit.IsSelected ? ctx.Map.SelectedIds.ToArray() : ctx.Map.GroupMembersOf(hit.Id);
+            _moveIds = hit.IsSelected ? ctx.Map.SelectedIds.ToArray() : ctx.Map.IslandOf(hit.Id);
             _mode = Mode.MaybePixel;               // wait for the drag threshold
             return;
         }
@@ -172,7 +172,7 @@ public sealed class SelectTool : ToolBase
                 // only the pixels whose whole island lies inside the rectangle.
                 int[] selected = crossing
                     ? [.. inside]
-                    : inside.Where(id => ctx.Map.GroupMembersOf(id).All(inside.Contains)).ToArray();
+                    : inside.Where(id => ctx.Map.IslandOf(id).All(inside.Contains)).ToArray();
                 ctx.Map.Select(selected, add: p.Ctrl);
                 ctx.SetSelectionRect(null);
                 ctx.RequestRedraw();
