@@ -51,7 +51,7 @@ public sealed class CreatePortCommand : ICommand
 
         foreach (var group in _pixelIds
             .Zip(_previous, (id, prev) => new { Id = id, Prev = prev })
-            .Where(t => t.Prev.OldPort != -1)
+            .Where(t => t.Prev.OldPort != Pixel.Unassigned)
             .GroupBy(t => t.Prev.OldPort))
         {
             // chèn lại đúng Index cũ giữa các LED còn ở port đó (AssignToPort chỉ nối vào cuối)

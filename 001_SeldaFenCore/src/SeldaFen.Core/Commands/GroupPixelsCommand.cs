@@ -26,7 +26,7 @@ namespace SeldaFen.Core.Commands
                 .Select(p =>
                 {
                     int prevGroup = p!.GroupId;
-                    Vector4 prevColor = prevGroup != -1
+                    Vector4 prevColor = prevGroup != Pixel.Unassigned
                         ? (map.GetGroup(prevGroup)?.Color ?? default)
                         : default;
                     return (PixelId: p.Id, PrevGroupId: prevGroup, PrevColor: prevColor);
@@ -55,7 +55,7 @@ namespace SeldaFen.Core.Commands
             map.RemoveGroup(_groupId);
 
             foreach (IGrouping<int, (int PixelId, int PrevGroupId, Vector4 PrevColor)> entry in _prev
-                .Where(t => t.PrevGroupId != -1)
+                .Where(t => t.PrevGroupId != Pixel.Unassigned)
                 .GroupBy(t => t.PrevGroupId))
             {
                 map.EnsureGroup(entry.Key, entry.First().PrevColor);

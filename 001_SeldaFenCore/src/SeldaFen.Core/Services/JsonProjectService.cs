@@ -113,7 +113,7 @@ public sealed class JsonProjectService : IProjectService
         public float Y { get; set; }
         public int PortId { get; set; }
         public int Index { get; set; }
-        public int GroupId { get; set; } = -1;
+        public int GroupId { get; set; } = Pixel.Unassigned;
     }
 
     private sealed class GroupDto
