@@ -7,7 +7,7 @@ using static SeldaFen.Core.Utils.Geometry;
 
 namespace SeldaFen.Core.Tools
 {
-    /// <summary>Mô tả về tool do frontend (Avalonia) render trên canvas.</summary>
+    /// <summary>Mô tả về tool do frontend (WinForms) render trên canvas.</summary>
     public interface ITool
     {
         ToolType Type { get; }

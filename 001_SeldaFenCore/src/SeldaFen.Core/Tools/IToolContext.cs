@@ -8,7 +8,7 @@ namespace SeldaFen.Core.Tools
 {
     /// <summary>
     /// Giao diện mà tools dùng để tương tác với trạng thái frontend (preview overlay, hộp
-    /// thoại tên port, hit test, v.v.) mà không phụ thuộc vào Avalonia.
+    /// thoại tên port, hit test, v.v.) mà không phụ thuộc vào WinForms.
     /// </summary>
     public interface IToolContext
     {

@@ -1,5 +1,5 @@
 namespace SeldaFen.Core.Tools
 {
-    /// <summary>Nút chuột đang giữ (gửi kèm sự kiện pointer vì Avalonia không cho biết nút khi move).</summary>
+    /// <summary>Nút chuột đang giữ (gửi kèm sự kiện pointer để lõi không phụ thuộc WinForms).</summary>
     public enum PointerButton { None, Left, Right, Middle }
 }
