@@ -1,7 +1,0 @@
-using System.Numerics;
-using SeldaFen.Core.Models;
-using static SeldaFen.Core.Utils.Geometry;
-
-namespace SeldaFen.Core.Commands
-{
-}
