@@ -35,16 +35,16 @@ internal static class MagicFxGdi
     {
         if (src.Width == f.Width && src.Height == f.Height)
         {
-            var bdAspNative = src.LockBits(new Rectangle(0, 0, f.Width, f.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
-            Marshal.Copy(bdAspNative.Scan0, f.Bgra, 0, f.Width * f.Height * 4);
-            src.UnlockBits(bdAspNative);
+            var srcData = src.LockBits(new Rectangle(0, 0, f.Width, f.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+            Marshal.Copy(srcData.Scan0, f.Bgra, 0, f.Width * f.Height * 4);
+            src.UnlockBits(srcData);
             return;
         }
         using Bitmap ds = new(f.Width, f.Height, PixelFormat.Format32bppArgb);
         using (var g0 = Graphics.FromImage(ds)) { g0.Clear(Color.Transparent); g0.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic; g0.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality; g0.DrawImage(src, new Rectangle(0, 0, f.Width, f.Height)); }
-        var bdBackPerm = ds.LockBits(new Rectangle(0, 0, f.Width, f.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
-        Marshal.Copy(bdBackPerm.Scan0, f.Bgra, 0, f.Width * f.Height * 4);
-        ds.UnlockBits(bdBackPerm);
+        var scaledData = ds.LockBits(new Rectangle(0, 0, f.Width, f.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+        Marshal.Copy(scaledData.Scan0, f.Bgra, 0, f.Width * f.Height * 4);
+        ds.UnlockBits(scaledData);
     }
 
     /// <summary>Đa giác đều n cạnh, đỉnh đầu tại angRad−90°.</summary>
