@@ -116,7 +116,7 @@ namespace SeldaFen.App.Services
             return new EffectFrames
             {
                 Frames = frames,
-                Fps = 24,
+                Fps = DefaultFps,
             };
         }
 
@@ -134,7 +134,7 @@ namespace SeldaFen.App.Services
                     g.DrawImage(img, 0, 0, img.Width, img.Height);
                 frames.Add(BitmapToFrame(bmp));
             }
-            return new EffectFrames { Frames = frames, Fps = 24 };
+            return new EffectFrames { Frames = frames, Fps = DefaultFps };
         }
 
         private static EffectFrames StillFrame(string path)
@@ -143,7 +143,7 @@ namespace SeldaFen.App.Services
             using var bmp = new Bitmap(img.Width, img.Height, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
             using (var g = Graphics.FromImage(bmp))
                 g.DrawImage(img, 0, 0, img.Width, img.Height);
-            return new EffectFrames { Frames = [BitmapToFrame(bmp)], Fps = 24 };
+            return new EffectFrames { Frames = [BitmapToFrame(bmp)], Fps = DefaultFps };
         }
 
         private static EffectFrames VideoFrames(string path, int maxFrames,
@@ -168,7 +168,7 @@ namespace SeldaFen.App.Services
                 progress?.Invoke(frames.Count, Math.Max(est, frames.Count));
             }
             if (frames.Count == 0) return new EffectFrames();
-            var fps = reader.FrameRate > 1 ? (int)Math.Round(reader.FrameRate) : 24;
+            var fps = reader.FrameRate > 1 ? (int)Math.Round(reader.FrameRate) : DefaultFps;
             return new EffectFrames { Frames = frames, Fps = fps };
         }
 
