@@ -19,7 +19,7 @@ public sealed class EditorSession
 {
     public MapEditorViewModel ViewModel { get; } = new(null);
 
-    // ===== Raise per-LED: world + anti-aliasing =====
+    // ===== Tuỳ chọn render: lưới / tô liền / khử răng =====
     private bool _showGrid;
     public bool ShowGrid
     {
@@ -336,7 +336,7 @@ public sealed class EditorSession
     {
         if (LedPickClip != null)
         {
-            LedPickClip.FxParams["leds"] = BorderLedFx.FormatLeds(_ledPick);
+            LedPickClip.FxParams[BorderLedFx.LedsKey] = BorderLedFx.FormatLeds(_ledPick);
             LedPickClip = null;
             LedPickModeChanged?.Invoke();
             RefreshPlayback(); // cập nhật preview theo tham số mới
