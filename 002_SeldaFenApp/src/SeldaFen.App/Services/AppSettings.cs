@@ -35,17 +35,17 @@ public static class AppSettings
             isUserChoice = true;
             return saved;
         }
-        var samefolder = AppContext.BaseDirectory;
-        var deployed = Path.Combine(samefolder, "EFX");
+        var exeDir = AppContext.BaseDirectory;
+        var deployed = Path.Combine(exeDir, "EFX");
         if (Directory.Exists(deployed)) return deployed;
-        var sourceRepo = Path.GetDirectoryName(samefolder.TrimEnd(
+        var exeParent = Path.GetDirectoryName(exeDir.TrimEnd(
             Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
-        if (!string.IsNullOrEmpty(sourceRepo))
+        if (!string.IsNullOrEmpty(exeParent))
         {
-            var dev = Path.Combine(sourceRepo, "EFX");
+            var dev = Path.Combine(exeParent, "EFX");
             if (Directory.Exists(dev)) return dev;
         }
-        return Directory.Exists(samefolder) ? samefolder : null!;
+        return Directory.Exists(exeDir) ? exeDir : null!;
     }
 
     public static bool RoundLeds
