@@ -185,11 +185,11 @@ public static class BorderLedFx
 		for (int i = 0; i < n; i++)
 		{
 			double u = (neg ? (n - 1 - i) : i) / (double)n;
-			(bool on, bool head)S = PatternMath.IsLit(pattern, u, cycle, hl);
-			if (!S.on)
+			(bool on, bool head) lit = PatternMath.IsLit(pattern, u, cycle, hl);
+			if (!lit.on)
 				continue;
 			Color cc;
-			if (S.head)
+			if (lit.head)
 				cc = fill.GetPalette("head").Resolve(head, slot); // phần đầu — dùng lựa chọn màu riêng
 			else if (rainbow)
 			{
