@@ -14,13 +14,13 @@ public readonly struct ColorSel : IEquatable<ColorSel>
     public ColorSel(ColorSelKind kind, int row, int col = 0)
     {
         Kind = kind;
-        Row = Math.Clamp(row, 0, 3);
-        Col = Math.Clamp(col, 0, 7);
+        Row = Math.Clamp(row, 0, ColorPalette.Rows - 1);
+        Col = Math.Clamp(col, 0, ColorPalette.Cols - 1);
     }
 
     public override string ToString() => Kind switch
     {
-        ColorSelKind.Solid  => $"C{Row * 8 + Col:D2}",
+        ColorSelKind.Solid  => $"C{Row * ColorPalette.Cols + Col:D2}",
         ColorSelKind.Auto   => $"A{Row}",
         ColorSelKind.Random => "R",
         _                   => $"M{Row}",
@@ -34,7 +34,7 @@ public readonly struct ColorSel : IEquatable<ColorSel>
         if (s.Length < 2) return Default;
 
         if (tag == 'C' && int.TryParse(s.AsSpan(1), out var idx) && idx >= 0)
-            return new ColorSel(ColorSelKind.Solid, idx / 8, idx % 8);
+            return new ColorSel(ColorSelKind.Solid, idx / ColorPalette.Cols, idx % ColorPalette.Cols);
 
         var row = s[1] - '0';
         if (tag == 'A') return new ColorSel(ColorSelKind.Auto, row, 0);
