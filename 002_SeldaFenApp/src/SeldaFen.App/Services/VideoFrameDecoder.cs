@@ -79,12 +79,11 @@ public sealed class VideoFrameDecoder : IDisposable
     public EffectFrame? GetFrameAt(TimeSpan position)
     {
         if (_disposed) return null;
-        ImageData image = default;
         try
         {
             lock (Gate)
             {
-                if (!_stream.TryGetFrame(position, out image)) return null;
+                if (!_stream.TryGetFrame(position, out var image)) return null;
                 CopyIn(image);
             }
             _hasFrame = true;

@@ -40,8 +40,7 @@ public sealed class VideoReader : IDisposable
     /// rgba: RGBA gói nguyên, dài = width*height*4.</summary>
     public bool TryGetFrameRgba(TimeSpan position, out byte[] rgba, out Size size)
     {
-        ImageData image = default;
-        if (_file.Video.TryGetFrame(position, out image))
+        if (_file.Video.TryGetFrame(position, out var image))
         {
             rgba = image.Data.ToArray();
             size = image.ImageSize;
