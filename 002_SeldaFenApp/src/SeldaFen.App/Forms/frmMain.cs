@@ -47,7 +47,7 @@ public sealed class frmMain : Form
     private sealed class ItemImageState
     {
         public Size BaseSize; public Padding BaseMargin; public Image? BaseImage;
-        public System.Func<int, Image>? IconProvider; public int IconDpi;
+        public System.Func<int, Image>? IconProvider; public int IconDip;
         public Image? ScaledImage;
     }
 
@@ -821,7 +821,7 @@ public sealed class frmMain : Form
     {
         var state = GetDpiState(item);
         state.IconProvider = provider;
-        state.IconDpi = iconDip;
+        state.IconDip = iconDip;
         state.BaseImage = null;
         ApplyItemImage(item, state);
     }
@@ -829,7 +829,7 @@ public sealed class frmMain : Form
     private void ApplyItemImage(ToolStripItem item, ItemImageState state)
     {
         Image? image = state.IconProvider != null
-            ? state.IconProvider(Dpi.Dp(this, state.IconDpi))
+            ? state.IconProvider(Dpi.Dp(this, state.IconDip))
             : state.BaseImage == null
                 ? null
                 : this.DeviceDpi == 96 ? state.BaseImage : Dpi.ScaleImage(state.BaseImage, Dpi.Factor(this));
