@@ -267,7 +267,7 @@ public sealed class frmMain : Form
         Hide();
         try
         {
-            using var dlg = new frmTrans6((string?)null, "Nạp dữ liệu từ file  —  " + AppVersion.Display)
+            using var dlg = new frmTrans6(null, "Nạp dữ liệu từ file  —  " + AppVersion.Display)
             {
                 Icon = this.Icon,
                 StartPosition = FormStartPosition.CenterScreen,
@@ -281,7 +281,7 @@ public sealed class frmMain : Form
             Activate();
             bool wasPresent = _usbWatcher.IsPresent;
             _usbWatcher.Resume();
-            if (_usbWatcher.IsPresent & wasPresent)
+            if (_usbWatcher.IsPresent && wasPresent)
             {
                 OnUsbPresenceChanged(true);
             }
@@ -1058,7 +1058,7 @@ public sealed class frmMain : Form
         // btnNew
         // 
         _btnNew.DisplayStyle = ToolStripItemDisplayStyle.Image;
-        _btnNew.Image = (Image)ThemeResources.New1;
+        _btnNew.Image = ThemeResources.New1;
         _btnNew.ImageScaling = ToolStripItemImageScaling.None;
         _btnNew.Margin = new Padding(5, 1, 5, 2);
         _btnNew.Name = "btnNew";
@@ -1069,7 +1069,7 @@ public sealed class frmMain : Form
         // btnOpen
         // 
         _btnOpen.DisplayStyle = ToolStripItemDisplayStyle.Image;
-        _btnOpen.Image = (Image)ThemeResources.Open;
+        _btnOpen.Image = ThemeResources.Open;
         _btnOpen.ImageScaling = ToolStripItemImageScaling.None;
         _btnOpen.Margin = new Padding(5, 1, 5, 2);
         _btnOpen.Name = "btnOpen";
@@ -1080,7 +1080,7 @@ public sealed class frmMain : Form
         // btnSave
         // 
         _btnSave.DisplayStyle = ToolStripItemDisplayStyle.Image;
-        _btnSave.Image = (Image)ThemeResources.Save;
+        _btnSave.Image = ThemeResources.Save;
         _btnSave.ImageScaling = ToolStripItemImageScaling.None;
         _btnSave.Margin = new Padding(5, 1, 5, 2);
         _btnSave.Name = "btnSave";
@@ -1091,7 +1091,7 @@ public sealed class frmMain : Form
         // btnSaveAs
         // 
         _btnSaveAs.DisplayStyle = ToolStripItemDisplayStyle.Image;
-        _btnSaveAs.Image = (Image)ThemeResources.Save_as;
+        _btnSaveAs.Image = ThemeResources.Save_as;
         _btnSaveAs.ImageScaling = ToolStripItemImageScaling.None;
         _btnSaveAs.Margin = new Padding(5, 1, 5, 2);
         _btnSaveAs.Name = "btnSaveAs";
@@ -1109,7 +1109,7 @@ public sealed class frmMain : Form
         // btnOpenMap
         // 
         _btnOpenMap.DisplayStyle = ToolStripItemDisplayStyle.Image;
-        _btnOpenMap.Image = (Image)ThemeResources.Map;
+        _btnOpenMap.Image = ThemeResources.Map;
         _btnOpenMap.ImageScaling = ToolStripItemImageScaling.None;
         _btnOpenMap.Margin = new Padding(5, 1, 5, 2);
         _btnOpenMap.Name = "btnOpenMap";
@@ -1128,7 +1128,7 @@ public sealed class frmMain : Form
         // 
         _btnExport.Font = new Font("Segoe UI", 9F, FontStyle.Bold);
         _btnExport.ForeColor = Color.White;
-        _btnExport.Image = (Image)ThemeResources.TfImage;
+        _btnExport.Image = ThemeResources.TfImage;
         _btnExport.Name = "btnExport";
         _btnExport.Size = new Size(81, 30);
         _btnExport.Text = "Xuất File";
