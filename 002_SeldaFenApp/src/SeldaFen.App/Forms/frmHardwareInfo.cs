@@ -66,46 +66,46 @@ public sealed class frmHardwareInfo : Form
         _grpSd.Visible = _sdAvailable && _sdExpanded;
         _btnToggleSd.Text = (_sdExpanded ? "▼  " : "►  ") + "Thông tin thẻ nhớ";
 
-        int num = _info.Bottom + Dpi.Dp(this, 10);
+        int top = _info.Bottom + Dpi.Dp(this, 10);
 
         _lblOnline.Visible = _hasNewFirmware;
         if (_hasNewFirmware)
         {
-            _lblOnline.Top = num;
-            num = _lblOnline.Bottom + Dpi.Dp(this, 6);
+            _lblOnline.Top = top;
+            top = _lblOnline.Bottom + Dpi.Dp(this, 6);
         }
 
         if (_sdAvailable)
         {
-            _btnToggleSd.Top = num;
-            num = _btnToggleSd.Bottom + Dpi.Dp(this, 6);
+            _btnToggleSd.Top = top;
+            top = _btnToggleSd.Bottom + Dpi.Dp(this, 6);
             if (_sdExpanded)
             {
-                _grpSd.Top = num;
-                num = _grpSd.Bottom + Dpi.Dp(this, 10);
+                _grpSd.Top = top;
+                top = _grpSd.Bottom + Dpi.Dp(this, 10);
             }
         }
 
         RefreshUpdateButton();
 
-        _btnUpdate.Top = num;
-        int num2 = (_btnUpdate.Visible ? (_btnUpdate.Bottom + Dpi.Dp(this, 10)) : num);
-        base.ClientSize = new Size(Dpi.Dp(this, 480), num2);
+        _btnUpdate.Top = top;
+        int height = (_btnUpdate.Visible ? (_btnUpdate.Bottom + Dpi.Dp(this, 10)) : top);
+        base.ClientSize = new Size(Dpi.Dp(this, 480), height);
     }
 
     private void RefreshUpdateButton()
     {
-        bool flag = _filePickMode || _latestFirmware == null;
+        bool picksFile = _filePickMode || _latestFirmware == null;
         _btnUpdate.Visible = _btnUpdate.Enabled && (_latestFirmware != null || _offerManualUpdate || _filePickMode);
         _btnUpdate.Text = (_filePickMode ? "Chọn file…" : "Update…");
-        _btnUpdate.BackColor = (flag ? Color.FromArgb(40, 110, 200) : Color.FromArgb(30, 130, 70));
+        _btnUpdate.BackColor = (picksFile ? Color.FromArgb(40, 110, 200) : Color.FromArgb(30, 130, 70));
     }
 
-    private void SetFilePickMode(bool flag)
+    private void SetFilePickMode(bool enabled)
     {
-        if (_filePickMode != flag)
+        if (_filePickMode != enabled)
         {
-            _filePickMode = flag;
+            _filePickMode = enabled;
             RelayoutControls();
         }
     }
@@ -224,7 +224,7 @@ public sealed class frmHardwareInfo : Form
 
     private void FlashFirmwareImage(byte[] bytes, string path, bool confirm)
     {
-        string text = SeldaFenUsbLink.ExtractFirmwareHwCode(bytes);
+        string fileHw = SeldaFenUsbLink.ExtractFirmwareHwCode(bytes);
         string boardHw = "";
         try
         {
@@ -245,36 +245,36 @@ public sealed class frmHardwareInfo : Form
             }
         }
 
-        if (!string.IsNullOrEmpty(boardHw) && !string.Equals(text, boardHw, StringComparison.Ordinal))
+        if (!string.IsNullOrEmpty(boardHw) && !string.Equals(fileHw, boardHw, StringComparison.Ordinal))
         {
-            string text2 = (string.IsNullOrEmpty(text) ? "không nhúng mã phần cứng" : "dành cho \"" + text + "\"");
-            MessageBox.Show(this, $"Mạch hiện tại là \"{boardHw}\" nhưng firmware {text2}.\n" + "Đã HỦY để tránh nạp nhầm firmware.", "Update", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+            string fileHwText = (string.IsNullOrEmpty(fileHw) ? "không nhúng mã phần cứng" : "dành cho \"" + fileHw + "\"");
+            MessageBox.Show(this, $"Mạch hiện tại là \"{boardHw}\" nhưng firmware {fileHwText}.\n" + "Đã HỦY để tránh nạp nhầm firmware.", "Update", MessageBoxButtons.OK, MessageBoxIcon.Hand);
             return;
         }
 
         FileInfo fileInfo = new FileInfo(path);
-        int num = (bytes.Length + 256 - 1) / 256;
+        int pages = (bytes.Length + 256 - 1) / 256;
         if (confirm)
         {
-            string message = $"Tên file:\t{fileInfo.Name}\n" + $"Thư mục:\t{fileInfo.DirectoryName}\n" + $"Kích thước:\t{bytes.Length:N0} byte ({(double)bytes.Length / 1024.0:0.0} KB, {num} trang)\n" + $"Sửa đổi:\t{fileInfo.LastWriteTime:yyyy-MM-dd HH:mm:ss}\n" + $"HW firmware:\t{(string.IsNullOrEmpty(text) ? "(không nhúng)" : text)}\n" + $"HW mạch:\t{(string.IsNullOrEmpty(boardHw) ? "(chưa đọc được)" : boardHw)}\n\n" + "Bắt đầu nạp firmware này vào mạch?";
+            string message = $"Tên file:\t{fileInfo.Name}\n" + $"Thư mục:\t{fileInfo.DirectoryName}\n" + $"Kích thước:\t{bytes.Length:N0} byte ({(double)bytes.Length / 1024.0:0.0} KB, {pages} trang)\n" + $"Sửa đổi:\t{fileInfo.LastWriteTime:yyyy-MM-dd HH:mm:ss}\n" + $"HW firmware:\t{(string.IsNullOrEmpty(fileHw) ? "(không nhúng)" : fileHw)}\n" + $"HW mạch:\t{(string.IsNullOrEmpty(boardHw) ? "(chưa đọc được)" : boardHw)}\n\n" + "Bắt đầu nạp firmware này vào mạch?";
             if (MessageBox.Show(this, message, "Xác nhận cập nhật firmware", MessageBoxButtons.OKCancel, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.OK)
             {
                 return;
             }
         }
 
-        (bool, bool, Exception) obj = frmProgress.Run(this, "Cập nhật firmware", delegate (Action<int, string> progress, CancellationToken _)
+        (bool, bool, Exception) obj = frmProgress.Run(this, "Cập nhật firmware", delegate (Action<int, string> progress, CancellationToken cancel)
         {
             try
             {
                 progress(0, "Vào chế độ bootloader…");
-                EnsureBootloader(_, progress);
+                EnsureBootloader(cancel, progress);
                 progress(8, $"Đang nạp 0/{bytes.Length} byte…");
                 _link.FlashFirmware(bytes, delegate (int done)
                 {
-                    _.ThrowIfCancellationRequested();
-                    int num2 = 8 + (int)((long)done * 88L / Math.Max(1, bytes.Length));
-                    progress(Math.Min(96, num2), $"Đang nạp {Math.Min(done, bytes.Length)}/{bytes.Length} byte…");
+                    cancel.ThrowIfCancellationRequested();
+                    int percent = 8 + (int)((long)done * 88L / Math.Max(1, bytes.Length));
+                    progress(Math.Min(96, percent), $"Đang nạp {Math.Min(done, bytes.Length)}/{bytes.Length} byte…");
                 });
                 progress(98, "Khởi động lại chương trình chính…");
                 _link.RunApp(2000);
@@ -441,22 +441,22 @@ public sealed class frmHardwareInfo : Form
             return;
         }
 
-        string text = (_deviceInfo!.Value.IsBootloader ? "(bootloader – chưa có chương trình chính)" : _deviceInfo.Value.FwVersionText);
-        string text2 = (string.IsNullOrWhiteSpace(latestFirmware.ReleaseNotes) ? "" : ("\n\nNội dung cập nhật:\n" + Truncate(latestFirmware.ReleaseNotes!.Trim(), 700)));
-        string message = $"Có firmware mới cho mạch \"{latestFirmware.HardwareCode}\".\n\n" + $"Đang chạy:\t{text}\n" + $"Bản mới:\t\t{latestFirmware.Display}\n" + $"Phát hành:\t{latestFirmware.ReleaseDate.ToLocalTime():dd/MM/yyyy}\n" + $"Kích thước:\t{latestFirmware.File.SizeBytes:N0} byte" + text2 + "\n\n(Không rút cáp USB trong lúc cập nhật.)";
+        string runningVersion = (_deviceInfo!.Value.IsBootloader ? "(bootloader – chưa có chương trình chính)" : _deviceInfo.Value.FwVersionText);
+        string releaseNotes = (string.IsNullOrWhiteSpace(latestFirmware.ReleaseNotes) ? "" : ("\n\nNội dung cập nhật:\n" + Truncate(latestFirmware.ReleaseNotes!.Trim(), 700)));
+        string message = $"Có firmware mới cho mạch \"{latestFirmware.HardwareCode}\".\n\n" + $"Đang chạy:\t{runningVersion}\n" + $"Bản mới:\t\t{latestFirmware.Display}\n" + $"Phát hành:\t{latestFirmware.ReleaseDate.ToLocalTime():dd/MM/yyyy}\n" + $"Kích thước:\t{latestFirmware.File.SizeBytes:N0} byte" + releaseNotes + "\n\n(Không rút cáp USB trong lúc cập nhật.)";
         if (MessageBox.Show(this, message, "Cập nhật firmware", MessageBoxButtons.OKCancel, MessageBoxIcon.Question, MessageBoxDefaultButton.Button2) != DialogResult.OK)
         {
             return;
         }
 
         string? downloadedPath = null;
-        (bool, bool, Exception) obj = frmProgress.Run(this, "Tải firmware", delegate (Action<int, string> progress, CancellationToken _)
+        (bool, bool, Exception) obj = frmProgress.Run(this, "Tải firmware", delegate (Action<int, string> progress, CancellationToken cancel)
         {
             progress(0, "Đang tải " + latestFirmware.File.FileName + "…");
             downloadedPath = FirmwareUpdateClient.DownloadAsync(latestFirmware, delegate (long got, long total)
             {
                 progress((int)(got * 100 / Math.Max(1L, total)), $"Đang tải {got / 1024:N0} / {total / 1024:N0} KB…");
-            }, _).GetAwaiter().GetResult();
+            }, cancel).GetAwaiter().GetResult();
             progress(100, "Đã tải xong, mã kiểm tra SHA-256 khớp.");
         });
         bool item = obj.Item1;
@@ -528,8 +528,8 @@ public sealed class frmHardwareInfo : Form
         }
 
         progress(3, "Đợi thiết bị khởi động lại vào bootloader…");
-        int num = Environment.TickCount + 2000;
-        while (Environment.TickCount < num)
+        int deadline = Environment.TickCount + 2000;
+        while (Environment.TickCount < deadline)
         {
             cancel.ThrowIfCancellationRequested();
             Thread.Sleep(400);
@@ -685,7 +685,7 @@ public sealed class frmHardwareInfo : Form
     {
         if (e.KeyCode == Keys.ShiftKey)
         {
-            SetFilePickMode(flag: true);
+            SetFilePickMode(enabled: true);
         }
     }
 
@@ -693,13 +693,13 @@ public sealed class frmHardwareInfo : Form
     {
         if (e.KeyCode == Keys.ShiftKey)
         {
-            SetFilePickMode(flag: false);
+            SetFilePickMode(enabled: false);
         }
     }
 
     private void Form_Deactivate(object? sender, EventArgs e)
     {
-        SetFilePickMode(flag: false);
+        SetFilePickMode(enabled: false);
     }
 
     private void Form_FormClosed(object? sender, FormClosedEventArgs e)
