@@ -253,7 +253,7 @@ public sealed class frmHardwareInfo : Form
         }
 
         FileInfo fileInfo = new FileInfo(path);
-        int pages = (bytes.Length + 256 - 1) / 256;
+        int pages = (bytes.Length + SeldaFenUsbLink.FlashWriteChunk - 1) / SeldaFenUsbLink.FlashWriteChunk;
         if (confirm)
         {
             string message = $"Tên file:\t{fileInfo.Name}\n" + $"Thư mục:\t{fileInfo.DirectoryName}\n" + $"Kích thước:\t{bytes.Length:N0} byte ({(double)bytes.Length / 1024.0:0.0} KB, {pages} trang)\n" + $"Sửa đổi:\t{fileInfo.LastWriteTime:yyyy-MM-dd HH:mm:ss}\n" + $"HW firmware:\t{(string.IsNullOrEmpty(fileHw) ? "(không nhúng)" : fileHw)}\n" + $"HW mạch:\t{(string.IsNullOrEmpty(boardHw) ? "(chưa đọc được)" : boardHw)}\n\n" + "Bắt đầu nạp firmware này vào mạch?";
@@ -263,7 +263,7 @@ public sealed class frmHardwareInfo : Form
             }
         }
 
-        (bool, bool, Exception) obj = frmProgress.Run(this, "Cập nhật firmware", delegate (Action<int, string> progress, CancellationToken cancel)
+        var (ok, cancelled, error) = frmProgress.Run(this, "Cập nhật firmware", delegate (Action<int, string> progress, CancellationToken cancel)
         {
             try
             {
@@ -291,16 +291,13 @@ public sealed class frmHardwareInfo : Form
                 }
             }
         });
-        bool item = obj.Item1;
-        bool item2 = obj.Item2;
-        Exception item3 = obj.Item3;
-        if (item2)
+        if (cancelled)
         {
             MessageBox.Show(this, "Đã huỷ. Thiết bị có thể vẫn đang ở bootloader — bấm Update để nạp lại.", "Update", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
         }
-        else if (!item)
+        else if (!ok)
         {
-            MessageBox.Show(this, "Nạp firmware lỗi:\n" + item3?.Message, "Update", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+            MessageBox.Show(this, "Nạp firmware lỗi:\n" + error?.Message, "Update", MessageBoxButtons.OK, MessageBoxIcon.Hand);
         }
         else
         {
@@ -385,8 +382,8 @@ public sealed class frmHardwareInfo : Form
         _offerManualUpdate = string.IsNullOrWhiteSpace(info.HwCode);
         if (!_offerManualUpdate)
         {
-            CancellationTokenSource cancellationTokenSource = (_onlineCheckCts = new CancellationTokenSource());
-            CheckLatestFirmwareAsync(info, cancellationTokenSource.Token);
+            _onlineCheckCts = new CancellationTokenSource();
+            CheckLatestFirmwareAsync(info, _onlineCheckCts.Token);
         }
     }
 
@@ -450,7 +447,7 @@ public sealed class frmHardwareInfo : Form
         }
 
         string? downloadedPath = null;
-        (bool, bool, Exception) obj = frmProgress.Run(this, "Tải firmware", delegate (Action<int, string> progress, CancellationToken cancel)
+        var (ok, cancelled, error) = frmProgress.Run(this, "Tải firmware", delegate (Action<int, string> progress, CancellationToken cancel)
         {
             progress(0, "Đang tải " + latestFirmware.File.FileName + "…");
             downloadedPath = FirmwareUpdateClient.DownloadAsync(latestFirmware, delegate (long got, long total)
@@ -459,17 +456,14 @@ public sealed class frmHardwareInfo : Form
             }, cancel).GetAwaiter().GetResult();
             progress(100, "Đã tải xong, mã kiểm tra SHA-256 khớp.");
         });
-        bool item = obj.Item1;
-        bool item2 = obj.Item2;
-        Exception? item3 = obj.Item3;
-        if (item2)
+        if (cancelled)
         {
             return;
         }
 
-        if (!item || downloadedPath == null)
+        if (!ok || downloadedPath == null)
         {
-            MessageBox.Show(this, "Không tải được firmware từ máy chủ:\n" + item3?.Message, "Cập nhật firmware", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+            MessageBox.Show(this, "Không tải được firmware từ máy chủ:\n" + error?.Message, "Cập nhật firmware", MessageBoxButtons.OK, MessageBoxIcon.Hand);
             return;
         }
 
