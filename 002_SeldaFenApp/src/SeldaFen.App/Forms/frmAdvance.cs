@@ -38,7 +38,7 @@ namespace SeldaFen.App.Forms
         private Panel _canvas = null!;
         private MacScrollBar _vBar = null!;
         private readonly int _total;
-        private readonly List<BoardRow> _cur = new();
+        private readonly List<BoardRow> _boardRows = new();
         private readonly List<BoardSplit> _boards = new();
 
         private IContainer? components;
@@ -117,7 +117,7 @@ namespace SeldaFen.App.Forms
             return false;
         }
 
-        private int Unassigned() => Math.Max(0, _total - _cur.Sum(r => r.CountBox.Value));
+        private int Unassigned() => Math.Max(0, _total - _boardRows.Sum(r => r.CountBox.Value));
 
         private void AddBoard_Click(object? sender, EventArgs e)
         {
@@ -134,28 +134,28 @@ namespace SeldaFen.App.Forms
             var stripe = new PortStripe { Location = Dpi.DpPoint(this, 112, 4) };
             var del = new Button { Text = "✕", Width = Dpi.Dp(this, 26), Height = Dpi.Dp(this, 26), Location = new Point(Dpi.Dp(this, 112) + stripe.Width + Dpi.Dp(this, 6), Dpi.Dp(this, 3)) };
             StyleSmall(del);
-            var row2 = new BoardRow { Caption = tag, CountBox = count, Stripe = stripe, RemoveButton = del, RowPanel = row };
-            del.Click += (_, _) => { if (_cur.Count <= 1) return; _rows.Controls.Remove(row); _cur.Remove(row2); UpdateAllocation(); row.Dispose(); tag.Font.Dispose(); };
+            var boardRow = new BoardRow { Caption = tag, CountBox = count, Stripe = stripe, RemoveButton = del, RowPanel = row };
+            del.Click += (_, _) => { if (_boardRows.Count <= 1) return; _rows.Controls.Remove(row); _boardRows.Remove(boardRow); UpdateAllocation(); row.Dispose(); tag.Font.Dispose(); };
             row.Controls.Add(tag); row.Controls.Add(count); row.Controls.Add(stripe); row.Controls.Add(del);
             row.Width = del.Right + Dpi.Dp(this, 4);
             _rows.Controls.Add(row);
-            _cur.Add(row2);
+            _boardRows.Add(boardRow);
         }
 
         private void UpdateAllocation()
         {
             // Renumber the rows and give each stripe its consecutive port range.
-            int c = 1;
-            for (int i = 0; i < _cur.Count; i++)
+            int firstPort = 1;
+            for (int i = 0; i < _boardRows.Count; i++)
             {
-                var row = _cur[i];
+                var row = _boardRows[i];
                 row.Caption.Text = $"M{i + 1}";
-                row.Stripe.Start = c;
+                row.Stripe.Start = firstPort;
                 row.Stripe.Count = row.CountBox.Value;
-                c += row.CountBox.Value;
+                firstPort += row.CountBox.Value;
             }
             // Color tally (green exact / yellow unallocated / red over) + Export availability.
-            int alloc = _cur.Sum(r => r.CountBox.Value);
+            int alloc = _boardRows.Sum(r => r.CountBox.Value);
             int left = _total - alloc;
             _tally.Text = left == 0 ? $"{alloc}/{_total} Cổng" : left > 0 ? $"{alloc}/{_total} Cổng — ({left})" : $"{alloc}/{_total} Cổng — ({-left})";
             _tally.ForeColor = left == 0 ? Color.FromArgb(120, 220, 120) : left < 0 ? Color.FromArgb(235, 120, 120) : Color.FromArgb(240, 200, 90);
@@ -166,14 +166,14 @@ namespace SeldaFen.App.Forms
 
         private void Ok_Click(object? sender, EventArgs e)
         {
-            if (_cur.Sum(r => r.CountBox.Value) > _total)
+            if (_boardRows.Sum(r => r.CountBox.Value) > _total)
             {
                 MessageBox.Show(this, $"Số cổng thực tế nhiều hơn số cổng trên MAP ({_total}). Hãy giảm bớt.", "Chia port",
                     MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
             }
             _boards.Clear();
-            for (int i = 0; i < _cur.Count; i++) _boards.Add(new BoardSplit { Name = $"M{i + 1}", PortCount = _cur[i].CountBox.Value });
+            for (int i = 0; i < _boardRows.Count; i++) _boards.Add(new BoardSplit { Name = $"M{i + 1}", PortCount = _boardRows[i].CountBox.Value });
             DialogResult = DialogResult.OK; Close();
         }
 
