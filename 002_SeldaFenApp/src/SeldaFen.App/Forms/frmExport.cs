@@ -32,8 +32,8 @@ namespace SeldaFen.App.Forms
         private ExportMode _Target = ExportMode.SingleFile;
 
         private ContextMenuStrip? ddmTarget;
-        private ToolStripMenuItem? mniSdCard;
-        private ToolStripMenuItem? mniMcu;
+        private ToolStripMenuItem? mniSingleFile;
+        private ToolStripMenuItem? mniAdvanced;
 
         private const int HT_CAPTION = 0x0002;
         private const int WM_NCLBUTTONDOWN = 0x00A1;
@@ -329,17 +329,17 @@ namespace SeldaFen.App.Forms
         {
             Color iconColor = Color.FromArgb(60, 60, 60);
 
-            mniSdCard = new ToolStripMenuItem("Xuất tất cả ra 1 file")
+            mniSingleFile = new ToolStripMenuItem("Xuất tất cả ra 1 file")
             {
                 Image = Tint(ThemeResources.Save, iconColor),
             };
-            mniSdCard.Click += (_, _) => SetTarget(ExportMode.SingleFile, true);
+            mniSingleFile.Click += (_, _) => SetTarget(ExportMode.SingleFile, true);
 
-            mniMcu = new ToolStripMenuItem("Advanced…")
+            mniAdvanced = new ToolStripMenuItem("Advanced…")
             {
                 Image = Tint(ThemeResources.Map, iconColor),
             };
-            mniMcu.Click += (_, _) => SetTarget(ExportMode.Advanced, true);
+            mniAdvanced.Click += (_, _) => SetTarget(ExportMode.Advanced, true);
 
             ddmTarget = new ContextMenuStrip
             {
@@ -347,8 +347,8 @@ namespace SeldaFen.App.Forms
                 ImageScalingSize = Dpi.DpSize(this, 16, 16),
                 RenderMode = ToolStripRenderMode.Professional
             };
-            ddmTarget.Items.Add(mniSdCard);
-            ddmTarget.Items.Add(mniMcu);
+            ddmTarget.Items.Add(mniSingleFile);
+            ddmTarget.Items.Add(mniAdvanced);
             btnFile.DropDownMenu = ddmTarget;
 
             // Xuất 1 file là mặc định; dropdown là chỗ duy nhất để đổi đích.
@@ -398,8 +398,8 @@ namespace SeldaFen.App.Forms
         /// </summary>
         private void UpdateTargetMenu()
         {
-            if (mniSdCard != null) mniSdCard.Checked = _Target == ExportMode.SingleFile;
-            if (mniMcu != null) mniMcu.Checked = _Target == ExportMode.Advanced;
+            if (mniSingleFile != null) mniSingleFile.Checked = _Target == ExportMode.SingleFile;
+            if (mniAdvanced != null) mniAdvanced.Checked = _Target == ExportMode.Advanced;
         }
 
         #endregion
