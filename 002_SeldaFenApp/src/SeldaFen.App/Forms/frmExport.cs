@@ -430,7 +430,7 @@ namespace SeldaFen.App.Forms
         /// </summary>
         private void ExportSingleFile()
         {
-            if (!TryBuildPlaylistScenes(out _))
+            if (!TryCountMappedScenes(out _))
             {
                 return;
             }
@@ -460,7 +460,7 @@ namespace SeldaFen.App.Forms
         /// </summary>
         private void ExportAdvanced()
         {
-            if (!TryBuildPlaylistScenes(out _))
+            if (!TryCountMappedScenes(out _))
             {
                 return;
             }
@@ -518,7 +518,7 @@ namespace SeldaFen.App.Forms
         /// </summary>
         private void StartFlash()
         {
-            if (!TryBuildPlaylistScenes(out _))
+            if (!TryCountMappedScenes(out _))
             {
                 return;
             }
@@ -534,7 +534,7 @@ namespace SeldaFen.App.Forms
         /// Đếm các hoạt cảnh đã gắn file MAP, báo nếu chưa có.
         /// </summary>
         /// <returns>True nếu có ít nhất một hoạt cảnh dùng được.</returns>
-        private bool TryBuildPlaylistScenes(out int active)
+        private bool TryCountMappedScenes(out int active)
         {
             active = _Session.Scenes.Count(s => !string.IsNullOrEmpty(s.MapPath));
 
