@@ -291,7 +291,7 @@ namespace SeldaFen.App.Forms
                 PerPortColorOrder = AppSettings.ExportPerPortOrder,
                 UniformColorOrder = ColorOrders.All[
                     Math.Clamp(AppSettings.ExportUniformOrder, 0, ColorOrders.All.Count - 1)],
-                Brightness = Math.Clamp(AppSettings.ExportBrightness, 10, 100),
+                Brightness = Math.Clamp(AppSettings.ExportBrightness, frmExportSettings.BrightMin, frmExportSettings.BrightMax),
                 BrightnessInData = AppSettings.ExportBrightnessInData,
                 BoardIndex = AppSettings.BoardIndex,
             };
@@ -969,7 +969,7 @@ namespace SeldaFen.App.Forms
             //
             _progress.Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right;
             _progress.BorderColor = Color.DarkGray;
-            _progress.FillColor = Color.FromArgb(0, 122, 204);
+            _progress.FillColor = AccentColor;
             _progress.ForeColor = Color.Gainsboro;
             _progress.Location = new Point(27, 68);
             _progress.Maximum = 100;
@@ -997,7 +997,7 @@ namespace SeldaFen.App.Forms
             // btnFile
             //
             btnFile.Anchor = AnchorStyles.Top | AnchorStyles.Right;
-            btnFile.DropDownHoverColor = Color.FromArgb(0, 122, 204);
+            btnFile.DropDownHoverColor = AccentColor;
             btnFile.DropDownHoverWidth = 12;
             btnFile.DropDownMenu = null;
             btnFile.DropDownWidth = 16;

@@ -128,7 +128,7 @@ public sealed class frmExportSettings : Form
         // 
         _tbSpeed.AccessibleName = "Tốc độ chạy";
         _tbSpeed.Caption = "Tốc độ";
-        _tbSpeed.DefaultValue = 100;
+        _tbSpeed.DefaultValue = SpeedNormal;
         _tbSpeed.Glyph = "\uE916";
         _tbSpeed.Location = new Point(18, 82);
         _tbSpeed.Maximum = SpeedMax;
@@ -137,7 +137,7 @@ public sealed class frmExportSettings : Form
         _tbSpeed.Size = new Size(262, 44);
         _tbSpeed.Suffix = "%";
         _tbSpeed.TabIndex = 3;
-        _tbSpeed.Value = 100;
+        _tbSpeed.Value = SpeedNormal;
         _tbSpeed.WheelStep = 5;
         // 
         // _tbBrightness
