@@ -40,7 +40,7 @@ public sealed class frmExportSettings : Form
     }
 
     private IContainer components = null!;
-    private CheckBox _perPort = null!;
+    private CheckBox _useUniformOrder = null!;
     private MobileDropdown _uniformOrder = null!;
     private MobileSlider _tbSpeed = null!;
     private MobileSlider _tbBrightness = null!;
@@ -53,10 +53,10 @@ public sealed class frmExportSettings : Form
     {
         InitializeComponent();
         Dpi.ScaleDesigned(this);
-        _perPort.AutoSize = true; _chkBrightInData.AutoSize = true;   // tự dãn — tránh chữ cụt/đè
+        _useUniformOrder.AutoSize = true; _chkBrightInData.AutoSize = true;   // tự dãn — tránh chữ cụt/đè
         _uniformOrder.Items.Clear();
         foreach (var c in ColorOrders.All) _uniformOrder.Items.Add(c.ToString().ToUpperInvariant());
-        _perPort.CheckedChanged += (_, __) => UpdateUniformEnabled();
+        _useUniformOrder.CheckedChanged += (_, __) => UpdateUniformEnabled();
         _btnOk.Click += btnOk_Click;
         LoadValues();
     }
@@ -64,8 +64,8 @@ public sealed class frmExportSettings : Form
     /// <summary>Nạp giá trị hiện tại từ settings.</summary>
     private void LoadValues()
     {
-        _perPort.Checked = !AppSettings.ExportPerPortOrder;
-        _uniformOrder.Enabled = _perPort.Checked;
+        _useUniformOrder.Checked = !AppSettings.ExportPerPortOrder;
+        _uniformOrder.Enabled = _useUniformOrder.Checked;
         if (_uniformOrder.Items.Count > 0)
         {
             _uniformOrder.SelectedIndex = Math.Clamp(AppSettings.ExportUniformOrder, 0, _uniformOrder.Items.Count - 1);
@@ -77,7 +77,7 @@ public sealed class frmExportSettings : Form
 
     private void Save()
     {
-        AppSettings.ExportPerPortOrder = !_perPort.Checked;
+        AppSettings.ExportPerPortOrder = !_useUniformOrder.Checked;
         AppSettings.ExportUniformOrder = Math.Max(0, _uniformOrder.SelectedIndex);
         AppSettings.ExportSpeed = _tbSpeed.Value;
         AppSettings.ExportBrightness = _tbBrightness.Value;
@@ -87,7 +87,7 @@ public sealed class frmExportSettings : Form
     private void InitializeComponent()
     {
         components = new Container();
-        _perPort = new CheckBox();
+        _useUniformOrder = new CheckBox();
         _uniformOrder = new MobileDropdown();
         _tbSpeed = new MobileSlider();
         _tbBrightness = new MobileSlider();
@@ -97,16 +97,16 @@ public sealed class frmExportSettings : Form
         _tip = new ToolTip(components);
         SuspendLayout();
         // 
-        // _perPort
+        // _useUniformOrder
         // 
-        _perPort.Cursor = Cursors.Hand;
-        _perPort.Location = new Point(18, 18);
-        _perPort.Name = "_perPort";
-        _perPort.Size = new Size(102, 22);
-        _perPort.TabIndex = 0;
-        _perPort.Text = "Thứ tự màu";
-        _perPort.UseVisualStyleBackColor = false;
-        _tip.SetToolTip(_perPort, "Bật: dùng MỘT thứ tự màu cho mọi port. Tắt: mỗi port theo thứ tự màu trong MAP.");
+        _useUniformOrder.Cursor = Cursors.Hand;
+        _useUniformOrder.Location = new Point(18, 18);
+        _useUniformOrder.Name = "_perPort";
+        _useUniformOrder.Size = new Size(102, 22);
+        _useUniformOrder.TabIndex = 0;
+        _useUniformOrder.Text = "Thứ tự màu";
+        _useUniformOrder.UseVisualStyleBackColor = false;
+        _tip.SetToolTip(_useUniformOrder, "Bật: dùng MỘT thứ tự màu cho mọi port. Tắt: mỗi port theo thứ tự màu trong MAP.");
         // 
         // _uniformOrder
         // 
@@ -209,7 +209,7 @@ public sealed class frmExportSettings : Form
         Controls.Add(_tbBrightness);
         Controls.Add(_tbSpeed);
         Controls.Add(_uniformOrder);
-        Controls.Add(_perPort);
+        Controls.Add(_useUniformOrder);
         FormBorderStyle = FormBorderStyle.FixedDialog;
         MaximizeBox = false;
         MinimizeBox = false;
@@ -221,7 +221,7 @@ public sealed class frmExportSettings : Form
         ResumeLayout(false);
     }
 
-    private void UpdateUniformEnabled() => _uniformOrder.Enabled = _perPort.Checked;
+    private void UpdateUniformEnabled() => _uniformOrder.Enabled = _useUniformOrder.Checked;
 
     private void btnOk_Click(object? sender, EventArgs e)
     {
