@@ -9,7 +9,7 @@ namespace SeldaFen.App.Forms;
 
 public sealed class PortEditorForm : Form
 {
-    private readonly Number _port;
+    private readonly DarkNumericBox _port;
     private readonly MobileDropdown _type;
     private readonly MobileDropdown _order;
     private static readonly Color Back = Color.FromArgb(28, 28, 30);
@@ -31,7 +31,7 @@ public sealed class PortEditorForm : Form
         KeyPreview = true;
         KeyDown += (_, e) => { if (e.KeyCode == Keys.Escape) { DialogResult = DialogResult.Cancel; Close(); } };
         Controls.Add(TitleBar());
-        _port = new Number { Bounds = Dpi.DpRect(this, 118, 50, 86, 24), Minimum = 1, Maximum = 99999, Increment = 1, Value = Math.Clamp(portId, 1, 99999) };
+        _port = new DarkNumericBox { Bounds = Dpi.DpRect(this, 118, 50, 86, 24), Minimum = 1, Maximum = 99999, Increment = 1, Value = Math.Clamp(portId, 1, 99999) };
         _type = new MobileDropdown { Bounds = Dpi.DpRect(this, 118, 81, 104, 26) };
         foreach (var item in TypeValues) _type.Items.Add(item.ToString());
         _type.SelectedIndex = Math.Max(0, Array.IndexOf(TypeValues, ledType));
