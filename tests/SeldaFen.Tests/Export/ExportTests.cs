@@ -146,7 +146,7 @@ public sealed class ExportTests : IDisposable
             {
                 dlg.Show();
                 T Get<T>(string name) where T : Control => (T)dlg.Controls.Find(name, true).Single();
-                Get<CheckBox>("_perPort").Checked = true;                       // một thứ tự chung
+                Get<CheckBox>("_useUniformOrder").Checked = true;                       // một thứ tự chung
                 Get<MobileDropdown>("_uniformOrder").SelectedIndex = 5;         // BGR
                 Get<MobileSlider>("tbSpeed").Value = 200;
                 Get<MobileSlider>("tbBrightness").Value = 50;

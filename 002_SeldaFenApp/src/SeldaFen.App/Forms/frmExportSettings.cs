@@ -101,7 +101,7 @@ public sealed class frmExportSettings : Form
         // 
         _useUniformOrder.Cursor = Cursors.Hand;
         _useUniformOrder.Location = new Point(18, 18);
-        _useUniformOrder.Name = "_perPort";
+        _useUniformOrder.Name = "_useUniformOrder";
         _useUniformOrder.Size = new Size(102, 22);
         _useUniformOrder.TabIndex = 0;
         _useUniformOrder.Text = "Thứ tự màu";
