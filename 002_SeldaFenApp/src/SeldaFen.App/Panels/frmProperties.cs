@@ -22,12 +22,12 @@ namespace SeldaFen.App.Panels
         private const int WmSetRedraw = 11;
         private const int MinFieldWidthDp = 90;
 
-        private static readonly ColorSel White = new(ColorSelKind.Auto, 0, 0);
+        private static readonly ColorSel DefaultTint = new(ColorSelKind.Auto, 0, 0);
 
         private PanelTarget mode;
         private EffectClip? effectClip;
         private Scene? sceneTarget;
-        private EffectLayer? layerGroup;
+        private EffectLayer? layerTarget;
         private DarkSlider? layerRotationSlider;
         private DarkSlider? layerWidthSlider;
         private DarkSlider? layerHeightSlider;
@@ -69,7 +69,7 @@ namespace SeldaFen.App.Panels
         /// <summary>Chọn một hiệu ứng → mở bảng Properties của nó.</summary>
         private void OnEffectClipSelected(EffectClip? clip) => RunOnPanel(() => ShowEffectClip(clip));
 
-        private void OnLayerPropertiesRequested(EffectLayer? group) => RunOnPanel(() => ShowEffectLayer(group));
+        private void OnLayerPropertiesRequested(EffectLayer? layer) => RunOnPanel(() => ShowEffectLayer(layer));
 
         private void OnScenePropertiesRequested(Scene? scene) => RunOnPanel(() => ShowScene(scene));
 
@@ -154,9 +154,9 @@ namespace SeldaFen.App.Panels
             ampSpeedSlider = AddSlider("Tốc độ", 10, 400, Math.Clamp(clip.Speed, 10, 400), "%", v => { clip.Speed = v; RefreshAfterClipChange(); });
             AddSlider("Độ sáng", 0, 100, Math.Clamp(clip.Brightness, 0, 100), "%", v => { clip.Brightness = v; RefreshAfterClipChange(); });
             AddSlider("Alpha", 0, 100, Math.Clamp(clip.Alpha, 0, 100), "%", v => { clip.Alpha = v; RefreshAfterClipChange(); });
-            AddSwitch("Phủ màu", clip.TintSel.HasValue, on => { clip.TintSel = on ? White : null; RefreshAfterClipChange(); RefreshEffectClip(clip); });
+            AddSwitch("Phủ màu", clip.TintSel.HasValue, on => { clip.TintSel = on ? DefaultTint : null; RefreshAfterClipChange(); RefreshEffectClip(clip); });
             if (clip.TintSel.HasValue)
-                AddColorRow("Màu phủ", clip.PaletteFor("@tint"), () => clip.TintSel ?? White, sel => { clip.TintSel = sel; RefreshAfterClipChange(); });
+                AddColorRow("Màu phủ", clip.PaletteFor("@tint"), () => clip.TintSel ?? DefaultTint, sel => { clip.TintSel = sel; RefreshAfterClipChange(); });
             if (clip.FxKind != MagicFxKind.None)
             {
                 AddSection("Hiệu ứng");
@@ -173,78 +173,78 @@ namespace SeldaFen.App.Panels
 
         /// <summary>Chọn một layer động → mở Properties:
         /// Transform · Display · Black Key · LEDs của layer.</summary>
-        private void ShowEffectLayer(EffectLayer? group)
+        private void ShowEffectLayer(EffectLayer? layer)
         {
-            if (group == null)
+            if (layer == null)
             {
                 mode = PanelTarget.None;
-                layerGroup = null;
+                layerTarget = null;
                 ShowEmpty();
                 return;
             }
 
             mode = PanelTarget.Layer;
-            layerGroup = group;
+            layerTarget = layer;
             Rebuild();
-            AddTitle(string.IsNullOrEmpty(group.Name) ? "Layer" : group.Name);
+            AddTitle(string.IsNullOrEmpty(layer.Name) ? "Layer" : layer.Name);
             AddSection("Biến đổi");
-            layerRotationSlider = AddSlider("Xoay", -180, 180, (int)Math.Round(group.Rotation), "°", value =>
+            layerRotationSlider = AddSlider("Xoay", -180, 180, (int)Math.Round(layer.Rotation), "°", value =>
             {
-                group.Rotation = value;
+                layer.Rotation = value;
                 LayerChanged();
             });
-            layerWidthSlider = AddSlider("Chiều rộng", 10, 4000, (int)Math.Round(group.Bounds.Width), "", value =>
+            layerWidthSlider = AddSlider("Chiều rộng", 10, 4000, (int)Math.Round(layer.Bounds.Width), "", value =>
             {
-                SetLayerBounds(group, width: value);
+                SetLayerBounds(layer, width: value);
                 LayerChanged();
             });
-            layerHeightSlider = AddSlider("Chiều cao", 10, 4000, (int)Math.Round(group.Bounds.Height), "", value =>
+            layerHeightSlider = AddSlider("Chiều cao", 10, 4000, (int)Math.Round(layer.Bounds.Height), "", value =>
             {
-                SetLayerBounds(group, height: value);
+                SetLayerBounds(layer, height: value);
                 LayerChanged();
             });
-            layerXSlider = AddSlider("Vị trí X", -2000, 2000, (int)Math.Round(group.Bounds.X), "", value =>
+            layerXSlider = AddSlider("Vị trí X", -2000, 2000, (int)Math.Round(layer.Bounds.X), "", value =>
             {
-                SetLayerBounds(group, x: value);
+                SetLayerBounds(layer, x: value);
                 LayerChanged();
             });
-            layerYSlider = AddSlider("Vị trí Y", -2000, 2000, (int)Math.Round(group.Bounds.Y), "", value =>
+            layerYSlider = AddSlider("Vị trí Y", -2000, 2000, (int)Math.Round(layer.Bounds.Y), "", value =>
             {
-                SetLayerBounds(group, y: value);
+                SetLayerBounds(layer, y: value);
                 LayerChanged();
             });
             AddSection("Hiển thị");
-            AddSlider("Alpha", 0, 100, group.Alpha, "%", v =>
+            AddSlider("Alpha", 0, 100, layer.Alpha, "%", v =>
             {
-                group.Alpha = v;
+                layer.Alpha = v;
                 LayerChanged();
             });
             AddSection("Nền đen xuyên");
-            AddSwitch("Bật", group.BlackKeyEnabled, v =>
+            AddSwitch("Bật", layer.BlackKeyEnabled, v =>
             {
-                group.BlackKeyEnabled = v;
+                layer.BlackKeyEnabled = v;
                 LayerChanged();
             });
-            AddSlider("Ngưỡng (threshold)", 0, 255, group.BlackKeyThreshold, "", v =>
+            AddSlider("Ngưỡng (threshold)", 0, 255, layer.BlackKeyThreshold, "", v =>
             {
-                group.BlackKeyThreshold = v;
+                layer.BlackKeyThreshold = v;
                 LayerChanged();
             });
-            AddSlider("Độ mềm (softness)", 0, 255, group.BlackKeySoftness, "", v =>
+            AddSlider("Độ mềm (softness)", 0, 255, layer.BlackKeySoftness, "", v =>
             {
-                group.BlackKeySoftness = v;
+                layer.BlackKeySoftness = v;
                 LayerChanged();
             });
             AddSection("LED của layer");
-            AddLayerLedGroup(group);
+            AddLayerLedGroup(layer);
             EnsureFillsWidth();
         }
 
-        private void AddLayerLedGroup(EffectLayer group)
+        private void AddLayerLedGroup(EffectLayer layer)
         {
             int total = Session?.ScenePreview?.Count ?? 0;
-            bool active = (Session?.LayerLedPickActive ?? false) && ReferenceEquals(Session!.LayerLedPickLayer, group);
-            int chosen = active ? Session!.LayerLedPickCount : group.SelectedLedCount(total);
+            bool active = (Session?.LayerLedPickActive ?? false) && ReferenceEquals(Session!.LayerLedPickLayer, layer);
+            int chosen = active ? Session!.LayerLedPickCount : layer.SelectedLedCount(total);
             string text = total == 0 ? "chưa có MAP" : $"{chosen}/{total}";
             AddActionRow("Chọn LED", active ? "Xong" : "Chọn LED…", text, () =>
             {
@@ -255,22 +255,22 @@ namespace SeldaFen.App.Panels
                     Session.EndLayerLedPick();
                     return;
                 }
-                Session.BeginLayerLedPick(group);
+                Session.BeginLayerLedPick(layer);
             });
         }
 
-        private void RefreshEffectLayer(EffectLayer group)
+        private void RefreshEffectLayer(EffectLayer layer)
         {
             if (IsHandleCreated && !IsDisposed)
             {
                 BeginInvoke(new Action(() =>
                 {
-                    if (!IsDisposed && mode == PanelTarget.Layer && ReferenceEquals(layerGroup, group))
-                        RunOnPanel(() => ShowEffectLayer(group));
+                    if (!IsDisposed && mode == PanelTarget.Layer && ReferenceEquals(layerTarget, layer))
+                        RunOnPanel(() => ShowEffectLayer(layer));
                 }));
                 return;
             }
-            RunOnPanel(() => ShowEffectLayer(group));
+            RunOnPanel(() => ShowEffectLayer(layer));
         }
 
         private static void SetLayerBounds(EffectLayer layer, float? x = null, float? y = null, float? width = null, float? height = null)
@@ -291,10 +291,10 @@ namespace SeldaFen.App.Panels
                 lengthSlider.SetValueSilent(length);
                 return;
             }
-            if (mode != PanelTarget.Layer || layerGroup == null)
+            if (mode != PanelTarget.Layer || layerTarget == null)
                 return;
-            var bounds = layerGroup.Bounds;
-            if (layerRotationSlider != null) layerRotationSlider.SetValueSilent((int)Math.Round(layerGroup.Rotation));
+            var bounds = layerTarget.Bounds;
+            if (layerRotationSlider != null) layerRotationSlider.SetValueSilent((int)Math.Round(layerTarget.Rotation));
             if (layerWidthSlider != null) layerWidthSlider.SetValueSilent((int)Math.Round(bounds.Width));
             if (layerHeightSlider != null) layerHeightSlider.SetValueSilent((int)Math.Round(bounds.Height));
             if (layerXSlider != null) layerXSlider.SetValueSilent((int)Math.Round(bounds.X));
@@ -543,11 +543,11 @@ namespace SeldaFen.App.Panels
             root.Controls.Add(row);
         }
 
-        private void AddCapturedLength(EffectClip clip, int? populationCount)
+        private void AddCapturedLength(EffectClip clip, int? frameCount)
         {
             var valueLabel = new Label
             {
-                Text = populationCount.HasValue ? populationCount.Value.ToString("N0") : "(chưa đọc)",
+                Text = frameCount.HasValue ? frameCount.Value.ToString("N0") : "(chưa đọc)",
                 Dock = DockStyle.Fill,
                 ForeColor = ControlTheme.TextColor,
                 TextAlign = ContentAlignment.MiddleLeft,
@@ -559,13 +559,13 @@ namespace SeldaFen.App.Panels
                 Dock = DockStyle.Right,
                 Width = Dpi.Dp(this, 104),
                 AccentColor = ControlTheme.AccentColor,
-                Enabled = populationCount.HasValue && populationCount.Value > 0
+                Enabled = frameCount.HasValue && frameCount.Value > 0
             };
             setButton.Click += (_, _) =>
             {
-                if (populationCount is not > 0)
+                if (frameCount is not > 0)
                     return;
-                clip.Length = Math.Max(1, populationCount.Value - Math.Max(0, clip.VideoStartFrame));
+                clip.Length = Math.Max(1, frameCount.Value - Math.Max(0, clip.VideoStartFrame));
                 RefreshAfterClipChange();
                 RefreshEffectClip(clip);
             };
@@ -662,7 +662,7 @@ namespace SeldaFen.App.Panels
             AddRow(label, switchControl, 22);
         }
 
-        private void AddSwitch(string label, bool value, Action<bool> change, string textLabel, bool fxValue, Action<bool> fxChange)
+        private void AddSwitch(string label, bool value, Action<bool> change, string secondLabel, bool secondValue, Action<bool> secondChange)
         {
             var row = new TableLayoutPanel { Height = ControlHeight(22), Margin = Dpi.DpPad(this, 0, 0, 0, 5), ColumnCount = 2, RowCount = 1 };
             row.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
@@ -671,11 +671,11 @@ namespace SeldaFen.App.Panels
             var sw = AddSwitchPart(label, value, change);
             sw.Dock = DockStyle.Fill;
             sw.Margin = Padding.Empty;
-            var itemSw = AddSwitchPart(textLabel, fxValue, fxChange);
-            itemSw.Dock = DockStyle.Fill;
-            itemSw.Margin = Padding.Empty;
+            var secondSw = AddSwitchPart(secondLabel, secondValue, secondChange);
+            secondSw.Dock = DockStyle.Fill;
+            secondSw.Margin = Padding.Empty;
             row.Controls.Add(sw, 0, 0);
-            row.Controls.Add(itemSw, 1, 0);
+            row.Controls.Add(secondSw, 1, 0);
             root.Controls.Add(row);
         }
 
@@ -856,7 +856,7 @@ namespace SeldaFen.App.Panels
 
         private void OnLayerLedPickChanged()
         {
-            if (mode == PanelTarget.Layer && layerGroup != null) RefreshEffectLayer(layerGroup);
+            if (mode == PanelTarget.Layer && layerTarget != null) RefreshEffectLayer(layerTarget);
         }
 
         protected override void Dispose(bool disposing)
