@@ -382,7 +382,7 @@ public sealed class MainWindowTests : IDisposable
         var clip = s.EffectLayers[0].Clips.Single();
         var props = Get<frmProperties>(m, "_props");
         Assert.Equal("Clip", PanelTargetOf(m));
-        var speed = Get<DarkSlider>(props, "ampSpeedSlider");
+        var speed = Get<DarkSlider>(props, "speedSlider");
         int version = s.PlaybackVersion;
         speed.Value = 250;
         Assert.Equal(250, clip.Speed);

@@ -34,7 +34,7 @@ namespace SeldaFen.App.Panels
         private DarkSlider? layerXSlider;
         private DarkSlider? layerYSlider;
         private DarkSlider? lengthSlider;
-        private DarkSlider? ampSpeedSlider;
+        private DarkSlider? speedSlider;
         private Panel? auxPanel;
         private readonly ToolTip toolTip = new();
         private int redrawSuspendCount;
@@ -151,7 +151,7 @@ namespace SeldaFen.App.Panels
             AddLengthSlider(clip);
             AddDirection(clip);
             AddSection("Hiển thị");
-            ampSpeedSlider = AddSlider("Tốc độ", 10, 400, Math.Clamp(clip.Speed, 10, 400), "%", v => { clip.Speed = v; RefreshAfterClipChange(); });
+            speedSlider = AddSlider("Tốc độ", 10, 400, Math.Clamp(clip.Speed, 10, 400), "%", v => { clip.Speed = v; RefreshAfterClipChange(); });
             AddSlider("Độ sáng", 0, 100, Math.Clamp(clip.Brightness, 0, 100), "%", v => { clip.Brightness = v; RefreshAfterClipChange(); });
             AddSlider("Alpha", 0, 100, Math.Clamp(clip.Alpha, 0, 100), "%", v => { clip.Alpha = v; RefreshAfterClipChange(); });
             AddSwitch("Phủ màu", clip.TintSel.HasValue, on => { clip.TintSel = on ? DefaultTint : null; RefreshAfterClipChange(); RefreshEffectClip(clip); });
@@ -398,7 +398,7 @@ namespace SeldaFen.App.Panels
             fieldControls.Clear();
             fieldWidth = Dpi.Dp(this, MinFieldWidthDp);
             auxPanel = null;
-            ampSpeedSlider = null;
+            speedSlider = null;
             layerRotationSlider = layerWidthSlider = layerHeightSlider = layerXSlider = layerYSlider = lengthSlider = null;
 
             while (root.Controls.Count > 0)
