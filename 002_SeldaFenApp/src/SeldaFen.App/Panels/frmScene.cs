@@ -15,13 +15,6 @@ public sealed class frmScene : ToolWindow
         MoveDown = 3,
     }
 
-    private sealed class ActionRelay
-    {
-        public System.Action Callback;
-
-        internal void OnClick(object sender, System.EventArgs e) { Callback(); }
-    }
-
     private bool suppress;
     private System.ComponentModel.IContainer components = null;
     private System.Windows.Forms.TableLayoutPanel bar;
@@ -103,18 +96,15 @@ public sealed class frmScene : ToolWindow
         if (list.Columns.Count < 4) return;
         int W = list.ClientSize.Width;
         if (W < Dpi.Dp(this, 80)) return;
-        int idW = Dpi.Dp(this, 36), beatW = Dpi.Dp(this, 40);
-        int rest = W - idW - beatW;
+        int idW = Dpi.Dp(this, 36), repeatW = Dpi.Dp(this, 40);
+        int rest = W - idW - repeatW;
         int sceneW = (int)(rest * 0.42);
         int mapW = Math.Max(Dpi.Dp(this, 40), rest - sceneW);
         list.Columns[0].Width = idW;
         list.Columns[1].Width = sceneW;
         list.Columns[2].Width = mapW;
-        list.Columns[3].Width = beatW;
+        list.Columns[3].Width = repeatW;
     }
-
-
-
 
     ///<summary>Khởi tạo lần đầu cho session mới: tạo Scene 1 và chọn hàng đầu.</summary>
     private void SeedFirstScene()
@@ -176,13 +166,11 @@ public sealed class frmScene : ToolWindow
     // ── thanh công cụ Hoạt cảnh ─────────────────────────────────────────
     private void SetupButton(System.Windows.Forms.Button button, ButtonKind kind, string tip, System.Action action)
     {
-        var relay = new ActionRelay();
-        relay.Callback = action;
         button.Image = DrawIcon(kind, Dpi.Dp(this, 20));
         button.ImageAlign = System.Drawing.ContentAlignment.MiddleCenter;
         button.FlatAppearance.MouseOverBackColor = System.Drawing.Color.FromArgb(66, 66, 70);
         toolTip.SetToolTip(button, tip);
-        button.Click += relay.OnClick;
+        button.Click += (_, _) => action();
     }
     private void AddScene()
     {
@@ -235,7 +223,6 @@ public sealed class frmScene : ToolWindow
             list.Items[i].SubItems[0].Text = (i + 1).ToString();
     }
 
-
     private void DeleteScene()
     {
         if (list.SelectedItems.Count == 0 || Session is null) return;
@@ -259,23 +246,17 @@ public sealed class frmScene : ToolWindow
         }
     }
 
-
-
-
-
-
-
     private void ChooseMapForSelected()
     {
         if (list.SelectedItems.Count == 0 || Session is null) return;
         var it = list.SelectedItems[0];
         if (it.Tag is not Scene sc) return;
-        string exe = Session.ViewModel.DefaultExtension;
+        string ext = Session.ViewModel.DefaultExtension;
 
         using var dlg = new System.Windows.Forms.OpenFileDialog
         {
             Title = "Chọn file Map",
-            Filter = $"SeldaFen Map (*.{exe})|*.{exe}|Tất cả tệp (*.*)|*.*"
+            Filter = $"SeldaFen Map (*.{ext})|*.{ext}|Tất cả tệp (*.*)|*.*"
         };
         if (dlg.ShowDialog(this) != System.Windows.Forms.DialogResult.OK) return;
 
