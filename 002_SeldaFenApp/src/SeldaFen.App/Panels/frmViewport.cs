@@ -72,10 +72,10 @@ namespace SeldaFen.App.Panels
         // Gray outline for LEDs during border-path selection.
         private static readonly Vector4 _dimColor = new(0.47f, 0.47f, 0.52f, 1f);
         // Layer-LED selection colors.
-        private static readonly Vector4 _chainColor = new(0f, 0.88f, 0.92f, 1f);
-        private static readonly Vector4 _marqueeOff = new(0.13f, 0.13f, 0.15f, 1f);
-        private static readonly Vector4 _fboCyan = new(0f, 0.88f, 0.92f, 0.95f);
-        private static readonly Vector4 _fboRed = new(1.00f, 0.42f, 0.42f, 0.95f);
+        private static readonly Vector4 _layerPickedColor = new(0f, 0.88f, 0.92f, 1f);
+        private static readonly Vector4 _layerUnpickedColor = new(0.13f, 0.13f, 0.15f, 1f);
+        private static readonly Vector4 _pickBoxAddColor = new(0f, 0.88f, 0.92f, 0.95f);
+        private static readonly Vector4 _pickBoxRemoveColor = new(1.00f, 0.42f, 0.42f, 0.95f);
 
         // Quick-access toolbar pinned over the viewport's bottom edge while a pick mode is active.
         private LedPickToolbar? _pathBar;
@@ -310,7 +310,7 @@ namespace SeldaFen.App.Panels
             var frame = Session.Preview.Current;
             // GL takes the selected layer's composite; CpuBackground builds the LED sampling
             // background only when GL has no layer to serve.
-            _effectLayerComposite = frame != null ? buildEffectLayerComposite_gl(frame) : null;
+            _effectLayerComposite = frame != null ? buildEffectLayerComposite(frame) : null;
             _effectLayerColors = (frame != null && _effectLayerComposite == null
                 && Session.ScenePreview is { Count: > 0 } p)
                 ? CpuBackground(p, frame) : null;
@@ -321,22 +321,22 @@ namespace SeldaFen.App.Panels
         /// One GL layer showing the current preview frame inside the selected effect layer's
         /// rotated bounds, or null when no layer is selected or its bounds are empty.
         /// </summary>
-        private List<GlEffectCompositor.Layer>? buildEffectLayerComposite_gl(EffectFrame frame)
+        private List<GlEffectCompositor.Layer>? buildEffectLayerComposite(EffectFrame frame)
         {
             var layers = Session.EffectLayers;
             int idx = Session.SelectedEffectLayer;
             if (idx < 0 || idx >= layers.Count) return null;
-            var image = layers[idx];
-            var b = image.Bounds;
+            var layer = layers[idx];
+            var b = layer.Bounds;
             if (b.Width <= 0f || b.Height <= 0f) return null;
 
             // One layer = the whole image: the canvas bounds rotated about their own center.
             return new List<GlEffectCompositor.Layer>
             {
                 new(LayerGeometry.Center(b), new Vector2(b.Width / 2f, b.Height / 2f),
-                    image.Rotation, frame, 1f, Vector3.One, false, image.BlackKeyEnabled,
-                    image.BlackKeyThreshold / 255f, image.BlackKeySoftness / 255f, 1, 1,
-                    false, false, false, false, false, image.Alpha / 100f, null),
+                    layer.Rotation, frame, 1f, Vector3.One, false, layer.BlackKeyEnabled,
+                    layer.BlackKeyThreshold / 255f, layer.BlackKeySoftness / 255f, 1, 1,
+                    false, false, false, false, false, layer.Alpha / 100f, null),
             };
         }
 
@@ -413,10 +413,10 @@ namespace SeldaFen.App.Panels
         {
             IReadOnlyList<Vector2>? leds = Session.ScenePreview;
             if (leds == null || leds.Count == 0) return null;
-            Dictionary<int, Vector4>? keep = null;
+            Dictionary<int, Vector4>? ledColors = null;
 
-            foreach (EffectLayer image in Session.EffectLayers)
-            foreach (EffectClip clip in image.Clips)
+            foreach (EffectLayer layer in Session.EffectLayers)
+            foreach (EffectClip clip in layer.Clips)
                 if (clip.FxKind == MagicFxKind.Border && clip.Enabled
                     && playhead >= clip.Start && playhead < clip.End)
                 {
@@ -428,13 +428,13 @@ namespace SeldaFen.App.Panels
                     var levels = BorderLedFx.Evaluate(store, clip.FxParams, clip.PaletteFor,
                         position, clip.Brightness / 100.0);
                     if (levels.Count == 0) continue;
-                    keep ??= new Dictionary<int, Vector4>();
+                    ledColors ??= new Dictionary<int, Vector4>();
                     foreach (var kv in levels)
-                        keep[kv.Key] = new Vector4(kv.Value.R / 255f, kv.Value.G / 255f, kv.Value.B / 255f, 1f);
+                        ledColors[kv.Key] = new Vector4(kv.Value.R / 255f, kv.Value.G / 255f, kv.Value.B / 255f, 1f);
                 }
-            if (keep == null) return null;
-            var list = new List<(int, Vector4)>(keep.Count);
-            foreach (var kv in keep) list.Add((kv.Key, kv.Value));
+            if (ledColors == null) return null;
+            var list = new List<(int, Vector4)>(ledColors.Count);
+            foreach (var kv in ledColors) list.Add((kv.Key, kv.Value));
             return list;
         }
 
@@ -447,7 +447,7 @@ namespace SeldaFen.App.Panels
             IReadOnlyList<bool> mask = Session.LayerLedPickMask;
             var colors = new Vector4[n];
             for (int i = 0; i < n; i++)
-                colors[i] = i < mask.Count && mask[i] ? _chainColor : _marqueeOff;
+                colors[i] = i < mask.Count && mask[i] ? _layerPickedColor : _layerUnpickedColor;
             return colors;
         }
 
@@ -696,11 +696,11 @@ namespace SeldaFen.App.Panels
             var quads = new List<GlMapRenderer.LayerQuad>(layers.Count);
             for (int i = 0; i < layers.Count; i++)
             {
-                var image = layers[i];
+                var layer = layers[i];
                 var pal = LayerPalette.For(i);
                 quads.Add(new GlMapRenderer.LayerQuad(
-                    image.Bounds.X, image.Bounds.Y, image.Bounds.Width, image.Bounds.Height,
-                    image.Rotation, new Vector4(pal.R / 255f, pal.G / 255f, pal.B / 255f, 1f)));
+                    layer.Bounds.X, layer.Bounds.Y, layer.Bounds.Width, layer.Bounds.Height,
+                    layer.Rotation, new Vector4(pal.R / 255f, pal.G / 255f, pal.B / 255f, 1f)));
             }
             return quads;
         }
@@ -711,9 +711,9 @@ namespace SeldaFen.App.Panels
         {
             int idx = _selectedLayer;
             if (idx < 0 || idx >= Session.EffectLayers.Count) return false;
-            var image = Session.EffectLayers[idx];
-            RectangleF b = image.Bounds;
-            float rot = image.Rotation;
+            var layer = Session.EffectLayers[idx];
+            RectangleF b = layer.Bounds;
+            float rot = layer.Rotation;
             var cam = Session.ViewModel.Camera;
 
             // Rotate knob (wins over a corner handle nearby).
@@ -722,7 +722,7 @@ namespace SeldaFen.App.Panels
             {
                 Vector2 center = cam.WorldToScreen(LayerGeometry.Center(b));
                 _layerDrag = DragMode.Rotate;
-                _dragLayerIndex = idx; _dragLayerRotation = image.Rotation;
+                _dragLayerIndex = idx; _dragLayerRotation = layer.Rotation;
                 _dragStartAngle = MathF.Atan2(y - center.Y, x - center.X);
                 return true;
             }
@@ -857,9 +857,9 @@ namespace SeldaFen.App.Panels
             if (_glControl == null) return;
             int idx = _selectedLayer;
             if (idx < 0 || idx >= Session.EffectLayers.Count) { _glControl.Cursor = Cursors.Default; return; }
-            var image = Session.EffectLayers[idx];
-            RectangleF b = image.Bounds;
-            float rot = image.Rotation;
+            var layer = Session.EffectLayers[idx];
+            RectangleF b = layer.Bounds;
+            float rot = layer.Rotation;
             var cam = Session.ViewModel.Camera;
             Vector2 knobScreen = cam.WorldToScreen(LayerGeometry.RotateKnob(b, rot, cam.WorldPerPixel * RotateKnobGapPx));
             if (Math.Abs(knobScreen.X - x) <= HandlePickPx && Math.Abs(knobScreen.Y - y) <= HandlePickPx)
@@ -935,7 +935,7 @@ namespace SeldaFen.App.Panels
                 _renderer.BorderLeds = null;
                 _renderer.PickPath = null;
                 _renderer.PickLine = null;
-                _renderer.PickRect = layerPickBox() is { } box ? (box.min, box.max, Shift ? _fboRed : _fboCyan) : null;
+                _renderer.PickRect = layerPickBox() is { } box ? (box.min, box.max, Shift ? _pickBoxRemoveColor : _pickBoxAddColor) : null;
             }
             else if (Session.LedPickActive)
             {
@@ -949,7 +949,7 @@ namespace SeldaFen.App.Panels
                 bool dragging = _ledPickDragging && _ledPickDidDrag;
                 _renderer.PickLine = dragging && _ledPickLineMode ? (_ledPickDownWorld, _ledPickEndWorld) : null;
                 _renderer.PickRect = dragging && !_ledPickLineMode
-                    ? (ledPickBox().min, ledPickBox().max, Shift ? _fboRed : _fboCyan) : null;
+                    ? (ledPickBox().min, ledPickBox().max, Shift ? _pickBoxRemoveColor : _pickBoxAddColor) : null;
             }
             else
             {
