@@ -14,7 +14,7 @@ using static SeldaFen.Core.Utils.Geometry;
 namespace SeldaFen.App.ViewModels;
 
 /// <summary>
-/// Framework-agnostic editor state consumed by <c>MapEditor2D</c> and the MainForm panels.
+/// Framework-agnostic editor state consumed by <c>frmMap</c> and the docked panels (<c>frmViewport</c> and others).
 /// Holds the project, command manager, active tool, pointer input plumbing and rendering overlay.
 /// No WinForms/OpenGL types appear here.
 /// </summary>
@@ -357,7 +357,7 @@ public sealed class MapEditorViewModel : IToolContext
     public void FitAll() { Camera.FitTo(Map.ContentBounds()); RequestRedraw(); }
 
     // ------------------------------------------------------------------
-    // pointer input (screen coordinates + modifiers), from MapEditor2D
+    // pointer input (screen coordinates + modifiers), from frmMap / frmViewport
     // ------------------------------------------------------------------
 
     public void PointerDown(float sx, float sy, PointerButton button, bool shift, bool ctrl, bool alt)
