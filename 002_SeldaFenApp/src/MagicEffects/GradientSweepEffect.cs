@@ -7,7 +7,7 @@ using global::SeldaFen.App.Services;
 
 internal sealed class GradientSweepEffect : MagicEffectBase {
 	public override MagicFxKind Kind => MagicFxKind.GradientSweep;
-	public override IReadOnlyList<FxParam> Parameters => A;
+	public override IReadOnlyList<FxParam> Parameters => parameters;
 	public override void Render(EffectFrame f, double t, FxValues v) {
 		long tick = (long)Math.Round(t);
 		var c1 = v.GetPalette("color").Resolve(v.GetColorSel("color"), tick);
@@ -37,7 +37,7 @@ internal sealed class GradientSweepEffect : MagicEffectBase {
 			}
 	}
 
-	private readonly IReadOnlyList<FxParam> A = new[] {
+	private readonly IReadOnlyList<FxParam> parameters = new[] {
 		Col("color", "Màu đầu", "C00"), Col("color2", "Màu cuối", "C04"),
 		SwitchParam("rainbow", "Cầu vồng", false),
 		SliderParam("angle", "Góc", 0, 360, 0, "°"), SliderParam("repeat", "Lặp", 1, 8, 1),

@@ -7,7 +7,7 @@ using global::SeldaFen.App.Services;
 
 internal sealed class PlasmaEffect : MagicEffectBase {
 	public override MagicFxKind Kind => MagicFxKind.Plasma;
-	public override IReadOnlyList<FxParam> Parameters => A;
+	public override IReadOnlyList<FxParam> Parameters => parameters;
 	public override void Render(EffectFrame f, double t, FxValues v) {
 		double speed = v.Num("speed");
 		float scale = (float)v.Num("scale"), sat = (float)(v.Num("sat") / 100), val = (float)(v.Num("val") / 100),
@@ -26,7 +26,7 @@ internal sealed class PlasmaEffect : MagicEffectBase {
 			}
 	}
 
-	private readonly IReadOnlyList<FxParam> A = new[] {
+	private readonly IReadOnlyList<FxParam> parameters = new[] {
 		SliderParam("scale", "Scale", 2, 40, 5), SliderParam("speed", "Tốc độ", 1, 20, 4), SliderParam("hue", "Lệch màu", 0, 360, 0, "°"),
 		SliderParam("sat", "Bão hoà", 1, 100, 100, "%"), SliderParam("val", "Độ sáng", 1, 100, 100, "%"),
 		SliderParam("opacity", "Độ mờ", 1, 100, 100, "%")

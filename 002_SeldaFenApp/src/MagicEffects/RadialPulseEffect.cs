@@ -7,7 +7,7 @@ using global::SeldaFen.App.Services;
 
 internal sealed class RadialPulseEffect : MagicEffectBase {
 	public override MagicFxKind Kind => MagicFxKind.RadialPulse;
-	public override IReadOnlyList<FxParam> Parameters => A;
+	public override IReadOnlyList<FxParam> Parameters => parameters;
 	public override void Render(EffectFrame f, double t, FxValues v) {
 		var sel = v.GetColorSel("color"); var pal = v.Palette;
 		long tick = (long)Math.Round(t);
@@ -28,7 +28,7 @@ internal sealed class RadialPulseEffect : MagicEffectBase {
 			}
 	}
 
-	private readonly IReadOnlyList<FxParam> A = new[] {
+	private readonly IReadOnlyList<FxParam> parameters = new[] {
 		Col("color", "Màu", "M0"), SliderParam("rw", "Độ dày vòng", 2, 100, 20), SliderParam("spacing", "Khoảng cách", 4, 200, 30),
 		SliderParam("cx", "Tâm X", -100, 100, 0, "%"), SliderParam("cy", "Tâm Y", -100, 100, 0, "%"),
 		SliderParam("speed", "Tốc độ", 1, 20, 5)

@@ -7,7 +7,7 @@ using global::SeldaFen.App.Services;
 
 internal sealed class RainbowScrollEffect : MagicEffectBase {
 	public override MagicFxKind Kind => MagicFxKind.RainbowScroll;
-	public override IReadOnlyList<FxParam> Parameters => A;
+	public override IReadOnlyList<FxParam> Parameters => parameters;
 	public override void Render(EffectFrame f, double t, FxValues v) {
 		float scroll = (float)(t * v.Num("speed"));
 		float ang = (float)(v.Num("angle") * Math.PI / 180), cosA = MathF.Cos(ang), sinA = MathF.Sin(ang);
@@ -25,7 +25,7 @@ internal sealed class RainbowScrollEffect : MagicEffectBase {
 			}
 	}
 
-	private readonly IReadOnlyList<FxParam> A = new[] {
+	private readonly IReadOnlyList<FxParam> parameters = new[] {
 		SliderParam("speed", "Tốc độ", 1, 50, 8),
 		SliderParam("angle", "Góc quay", 0, 360, 0, "°"),
 		SliderParam("len", "Độ dài dải", 2, 50, 10)

@@ -7,7 +7,7 @@ using global::SeldaFen.App.Services;
 
 internal sealed class StarfieldEffect : MagicEffectBase {
 	public override MagicFxKind Kind => MagicFxKind.Starfield;
-	public override IReadOnlyList<FxParam> Parameters => A;
+	public override IReadOnlyList<FxParam> Parameters => parameters;
 	public override void Render(EffectFrame f, double t, FxValues v) {
 		var sel = v.GetColorSel("color"); var pal = v.Palette;
 		long tick = (long)Math.Round(t);
@@ -30,7 +30,7 @@ internal sealed class StarfieldEffect : MagicEffectBase {
 		}
 	}
 
-	private readonly IReadOnlyList<FxParam> A = new[] {
+	private readonly IReadOnlyList<FxParam> parameters = new[] {
 		Col("color", "Màu", "M0"), SliderParam("count", "Số sao", 10, 600, 120), SliderParam("speed", "Tốc độ", 1, 20, 4),
 		SliderParam("size", "Cỡ sao", 3, 50, 10), SwitchParam("twinkle", "Lấp lánh", true)
 	};

@@ -11,7 +11,7 @@ using global::SeldaFen.App.Services;
 
 internal sealed class StripesEffect : MagicEffectBase {
 	public override MagicFxKind Kind => MagicFxKind.Stripes;
-	public override IReadOnlyList<FxParam> Parameters => A;
+	public override IReadOnlyList<FxParam> Parameters => parameters;
 	public override void Render(EffectFrame f, double t, FxValues v) {
 		var sel = v.GetColorSel("color"); var pal = v.Palette;
 		long tick = (long)Math.Round(t);
@@ -48,7 +48,7 @@ internal sealed class StripesEffect : MagicEffectBase {
 		RenderHelpers.CopyBitmapToFrame(bmp, f);
 	}
 
-	private readonly IReadOnlyList<FxParam> A = new[] {
+	private readonly IReadOnlyList<FxParam> parameters = new[] {
 		SwitchParam("rainbow", "Cầu vồng", false),
 		Col("color", "Màu", "M0"),
 		SliderParam("width", "Độ rộng", 2, 300, 25), SliderParam("skew", "Độ nghiêng", -80, 80, 45, "°"),

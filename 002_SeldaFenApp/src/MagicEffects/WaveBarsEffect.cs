@@ -7,7 +7,7 @@ using global::SeldaFen.App.Services;
 
 internal sealed class WaveBarsEffect : MagicEffectBase {
 	public override MagicFxKind Kind => MagicFxKind.WaveBars;
-	public override IReadOnlyList<FxParam> Parameters => A;
+	public override IReadOnlyList<FxParam> Parameters => parameters;
 	public override void Render(EffectFrame f, double t, FxValues v) {
 		var sel = v.GetColorSel("color"); var pal = v.Palette;
 		long tick = (long)Math.Round(t);
@@ -28,7 +28,7 @@ internal sealed class WaveBarsEffect : MagicEffectBase {
 		}
 	}
 
-	private readonly IReadOnlyList<FxParam> A = new[] {
+	private readonly IReadOnlyList<FxParam> parameters = new[] {
 		SwitchParam("rainbow", "Cầu vồng", false), Col("color", "Màu", "M0"),
 		SliderParam("bars", "Số cột", 4, 64, 12), SliderParam("gap", "Khoảng cách", 0, 20, 1),
 		SliderParam("size", "Kích thước cột", 10, 100, 100, "%"),
