@@ -76,7 +76,7 @@ public sealed class GlMapRenderer : IRenderer, IDisposable
     private DynamicMesh _scenePixels = null!;
     private GlTextRenderer _text = null!;
     private GlImageLayer _image = null!;
-    private GlEffectCompositor _last = null!;
+    private GlEffectCompositor _compositor = null!;
 
     private PixelMap? _cachedMap;
     private long _cachedVersion = -1;
@@ -180,8 +180,8 @@ public sealed class GlMapRenderer : IRenderer, IDisposable
         _text = new GlTextRenderer(15f);
         _image = new GlImageLayer();
         _image.Initialize();
-        _last = new GlEffectCompositor();
-        _last.Initialize();
+        _compositor = new GlEffectCompositor();
+        _compositor.Initialize();
 
         GL.Enable(EnableCap.ProgramPointSize);
         GL.Enable(EnableCap.Blend);
@@ -327,9 +327,9 @@ public sealed class GlMapRenderer : IRenderer, IDisposable
         var layers = EffectLedLayers;
         if (positions is { Count: > 0 } && layers is { Count: > 0 })
         {
-            _last.SetLeds(positions, ScenePreviewDiameter);
-            _last.DrawBase(proj, camera.Zoom, RoundPixels, EffectBackground);
-            _last.DrawLayers(proj, camera.Zoom, RoundPixels, layers);
+            _compositor.SetLeds(positions, ScenePreviewDiameter);
+            _compositor.DrawBase(proj, camera.Zoom, RoundPixels, EffectBackground);
+            _compositor.DrawLayers(proj, camera.Zoom, RoundPixels, layers);
 
             // The compositor uses its own program; restore ours for the rest of the frame.
             _program.Use();
@@ -346,8 +346,8 @@ public sealed class GlMapRenderer : IRenderer, IDisposable
     public byte[]? CaptureFrame(IReadOnlyList<Vector2> positions, IReadOnlyList<GlEffectCompositor.Layer> layers)
     {
         if (positions.Count == 0) return null;
-        _last.SetLeds(positions, ScenePreviewDiameter);
-        return _last.ReadbackLeds(EffectBackground, layers ?? Array.Empty<GlEffectCompositor.Layer>());
+        _compositor.SetLeds(positions, ScenePreviewDiameter);
+        return _compositor.ReadbackLeds(EffectBackground, layers ?? Array.Empty<GlEffectCompositor.Layer>());
     }
 
     /// <summary>Captures the per-LED RGB feeding hardware: read back from the effect compositor when
@@ -359,8 +359,8 @@ public sealed class GlMapRenderer : IRenderer, IDisposable
 
         if (EffectLedLayers is { Count: > 0 } effLayers)
         {
-            _last.SetLeds(positions, ScenePreviewDiameter);
-            var bytes = _last.ReadbackLeds(EffectBackground, effLayers);
+            _compositor.SetLeds(positions, ScenePreviewDiameter);
+            var bytes = _compositor.ReadbackLeds(EffectBackground, effLayers);
             if (bytes is not null) LedRgb = bytes;
             return;
         }
@@ -832,7 +832,7 @@ public sealed class GlMapRenderer : IRenderer, IDisposable
         _scenePixels?.Dispose();
         _text?.Dispose();
         _image?.Dispose();
-        _last?.Dispose();
+        _compositor?.Dispose();
         _program?.Dispose();
     }
 
