@@ -20,7 +20,7 @@ public sealed class GlMapRenderer : IRenderer, IDisposable
     public const float GizmoRotateOffsetPx = 26f;
     public const float GizmoHandlePx = 9f;
 
-    private const int PointVertexFloats = 7;
+    private const int PointVertexFloats = DynamicMesh.FloatsPerVertex;
 
     private const string VertexSource =
         "#version 330 core\r\n" +
