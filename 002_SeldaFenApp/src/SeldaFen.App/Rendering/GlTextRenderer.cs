@@ -70,8 +70,8 @@ public sealed class GlTextRenderer : IDisposable
         Glyph glyph = GetGlyph(text);
         float left = x;
         float top = y;
-        float right = x + (float)glyph.Width;
-        float bottom = y + (float)glyph.Height;
+        float right = x + glyph.Width;
+        float bottom = y + glyph.Height;
         int floatCount = 0;
         PutVertex(left, top, 0f, 0f);
         PutVertex(right, top, 1f, 0f);
@@ -114,8 +114,7 @@ public sealed class GlTextRenderer : IDisposable
             }
             glyphCache.Clear();
         }
-        Glyph result = (glyphCache[c] = CreateGlyph(c));
-        return result;
+        return glyphCache[c] = CreateGlyph(c);
     }
 
     private Glyph CreateGlyph(string c)
@@ -153,11 +152,11 @@ public sealed class GlTextRenderer : IDisposable
         return new Glyph(texture, w, h);
     }
 
-    private static float[] BuildProjection(int c, int d)
+    private static float[] BuildProjection(int width, int height)
     {
         return new float[16]
         {
-            2f / (float)c, 0f, 0f, 0f, 0f, -2f / (float)d, 0f, 0f, 0f, 0f,
+            2f / width, 0f, 0f, 0f, 0f, -2f / height, 0f, 0f, 0f, 0f,
             -1f, 0f, -1f, 1f, 0f, 1f
         };
     }
