@@ -38,7 +38,7 @@ public static class DiagramImageExporter
             graphics.Clear(Color.White);
             float pixelRadius = ledDiameter * scale * 0.5f;
             var lineWidth = MathF.Max(1.4f, pixelRadius * 0.35f);
-            using (var path = new Pen(Brush(PixelPalette.Connection), lineWidth)
+            using (var linePen = new Pen(ToColor(PixelPalette.Connection), lineWidth)
                    {
                        StartCap = LineCap.Round,
                        EndCap = LineCap.Round,
@@ -57,7 +57,7 @@ public static class DiagramImageExporter
                         }
                         var p0 = ToBitmap(a.Position, offsetX, offsetY, scale);
                         var p1 = ToBitmap(b.Position, offsetX, offsetY, scale);
-                        graphics.DrawLine(path, p0.X, p0.Y, p1.X, p1.Y);
+                        graphics.DrawLine(linePen, p0.X, p0.Y, p1.X, p1.Y);
                     }
                 }
             }
@@ -69,7 +69,7 @@ public static class DiagramImageExporter
                 {
                     var center = ToBitmap(pixel.Position, offsetX, offsetY, scale);
                     float r = IsFirst(pixel) ? emphasized : radius;
-                    using var brush = new SolidBrush(Brush(PixelPalette.ColorFor(pixel, map)));
+                    using var brush = new SolidBrush(ToColor(PixelPalette.ColorFor(pixel, map)));
                     if (roundPixels)
                     {
                         graphics.FillEllipse(brush, center.X - r, center.Y - r, r * 2f, r * 2f);
@@ -88,7 +88,7 @@ public static class DiagramImageExporter
                 LineAlignment = StringAlignment.Center,
             };
             using (format)
-            using (var text = new SolidBrush(Color.White))
+            using (var textBrush = new SolidBrush(Color.White))
             {
                 foreach (var port in map.Ports.OrderBy(static p => p.Number).ThenBy(static p => p.Id))
                 {
@@ -102,11 +102,11 @@ public static class DiagramImageExporter
                         continue;
                     }
                     var center = ToBitmap(first.Position, offsetX, offsetY, scale);
-                    string text_label = port.Number.ToString();
-                    float fontSize = Math.Max(6f, Math.Min(emphasized * 1.2f, emphasized * 1.5f / Math.Max(1f, text_label.Length * 0.6f)));
+                    string label = port.Number.ToString();
+                    float fontSize = Math.Max(6f, Math.Min(emphasized * 1.2f, emphasized * 1.5f / Math.Max(1f, label.Length * 0.6f)));
                     using var font = new Font("Segoe UI", fontSize, FontStyle.Bold, GraphicsUnit.Pixel);
                     var bounds = new RectangleF(center.X - emphasized, center.Y - emphasized, emphasized * 2f, emphasized * 2f);
-                    graphics.DrawString(text_label, font, text, bounds, format);
+                    graphics.DrawString(label, font, textBrush, bounds, format);
                 }
             }
         }
@@ -115,7 +115,7 @@ public static class DiagramImageExporter
 
     private static bool IsFirst(Pixel p) => p.HasPort && p.Index == 0;
 
-    private static Color Brush(Vector4 v) => Color.FromArgb(
+    private static Color ToColor(Vector4 v) => Color.FromArgb(
         (int)(Math.Clamp(v.W, 0f, 1f) * 255),
         (int)(Math.Clamp(v.X, 0f, 1f) * 255),
         (int)(Math.Clamp(v.Y, 0f, 1f) * 255),
