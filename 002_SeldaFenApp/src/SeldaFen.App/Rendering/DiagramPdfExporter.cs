@@ -67,7 +67,7 @@ public static class DiagramPdfExporter
                     .Append(Num(p1.X)).Append(' ').Append(Num(p1.Y)).Append(" l S\n");
             }
         }
-        DrawConnectionLines(body, map, ToPage, r, ridgeR, link);
+        AppendDirectionArrows(body, map, ToPage, r, ridgeR, link);
 
         // LED pixels: filled circles at exact map positions
         body.Append("0.27 0.27 0.30 RG\n")        // dark ridge border
@@ -151,7 +151,7 @@ public static class DiagramPdfExporter
 
     private static string Escape(string s) => s.Replace("\\", "\\\\").Replace("(", "\\(").Replace(")", "\\)");
 
-    private static void DrawConnectionLines(StringBuilder b, PixelMap map, Func<Vector2, Vector2> toPage,
+    private static void AppendDirectionArrows(StringBuilder b, PixelMap map, Func<Vector2, Vector2> toPage,
         float pixelR, float ridgeR, Vector4 colour)
     {
         float arrowLen = MathF.Max(3f, pixelR * 1.1f);
