@@ -48,7 +48,7 @@ namespace SeldaFen.App.Rendering
         private int _fbo;
         private int _readTex;
         private int _fboW, _fboH;
-        private byte[] _maskBuf = Array.Empty<byte>();
+        private byte[] _readbackBuf = Array.Empty<byte>();
 
         // ---- Per-layer selection masks: a tiny R8 texture per layer, one texel per LED, read in the shader ----
         private readonly List<int> _frameTex = new();       // per-layer frame texture id (cached; reused while the slot matches)
@@ -253,9 +253,9 @@ namespace SeldaFen.App.Rendering
             GL.BindVertexArray(0);
 
             // One read for the whole target.
-            if (_maskBuf.Length < fboW * fboH * 3) _maskBuf = new byte[fboW * fboH * 3];
+            if (_readbackBuf.Length < fboW * fboH * 3) _readbackBuf = new byte[fboW * fboH * 3];
             GL.PixelStore(PixelStoreParameter.PackAlignment, 1);
-            GL.ReadPixels(0, 0, fboW, fboH, PixelFormat.Rgb, PixelType.UnsignedByte, _maskBuf);
+            GL.ReadPixels(0, 0, fboW, fboH, PixelFormat.Rgb, PixelType.UnsignedByte, _readbackBuf);
 
             GL.BindFramebuffer(FramebufferTarget.Framebuffer, prevFbo);
             GL.Viewport(vp[0], vp[1], vp[2], vp[3]);
@@ -263,7 +263,7 @@ namespace SeldaFen.App.Rendering
             GL.BlendFunc(BlendingFactorSrc.SrcAlpha, BlendingFactorDest.OneMinusSrcAlpha);
 
             var frame = new byte[count * 3];
-            Array.Copy(_maskBuf, frame, count * 3);
+            Array.Copy(_readbackBuf, frame, count * 3);
             return frame;
         }
 
