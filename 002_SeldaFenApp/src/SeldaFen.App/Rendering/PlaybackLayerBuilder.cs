@@ -58,7 +58,7 @@ public static class PlaybackLayerBuilder
             }
             if (clip.FxKind != 0)
             {
-                double fxSpeed = ((clip.Speed <= 0) ? 1 : ((double)clip.Speed / 100.0));
+                double fxSpeed = ((clip.Speed <= 0) ? 1 : (clip.Speed / 100.0));
                 double time = (f - clip.Start) * fxSpeed;
                 bool reverse = clip.Direction == EffectDirection.Reverse;
                 if (reverse)
@@ -71,7 +71,7 @@ public static class PlaybackLayerBuilder
             {
                 continue;
             }
-            double speed = ((clip.Speed <= 0) ? 1 : ((double)clip.Speed / 100.0));
+            double speed = ((clip.Speed <= 0) ? 1 : (clip.Speed / 100.0));
             int sampleIndex = (int)((f - clip.Start) * speed);
             if (streamingVideo && EffectDecoder.IsVideoFile(clip.SourcePath))
             {
@@ -80,7 +80,7 @@ public static class PlaybackLayerBuilder
                 {
                     continue;
                 }
-                long frameIndex = (long)VideoFrameAt(clip, sampleIndex, frameCount.Value);
+                long frameIndex = VideoFrameAt(clip, sampleIndex, frameCount.Value);
                 EffectFrame effectFrame = VideoStreamCache.GetFrame(clip, frameIndex);
                 if (effectFrame == null)
                 {
