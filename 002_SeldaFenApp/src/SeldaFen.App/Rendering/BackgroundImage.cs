@@ -6,7 +6,7 @@ using SeldaFen.Core.Tools;
 namespace SeldaFen.App.Rendering;
 
 /// <summary>
-/// TOP_EDITOR: chuyển đổi hai chiều giữa hình nền của map và dữ liệu bản vẽ.
+/// Chuyển đổi hai chiều giữa hình nền của map và dữ liệu bản vẽ.
 /// </summary>
 public sealed class BackgroundImage
 {
