@@ -70,14 +70,14 @@ internal sealed class TextEffect : MagicEffectBase
         bool rainbow = v.Flag("rainbow");
         ColorSel colors = v.GetColorSel("color");
         ColorPalette palette = v.Palette;
-        int nTarget = Math.Clamp(f.Height * 4, 160, 480);
-        int blurWidth = Math.Clamp((int)Math.Round((double)f.Width / Math.Max(1, f.Height) * nTarget), 1, 2048);
-        float rScale = (float)(nTarget / Math.Max(1.0, v.LayerHeight));
+        int canvasHeight = Math.Clamp(f.Height * 4, 160, 480);
+        int canvasWidth = Math.Clamp((int)Math.Round((double)f.Width / Math.Max(1, f.Height) * canvasHeight), 1, 2048);
+        float rScale = (float)(canvasHeight / Math.Max(1.0, v.LayerHeight));
         pulseAmp *= rScale;
         offX *= rScale;
         offY *= rScale;
 
-        using var bmp = new Bitmap(blurWidth, nTarget, PixelFormat.Format32bppArgb);
+        using var bmp = new Bitmap(canvasWidth, canvasHeight, PixelFormat.Format32bppArgb);
         using (Graphics g = Graphics.FromImage(bmp))
         {
             g.Clear(Color.Transparent);
@@ -85,19 +85,19 @@ internal sealed class TextEffect : MagicEffectBase
             g.TextRenderingHint = TextRenderingHint.AntiAlias;
             using var font = new Font(fontName, Math.Max(4f, (float)(v.Num("size") * 10.0) * rScale), style, GraphicsUnit.Pixel);
 
-            SizeF cue = g.MeasureString(text, font);
+            SizeF textSize = g.MeasureString(text, font);
             Color solidColor = palette.ResolveObject(colors, 0, frame);
-            float span = horizontal ? blurWidth + cue.Width : nTarget + cue.Height;
+            float span = horizontal ? canvasWidth + textSize.Width : canvasHeight + textSize.Height;
             long totalFrames = travel > 0 && frame > travel ? travel : frame;
             float loopOffset = isStatic ? 0f : (float)(totalFrames * dirSpeed * 0.5 % span);
             float ax, ay;
             switch (dirSel)
             {
-                case 1: ax = -cue.Width + loopOffset; ay = (nTarget - cue.Height) / 2f + offY; break;
-                case 2: ax = (blurWidth - cue.Width) / 2f + offX; ay = nTarget - loopOffset; break;   // dọc Dưới→Trên
-                case 3: ax = (blurWidth - cue.Width) / 2f + offX; ay = -cue.Height + loopOffset; break;   // dọc Trên→Dưới
-                case 4: ax = (blurWidth - cue.Width) / 2f + offX; ay = (nTarget - cue.Height) / 2f + offY; break;   // Tĩnh: căn giữa, không cuộn
-                default: ax = blurWidth - loopOffset; ay = (nTarget - cue.Height) / 2f + offY; break;
+                case 1: ax = -textSize.Width + loopOffset; ay = (canvasHeight - textSize.Height) / 2f + offY; break;
+                case 2: ax = (canvasWidth - textSize.Width) / 2f + offX; ay = canvasHeight - loopOffset; break;   // dọc Dưới→Trên
+                case 3: ax = (canvasWidth - textSize.Width) / 2f + offX; ay = -textSize.Height + loopOffset; break;   // dọc Trên→Dưới
+                case 4: ax = (canvasWidth - textSize.Width) / 2f + offX; ay = (canvasHeight - textSize.Height) / 2f + offY; break;   // Tĩnh: căn giữa, không cuộn
+                default: ax = canvasWidth - loopOffset; ay = (canvasHeight - textSize.Height) / 2f + offY; break;
             }
             bool usePalette = colors.Kind is ColorSelKind.Multi or ColorSelKind.Random;
             bool multiColor = animated | usePalette;
@@ -107,7 +107,7 @@ internal sealed class TextEffect : MagicEffectBase
 
             LinearGradientBrush RainbowBrush(float x, float y)
             {
-                float length = Math.Max(1f, horizontal ? cue.Width : cue.Height);
+                float length = Math.Max(1f, horizontal ? textSize.Width : textSize.Height);
                 PointF end = horizontal ? new PointF(x + length, y) : new PointF(x, y + length);
                 var brush = new LinearGradientBrush(new PointF(x, y), end, Color.White, Color.White);
                 var blend = new ColorBlend(13);
