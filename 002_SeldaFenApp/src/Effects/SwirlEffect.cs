@@ -30,9 +30,9 @@ internal sealed class SwirlEffect : MagicEffectBase
             {
                 double xx = (x + 0.5) / f.Width - 0.5;
                 double yy = (y + 0.5) / f.Height - 0.5;
-                double table = Math.Atan2(yy, xx) * 180.0 / Math.PI * arms;
-                double q = Math.Sqrt(xx * xx + yy * yy);
-                double deg = table + q * zoom * 100 - angle;
+                double armAngle = Math.Atan2(yy, xx) * 180.0 / Math.PI * arms;
+                double radius = Math.Sqrt(xx * xx + yy * yy);
+                double deg = armAngle + radius * zoom * 100 - angle;
                 (float r, float g, float b) = FxCanvas.Hsv((float)deg, sat, 1f);
                 FxCanvas.Set(f, x, y, r, g, b);
             }
