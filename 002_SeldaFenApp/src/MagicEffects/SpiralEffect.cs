@@ -44,8 +44,7 @@ internal sealed class SpiralEffect : MagicEffectBase
             else if (m < cycle) { double x = m - pause; ph = 1.0 - 2.0 * x / decel; p = pause + x - x * x / decel; }
             else if (m < cycle + pause) { double x = m - cycle; ph = -1.0; p = pause - x; }
             else { double x = m - cycle - pause; ph = -1.0 + 2.0 * x / decel; p = -x + x * x / decel; }
-            double ang = baseAngle * p;
-            angle = ang;
+            angle = baseAngle * p;
             angleDamp = ph;
         }
         else
@@ -60,7 +59,7 @@ internal sealed class SpiralEffect : MagicEffectBase
         double bend = v.Num("bend") * zoom * angleDamp;
         double expInv = 1.0 / Math.Max(0.1, v.Num("open") / 10.0);
         double q = Math.Max(0.02, v.Num("size") / 100.0) * 0.7071;
-        float openValue = (float)(v.Num("opacity") / 100.0);
+        float opacity = (float)(v.Num("opacity") / 100.0);
         int width = f.Width, height = f.Height;
         double cx = width * 0.5;
         double cy = height * 0.5;
@@ -81,7 +80,7 @@ internal sealed class SpiralEffect : MagicEffectBase
                 double g = Math.Clamp((q - rr) / (q * 0.15 + 0.0001), 0.0, 1.0);
                 double val = w * g;
                 if (val <= 0.0039) continue;     // < 1/255 → bỏ qua
-                FxCanvas.Set(f, px, py, pal.ResolveObject(colors, k, frame), (float)(val * openValue));
+                FxCanvas.Set(f, px, py, pal.ResolveObject(colors, k, frame), (float)(val * opacity));
             }
         }
     }
