@@ -178,54 +178,54 @@ public sealed class SeldaFenUsbLink : IDisposable, ILedTransport
         var p = rsp.Payload;
         if (p.Length < 8)
             throw new UsbLinkException("INFO trả về thiếu dữ liệu.");
-        ushort numLeds = BitConverter.ToUInt16(p, 0), width = BitConverter.ToUInt16(p, 2),
-               height = BitConverter.ToUInt16(p, 4), maxStrip = BitConverter.ToUInt16(p, 6);
-        int brightness = p.Length >= 9 ? p[8] : 0;
-        int speedPct = p.Length >= 11 ? BitConverter.ToUInt16(p, 9) : 0;
-        byte chipKind = p.Length >= 12 ? p[11] : (byte)0;
-        int bmWidth = 0, bmHeight = 0;
-        uint firmware = 0, flashBytes = 0;
-        string chipName, shortBoard = "";
-        bool brightnessOnline = true; // Firmware không gửi cờ tính năng: mặc định chỉnh được độ sáng
-        bool canDischarge = false, canLogo = false;
+        ushort version = BitConverter.ToUInt16(p, 0), vid = BitConverter.ToUInt16(p, 2),
+               pid = BitConverter.ToUInt16(p, 4), maxPacket = BitConverter.ToUInt16(p, 6);
+        int ports = p.Length >= 9 ? p[8] : 0;
+        int maxLedPerPort = p.Length >= 11 ? BitConverter.ToUInt16(p, 9) : 0;
+        byte mode = p.Length >= 12 ? p[11] : (byte)0;
+        int fwMajor = 0, fwMinor = 0;
+        uint fwDate = 0, fwBuild = 0;
+        string name, hwCode = "";
+        bool supportsUsbData = true; // Firmware không gửi cờ tính năng: mặc định nạp dữ liệu qua USB được
+        bool supportsLevels = false, supportsMcuHeader = false;
         if (p.Length >= 19 && (p[12] == 0xA5 || p[12] == 0xA6 || p[12] == 0xA7))
         {
-            bmWidth = p[13];
-            bmHeight = p[14];
-            flashBytes = BitConverter.ToUInt32(p, 15);
+            fwMajor = p[13];
+            fwMinor = p[14];
+            fwBuild = BitConverter.ToUInt32(p, 15);
             int pos = 19;
-            // Thẻ 0xA6/0xA7: thêm phiên bản firmware (4 byte tại [19..22]).
+            // Thẻ 0xA6/0xA7: thêm ngày firmware (4 byte tại [19..22]).
             if (p[12] == 0xA6 || p[12] == 0xA7)
             {
                 if (p.Length >= 23)
                 {
-                    firmware = BitConverter.ToUInt32(p, 19);
+                    fwDate = BitConverter.ToUInt32(p, 19);
                     pos = 23;
                 }
             }
-            // Thẻ 0xA7: thêm byte cờ tính năng 0x01 (độ sáng) | 0x02 | 0x04 (logo).
+            // Thẻ 0xA7: thêm byte cờ tính năng 0x01 (dữ liệu qua USB) | 0x02 (độ sáng/tốc độ) | 0x04 (header trong MCU).
             if (p[12] == 0xA7 && p.Length > pos)
             {
-                brightnessOnline = (p[pos] & 0x01) != 0;
-                canDischarge = (p[pos] & 0x02) != 0;
-                canLogo = (p[pos] & 0x04) != 0;
+                supportsUsbData = (p[pos] & 0x01) != 0;
+                supportsLevels = (p[pos] & 0x02) != 0;
+                supportsMcuHeader = (p[pos] & 0x04) != 0;
                 pos += 1;
             }
-            int nameLen = p.Length > pos ? p[pos] : 0;
+            int hwCodeLen = p.Length > pos ? p[pos] : 0;
             pos += 1;
-            if (nameLen > 0 && p.Length >= pos + nameLen)
-                shortBoard = System.Text.Encoding.ASCII.GetString(p, pos, nameLen);
-            int chipOff = pos + nameLen;
-            chipName = p.Length > chipOff ? System.Text.Encoding.ASCII.GetString(p, chipOff, p.Length - chipOff) : "";
+            if (hwCodeLen > 0 && p.Length >= pos + hwCodeLen)
+                hwCode = System.Text.Encoding.ASCII.GetString(p, pos, hwCodeLen);
+            int nameOff = pos + hwCodeLen;
+            name = p.Length > nameOff ? System.Text.Encoding.ASCII.GetString(p, nameOff, p.Length - nameOff) : "";
         }
         else
         {
-            chipName = p.Length > 12
+            name = p.Length > 12
                 ? System.Text.Encoding.ASCII.GetString(p, 12, p.Length - 12)
                 : p.Length > 8 ? System.Text.Encoding.ASCII.GetString(p, 8, p.Length - 8) : "";
         }
-        return new DeviceInfo(numLeds, width, height, maxStrip,
-            brightness, speedPct, chipName, chipKind, bmWidth, bmHeight, flashBytes, shortBoard, firmware, brightnessOnline, canDischarge, canLogo);
+        return new DeviceInfo(version, vid, pid, maxPacket,
+            ports, maxLedPerPort, name, mode, fwMajor, fwMinor, fwBuild, hwCode, fwDate, supportsUsbData, supportsLevels, supportsMcuHeader);
     }
 
     /// <summary>Gửi dữ liệu màn hình đã đóng sẵn để mạch ghi ra dải.</summary>
