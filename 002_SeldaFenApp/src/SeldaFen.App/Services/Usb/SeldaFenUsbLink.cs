@@ -347,11 +347,11 @@ public sealed class SeldaFenUsbLink : IDisposable, ILedTransport
         if (p.Length < 13)
             throw new UsbLinkException("Không đọc được thông tin chip nhớ (chưa gắn flash?).");
         int jedec = (p[0] << 16) | (p[1] << 8) | p[2];
-        uint uid = BitConverter.ToUInt32(p, 3);
+        uint sizeBytes = BitConverter.ToUInt32(p, 3);
         int pageSize = BitConverter.ToUInt16(p, 7);
-        int availThrough = (int)BitConverter.ToUInt32(p, 9);
+        int sectorSize = (int)BitConverter.ToUInt32(p, 9);
         uint appBase = p.Length >= 17 ? BitConverter.ToUInt32(p, 13) : 0;
-        return new FlashInfo((uint)jedec, uid, pageSize, availThrough, appBase);
+        return new FlashInfo((uint)jedec, sizeBytes, pageSize, sectorSize, appBase);
     }
 
     // ===================== Thẻ SD =====================
@@ -362,7 +362,7 @@ public sealed class SeldaFenUsbLink : IDisposable, ILedTransport
         var p = rsp.Payload;
         if (p.Length < 34)
             throw new UsbLinkException("Không đọc được thông tin thẻ SD.");
-        bool spi = p[0] != 0, sdhc = p[1] != 0;
+        bool present = p[0] != 0, sdhc = p[1] != 0;
         var cid = new byte[16];
         Array.Copy(p, 2, cid, 0, 16);
         var csd = new byte[16];
@@ -375,12 +375,12 @@ public sealed class SeldaFenUsbLink : IDisposable, ILedTransport
         string rev = $"{cid[8] >> 4}.{cid[8] & 0x0F}";
         uint serial = ((uint)cid[9] << 24) | ((uint)cid[10] << 16) | ((uint)cid[11] << 8) | cid[12];
         int mfgCode = ((cid[13] & 0x0F) << 8) | cid[14];
-        int mfgYear = spi ? 2000 + (mfgCode >> 4) : 0;
+        int mfgYear = present ? 2000 + (mfgCode >> 4) : 0;
         int mfgMonth = mfgCode & 0x0F;
 
-        // CSD: TAAC = byte 3, CCC = 12 bit từ byte 4-5, READ_BL_LEN = byte 5 [3:0].
+        // CSD: TRAN_SPEED = byte 3, CCC = 12 bit từ byte 4-5, READ_BL_LEN = byte 5 [3:0].
         int csdVer = (csd[0] >> 6) & 0x03;
-        int taac = csd[3];
+        int tranSpeed = csd[3];
         int ccc = (csd[4] << 4) | (csd[5] >> 4);
         int blLen = csd[5] & 0x0F;
 
@@ -396,8 +396,8 @@ public sealed class SeldaFenUsbLink : IDisposable, ILedTransport
             int cSize = ((csd[7] & 0x3F) << 16) | (csd[8] << 8) | csd[9];
             capacity = (ulong)(cSize + 1) * 512ul * 1024ul;
         }
-        return new SdCardInfo(spi, sdhc, mfr, oem, product, rev, serial, mfgYear,
-            mfgMonth, capacity, DecodeTime(taac), ccc);
+        return new SdCardInfo(present, sdhc, mfr, oem, product, rev, serial, mfgYear,
+            mfgMonth, capacity, DecodeTranSpeed(tranSpeed), ccc);
     }
 
     private static string Ascii(byte[] b, int off, int len)
@@ -407,8 +407,8 @@ public sealed class SeldaFenUsbLink : IDisposable, ILedTransport
         return new string(c).Trim();
     }
 
-    /// <summary>Giá trị thời gian CSD TAAC: đơn vị [2:0] × hệ số [6:3].</summary>
-    private static double DecodeTime(int v)
+    /// <summary>Tốc độ tối đa CSD TRAN_SPEED (MHz): đơn vị [2:0] × hệ số [6:3].</summary>
+    private static double DecodeTranSpeed(int v)
     {
         double[] unit = { 0.1, 1, 10, 100, 0, 0, 0, 0 };
         double[] val = { 0, 1.0, 1.2, 1.3, 1.5, 2.0, 2.5, 3.0, 3.5, 4.0, 4.5, 5.0, 5.5, 6.0, 7.0, 8.0 };
