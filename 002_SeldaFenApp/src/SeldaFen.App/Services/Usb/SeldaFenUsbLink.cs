@@ -54,7 +54,7 @@ public sealed class SeldaFenUsbLink : IDisposable, ILedTransport
         }
         return null;
     }
-    private UsbDevice ?_device;
+    private UsbDevice? _device;
     private IUsbDevice? _usb;
     private UsbEndpointWriter? _writer;
     private UsbEndpointReader? _reader;
@@ -64,7 +64,7 @@ public sealed class SeldaFenUsbLink : IDisposable, ILedTransport
     public bool IsOpen => _device?.IsOpen == true;
 
     /// <summary>Mở link: mở target theo VID/PID rồi tìm endpoint writer (OUT) / reader (IN).</summary>
-    public void Open(int vid, int pid, byte outEndpoint = 0x01, byte inEndpoint = 0x82)
+    public void Open(int vid, int pid, byte outEndpoint = SeldaFenUsbDefaults.OutEndpoint, byte inEndpoint = SeldaFenUsbDefaults.InEndpoint)
     {
         Close();
         try
@@ -278,7 +278,7 @@ public sealed class SeldaFenUsbLink : IDisposable, ILedTransport
                 pkt[2] = CmdStream;
                 pkt[3] = 0;
                 BitConverter.TryWriteBytes(pkt.AsSpan(4, 4), (uint)packetLen);
-                int po = 8;
+                int po = HeaderLen;
                 pkt[po] = (byte)seq;
                 pkt[po + 1] = (byte)(seq >> 8);
                 BitConverter.TryWriteBytes(pkt.AsSpan(po + 2, 4), (uint)offset);
