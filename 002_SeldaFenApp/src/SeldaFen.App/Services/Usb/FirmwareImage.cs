@@ -67,7 +67,7 @@ public static class FirmwareImage
         uint hi = 0; // phần cao địa chỉ (record 02/04), tính theo byte
         var cells = new SortedDictionary<uint, byte>();
         uint maxEnd = 0;
-        const uint CocKeep = 0x08000000; // địa chỉ từ đây trở lên được trừ đi trước khi so range
+        const uint McuFlashBase = 0x08000000; // địa chỉ từ đây trở lên được trừ đi trước khi so range
         foreach (var raw in lines)
         {
             // Intel HEX record: ":"+LL(2)+AAAA(4)+TT(2)+DD×LL+CC(2) — tối thiểu 11 ký tự.
@@ -92,7 +92,7 @@ public static class FirmwareImage
                     for (int i = 0; i < n; i++)
                     {
                         var eff = hi + (uint)(addr + i);
-                        if (eff >= CocKeep) eff -= CocKeep;
+                        if (eff >= McuFlashBase) eff -= McuFlashBase;
                         if (eff < AppBase || eff >= AppCeiling)
                             throw new UsbLinkException(
                                 $"File hex chứa địa chỉ 0x{eff:X4} ngoài vùng app " +
