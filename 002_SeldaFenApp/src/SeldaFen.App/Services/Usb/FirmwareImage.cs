@@ -147,11 +147,10 @@ public static class FlashDownloader
         }
 
         // 2) Ghi tuần tự.
-        int chunk = WriteChunk;
         for (int off = 0; off < data.Length; )
         {
             cancel.ThrowIfCancellationRequested();
-            int n = Math.Min(chunk, data.Length - off);
+            int n = Math.Min(WriteChunk, data.Length - off);
             link.FlashWrite((uint)off, data.AsSpan(off, n), 2000);
             off += n;
             progress?.Invoke(40 + (int)((long)off * 60 / data.Length),
@@ -217,11 +216,10 @@ public static class FlashDownloader
         progress?.Invoke(40, mcuHdr ? "Đang dọn header cũ trên chip nhớ" : "Đang xoá vùng header");
 
         // 3) Ghi dữ liệu.
-        int chunk = WriteChunk;
         for (int off = 0; off < image.Data.Length; )
         {
             cancel.ThrowIfCancellationRequested();
-            int n = Math.Min(chunk, image.Data.Length - off);
+            int n = Math.Min(WriteChunk, image.Data.Length - off);
             link.FlashWrite((uint)off, image.Data.AsSpan(off, n), 2000);
             off += n;
             progress?.Invoke(40 + (int)(off * 50L / Math.Max(1, image.Data.Length)),
@@ -238,7 +236,7 @@ public static class FlashDownloader
             for (int off = 0; off < image.Header.Length; )
             {
                 cancel.ThrowIfCancellationRequested();
-                int n = Math.Min(chunk, image.Header.Length - off);
+                int n = Math.Min(WriteChunk, image.Header.Length - off);
                 link.FlashWrite((uint)(image.HeaderAddr + off), image.Header.AsSpan(off, n), 2000);
                 off += n;
                 progress?.Invoke(90 + (int)(off * 10L / Math.Max(1, image.Header.Length)), "Đang ghi header");
