@@ -33,12 +33,12 @@ public static class FlashSelfTest
                 "MISO không có ai lái — kiểm tra bus SPI, chân CS và nguồn chip.");
         }
 
-        int sector = (int)(info.SectorSize > 0 ? info.SectorSize : BlockBytes);
-        int page = (int)(info.PageSize > 0 ? info.PageSize : 256);
+        int sector = info.SectorSize > 0 ? info.SectorSize : BlockBytes;
+        int page = info.PageSize > 0 ? info.PageSize : 256;
 
         // Vùng thử: hai khối kề nhau ở cuối chip, chừa 12 KB cuối cùng.
-        long R = ((long)(info.SizeBytes - 12288ul) / sector - 2) * sector;
-        if (R < 0)
+        long testBase = ((long)(info.SizeBytes - 12288ul) / sector - 2) * sector;
+        if (testBase < 0)
         {
             return new Result(false, "Chip nhớ quá nhỏ để chạy phép đo.");
         }
@@ -46,7 +46,7 @@ public static class FlashSelfTest
         StringBuilder sb = new();
         sb.AppendLine($"Chip  : JEDEC 0x{info.Jedec:X6}, {info.SizeBytes / 1024 / 1024} MB");
         sb.AppendLine($"Trang : {page} B   ·   Khối xoá: {sector / 1024} KB");
-        sb.AppendLine($"Vùng thử: 0x{R:X} và 0x{R + sector:X} (2 khối, không đụng dữ liệu chạy)");
+        sb.AppendLine($"Vùng thử: 0x{testBase:X} và 0x{testBase + sector:X} (2 khối, không đụng dữ liệu chạy)");
         sb.AppendLine();
 
         List<string> verdicts = [];
@@ -54,7 +54,7 @@ public static class FlashSelfTest
         for (int pass = 0; pass < 2; pass++)
         {
             cancel.ThrowIfCancellationRequested();
-            long region = R + (long)pass * sector;
+            long region = testBase + (long)pass * sector;
             long block = region / sector;
             string blkLabel = $"Khối {block} ({(block % 2 == 0 ? "chẵn" : "lẻ")})";
             report?.Invoke(pass * 50, $"Đang xoá {blkLabel}…");
