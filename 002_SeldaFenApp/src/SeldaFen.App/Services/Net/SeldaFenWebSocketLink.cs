@@ -64,12 +64,11 @@ public sealed class SeldaFenWebSocketLink : ILedTransport
         foreach (var c in _layout) if (c > _dataLen) _dataLen = c;
         _frameBuf = null;
 
-        int cpu = _dataLen;
         var p = new byte[6];
         p[0] = MsgConfig;
         p[1] = (byte)_layout.Length;
-        p[2] = (byte)(cpu & 0xFF);
-        p[3] = (byte)((cpu >> 8) & 0xFF);
+        p[2] = (byte)(_dataLen & 0xFF);
+        p[3] = (byte)((_dataLen >> 8) & 0xFF);
         p[4] = 0; p[5] = 0;
         Send(p, p.Length, timeoutMs);
     }
