@@ -17,7 +17,7 @@ public static class SeldaFenDeviceDiscovery
         if (!s.StartsWith(Magic, StringComparison.Ordinal)) return null;
         var p = s.Split('|');
         string name = p.Length > 1 && p[1].Length > 0 ? p[1] : "ESP32";
-        int port = p.Length > 2 && int.TryParse(p[2], out var pt) && pt > 0 ? pt : 3232;
+        int port = p.Length > 2 && int.TryParse(p[2], out var pt) && pt > 0 ? pt : SeldaFenWebSocketLink.DefaultPort;
         int ports = p.Length > 3 && int.TryParse(p[3], out var pc) && pc > 0 ? pc : 8;
         int units = p.Length > 4 && int.TryParse(p[4], out var un) && un > 0 ? un : 1024;
         return new WifiDevice(name, from, port, ports, units);
