@@ -14,7 +14,7 @@ public sealed class WifiDeviceWatcher : IDisposable
     private const long TimeoutMs = 7000;
     private readonly object _lock = new();
     private readonly Dictionary<IPAddress, (WifiDevice Dev, long Seen)> _found = new();
-    private readonly System.Windows.Forms.Timer _swept;
+    private readonly System.Windows.Forms.Timer _sweepTimer;
     private UdpClient? _udp;
     private CancellationTokenSource? _cts;
     private bool _disposed;
@@ -24,8 +24,8 @@ public sealed class WifiDeviceWatcher : IDisposable
 
     public WifiDeviceWatcher()
     {
-        _swept = new System.Windows.Forms.Timer { Interval = 2500 };
-        _swept.Tick += (_, __) => Sweep();
+        _sweepTimer = new System.Windows.Forms.Timer { Interval = 2500 };
+        _sweepTimer.Tick += (_, __) => Sweep();
     }
 
     public void Start()
@@ -39,14 +39,14 @@ public sealed class WifiDeviceWatcher : IDisposable
             _udp.EnableBroadcast = true;
             _cts = new CancellationTokenSource();
             _ = ReceiveLoop(_cts.Token);
-            _swept.Start();
+            _sweepTimer.Start();
         }
         catch { try { _udp?.Dispose(); } catch { } _udp = null; }
     }
 
     public void Stop()
     {
-        _swept.Stop();
+        _sweepTimer.Stop();
         try { _cts?.Cancel(); } catch { }
         try { _udp?.Dispose(); } catch { }
         _udp = null;
@@ -106,6 +106,6 @@ public sealed class WifiDeviceWatcher : IDisposable
     {
         _disposed = true;
         Stop();
-        _swept.Dispose();
+        _sweepTimer.Dispose();
     }
 }
