@@ -235,7 +235,7 @@ public sealed class LedStreamController : IDisposable
         return r < 0 ? r + m : r;
     }
 
-    /// <summary>Dừng stream: thoát vòng lặp nhạy, đợi thread xong, gửi iframe STOP.</summary>
+    /// <summary>Dừng stream: thoát vòng lặp nhạy, đợi thread xong, gửi lệnh STOP.</summary>
     public void Stop()
     {
         if (this.live != null)
