@@ -222,12 +222,12 @@ public static class LedExporter
 
         int workers = Math.Max(1, Environment.ProcessorCount - 1);
 
-        // Giải mã trước các clip LARYJ đang bật.
+        // Giải mã trước các clip media đang bật.
         var sw = System.Diagnostics.Stopwatch.StartNew();
         foreach (var layer in scene.Layers)
             foreach (var clip in layer.Clips)
                 if (clip.Enabled && clip.Type == EffectType.Media && !string.IsNullOrEmpty(clip.SourcePath))
-                    try { EffectDecoder.Decode(clip.SourcePath, 1000); } catch { /* file hỏng → để compositor báo */ }
+                    try { EffectDecoder.Decode(clip.SourcePath, EffectDecoder.MaxFrames); } catch { /* file hỏng → để compositor báo */ }
         sw.Stop();
 
         // Kích thước khung lớp lớn nhất — chỉ để thống kê.
