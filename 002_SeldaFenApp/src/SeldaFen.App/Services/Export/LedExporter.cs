@@ -231,11 +231,11 @@ public static class LedExporter
         sw.Stop();
 
         // Kích thước khung lớp lớn nhất — chỉ để thống kê.
-        float densePixelFramePx = 0f, flameFramePx = 0f;
+        float maxLayerWidth = 0f, maxLayerHeight = 0f;
         foreach (var layer in scene.Layers)
         {
-            densePixelFramePx = Math.Max(densePixelFramePx, layer.Bounds.Width);
-            flameFramePx = Math.Max(flameFramePx, layer.Bounds.Height);
+            maxLayerWidth = Math.Max(maxLayerWidth, layer.Bounds.Width);
+            maxLayerHeight = Math.Max(maxLayerHeight, layer.Bounds.Height);
         }
 
         var wall = System.Diagnostics.Stopwatch.StartNew();
@@ -275,7 +275,7 @@ public static class LedExporter
         double perFrameMs = frameCount > 0 ? (double)wall.ElapsedMilliseconds / frameCount : 0;
         LastComposeStats =
             $"{frameCount} frame, {workers} luồng — dựng {wall.ElapsedMilliseconds}ms ({perFrameMs:0.0}ms/frame), " +
-            $"giải mã {sw.ElapsedMilliseconds}ms, khung FX ~{(int)densePixelFramePx}×{(int)flameFramePx}px";
+            $"giải mã {sw.ElapsedMilliseconds}ms, khung FX ~{(int)maxLayerWidth}×{(int)maxLayerHeight}px";
         framesDone += frameCount;
         onFrame?.Invoke(framesDone);
         scene.CapturedFrames = frames;
