@@ -32,9 +32,9 @@ public static class MqdConverter
             throw new InvalidOperationException("File .mqd không phải LED WS281x RGB nên không nạp được vào chip này.");
         if (h.SceneCount == 0)
             throw new InvalidOperationException("File .mqd không có hoạt cảnh nào.");
-        if (h.SceneCount > 1021)
+        if (h.SceneCount > PlaylistExporter.MaxScenes)
             throw new InvalidOperationException(
-                $"File .mqd có {h.SceneCount} hoạt cảnh, vượt giới hạn {1021} của playlist.");
+                $"File .mqd có {h.SceneCount} hoạt cảnh, vượt giới hạn {PlaylistExporter.MaxScenes} của playlist.");
 
         // Bảng hoạt cảnh: giải XOR tiếp theo sau header
         var table = h.SceneTableStart;
