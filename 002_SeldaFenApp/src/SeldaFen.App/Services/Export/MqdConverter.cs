@@ -37,13 +37,13 @@ public static class MqdConverter
                 $"File .mqd có {h.SceneCount} hoạt cảnh, vượt giới hạn {PlaylistExporter.MaxScenes} của playlist.");
 
         // Bảng hoạt cảnh: giải XOR tiếp theo sau header
-        var table = h.SceneTableStart;
+        var tableStart = h.SceneTableStart;
         var tableLen = h.SceneCount * 16;
-        if (mqd.Length < table + tableLen)
+        if (mqd.Length < tableStart + tableLen)
             throw new InvalidOperationException("File .mqd hỏng (thiếu bảng hoạt cảnh).");
-        var tmp = new byte[tableLen];
+        var entries = new byte[tableLen];
         for (var i = 0; i < tableLen; i++)
-            tmp[i] = (byte)(mqd[table + i] ^ h.Key[(h.HeaderLen + i) % h.Key.Length]);
+            entries[i] = (byte)(mqd[tableStart + i] ^ h.Key[(h.HeaderLen + i) % h.Key.Length]);
 
         // Dữ liệu khung hình
         var used = (long)h.TotalFrames * h.FrameBytes;
@@ -69,12 +69,12 @@ public static class MqdConverter
         for (var i = 0; i < h.SceneCount; i++)
         {
             var o = i * 16;
-            var offsetInFile = BitConverter.ToUInt32(tmp, o);
-            var length = BitConverter.ToUInt32(tmp, o + 4);
-            var useDataIndex = tmp[o + 8];
-            var frames = tmp[o + 9];
-            var frameTime = tmp[o + 10];
-            var index = tmp[o + 11];
+            var offsetInFile = BitConverter.ToUInt32(entries, o);
+            var length = BitConverter.ToUInt32(entries, o + 4);
+            var useDataIndex = entries[o + 8];
+            var repeat = entries[o + 9];
+            var frameTime = entries[o + 10];
+            var index = entries[o + 11];
 
             // Đổi offset trong file thành offset trong vùng dữ liệu
             var mapped = offsetInFile >= h.DataOffset ? offsetInFile - h.DataOffset : 0u;
@@ -82,7 +82,7 @@ public static class MqdConverter
             BitConverter.TryWriteBytes(image.AsSpan(p, 4), mapped);
             BitConverter.TryWriteBytes(image.AsSpan(p + 4, 4), length);
             image[p + 8] = useDataIndex;
-            image[p + 9] = frames;
+            image[p + 9] = repeat;
             image[p + 10] = frameTime;
             image[p + 11] = index;
         }
