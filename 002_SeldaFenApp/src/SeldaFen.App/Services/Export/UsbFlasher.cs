@@ -4,7 +4,7 @@ using LibUsbDotNet.Main;
 namespace SeldaFen.App.Services.Export;
 
 /// <summary>
-/// TOP_COMPILER: nạp dữ liệu frame vào MCU qua bulk OUT endpoint USB (WinUSB/libusb).
+/// Nạp dữ liệu frame vào MCU qua bulk OUT endpoint USB (WinUSB/libusb).
 /// </summary>
 public static class UsbFlasher
 {
