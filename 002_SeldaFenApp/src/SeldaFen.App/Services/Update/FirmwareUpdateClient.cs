@@ -7,13 +7,13 @@ using SeldaFen.App.Services.Usb;
 namespace SeldaFen.App.Services.Update;
 
 /// <summary>
-/// Tôi = client cập nhật FW qua OTA. Hỏi backend "FW mới nhất của mã thiết bị"
+/// Client cập nhật FW qua OTA. Hỏi backend "FW mới nhất của mã thiết bị"
 /// rồi tải file firmware về JIT (kèm kiểm tra SHA-256) cho lần nạp sau.
 /// Toàn bộ là giao dịch mạng.
 /// </summary>
 public static class FirmwareUpdateClient
 {
-    /// <summary>Tôi = gốc OTA backend.</summary>
+    /// <summary>Gốc OTA backend.</summary>
     public static readonly string BaseUrl = Environment.GetEnvironmentVariable("SELDAFEN_OTA_URL") ?? "https://ota.example";
 
     /// <summary>File firmware gắn liền một phiên bản (1:1).</summary>
@@ -53,7 +53,7 @@ public static class FirmwareUpdateClient
     /// <summary>
     /// NẠP MANIFEST — hỏi bản build mới nhất của <paramref name="hwCode"/> trên server OTA.
     /// Trả null nếu server chưa có bản nào cho mã thiết bị này (HTTP 404 — coi như "không có cập nhật",
-    /// không phải lỗi). Lỗi mạng / HTTP khác / JSON hỏng → ném, để tôi báo dễ hiểu.
+    /// không phải lỗi). Lỗi mạng / HTTP khác / JSON hỏng → ném, để nơi gọi báo dễ hiểu.
     /// </summary>
     public static async Task<LatestFirmware?> GetLatestAsync(string hwCode, CancellationToken ct)
     {
@@ -71,7 +71,7 @@ public static class FirmwareUpdateClient
     }
 
     /// <summary>
-    /// TÔI QUYẾT ĐỊNH "CẦN CẬP NHẬT" — so sánh NUMERIC từng số (không parse "1.10+0" thành
+    /// QUYẾT ĐỊNH "CẦN CẬP NHẬT" — so sánh NUMERIC từng số (không parse "1.10+0" thành
     /// số thực để so). Đúng thứ tự: Major → Minor → Patch. Pre-release không tham gia so sánh.
     /// Thiết bị ĐANG ở bootloader HOẶC chưa có version → LUÔN cần nạp.
     /// </summary>
@@ -94,10 +94,10 @@ public static class FirmwareUpdateClient
     /// </summary>
     public static async Task<string> DownloadAsync(LatestFirmware fw, Action<long, long>? progress, CancellationToken ct)
     {
-        // Tôi tạo thư mục cache JIT (chỉ 1 tầng — KHÔNG đụng gốc %TEMP% hay user profile).
+        // Tạo thư mục cache JIT (chỉ 1 tầng — KHÔNG đụng gốc %TEMP% hay user profile).
         string dir = Path.Combine(Path.GetTempPath(), "SeldaFen", "firmware");
         Directory.CreateDirectory(dir);
-        // Tên cache = HW + VERSION + id file (giữ đuôi .bin) — tôi thấy file cache TRỰC TIẾP bằng Explorer.
+        // Tên cache = HW + VERSION + id file (giữ đuôi .bin) — xem được file cache TRỰC TIẾP bằng Explorer.
         string ext = Path.GetExtension(fw.File.FileName);
         if (string.IsNullOrEmpty(ext)) ext = ".bin";
         string local = Path.Combine(dir, ToFileName($"{fw.HardwareCode}_{fw.Version}_{fw.File.Id:N}{ext}".Replace(' ', '_')));
@@ -123,7 +123,7 @@ public static class FirmwareUpdateClient
                     await dst.WriteAsync(buf.AsMemory(0, n), ct).ConfigureAwait(false);
                     sha.AppendData(buf, 0, n);
                     got += n;
-                    // Tôi cố sách an toàn: nếu server gửi dư (lớn hơn SizeBytes công bố) → dừng (file hỏng rồi)
+                    // An toàn: nếu server gửi dư (lớn hơn SizeBytes công bố) → dừng (file hỏng rồi)
                     if (got > total)
                         throw new InvalidDataException("File tải về lớn hơn kích thước máy chủ công bố.");
                     progress?.Invoke(got, total);
