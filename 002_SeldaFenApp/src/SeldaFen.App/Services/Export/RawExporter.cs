@@ -29,12 +29,12 @@ public static class RawExporter
     public static long SizeOf(ExportScene scene)
     {
         var n = scene.Ports.Count;
-        var u = UnitsPerFrame(scene);
+        var u = BytesPerPort(scene);
         var frames = Math.Max(1, scene.FrameCount);
         return HeaderLen + (long)frames * n * u;
     }
 
-    private static int UnitsPerFrame(ExportScene scene)
+    private static int BytesPerPort(ExportScene scene)
     {
         var u = 0;
         foreach (var p in scene.Ports) u = Math.Max(u, p.Positions.Count * 3);
@@ -52,8 +52,8 @@ public static class RawExporter
         LedExporter.EnsureFitsOneBoard(ports.Count);
         var pixels = scene.PixelsPerFrame;
         var u = pixels * 3;
-        var uPerFrame = UnitsPerFrame(scene);
-        var stride = ports.Count * uPerFrame;
+        var bytesPerPort = BytesPerPort(scene);
+        var stride = ports.Count * bytesPerPort;
         var frames = Math.Max(1, scene.FrameCount);
 
         // Số byte và vị trí bắt đầu của từng port trong khung LED
@@ -67,16 +67,16 @@ public static class RawExporter
             total += ledCount[i];
         }
 
-        var data = (long)HeaderLen + (long)frames * stride;
-        if (data > int.MaxValue) throw new InvalidOperationException("Dữ liệu quá lớn để dựng trong bộ nhớ.");
+        var fileLen = HeaderLen + (long)frames * stride;
+        if (fileLen > int.MaxValue) throw new InvalidOperationException("Dữ liệu quá lớn để dựng trong bộ nhớ.");
 
-        var f = new byte[data];
+        var f = new byte[fileLen];
         Magic.CopyTo(f, 0);
         BinaryPrimitives.WriteUInt16LittleEndian(f.AsSpan(4, 2), (ushort)Math.Clamp(opt.FrameDelayMs, 0, 65535));
         f[6] = (byte)ports.Count;
         f[7] = 3;
         BinaryPrimitives.WriteUInt32LittleEndian(f.AsSpan(8, 4), (uint)frames);
-        BinaryPrimitives.WriteUInt32LittleEndian(f.AsSpan(12, 4), (uint)uPerFrame);
+        BinaryPrimitives.WriteUInt32LittleEndian(f.AsSpan(12, 4), (uint)bytesPerPort);
         BinaryPrimitives.WriteUInt32LittleEndian(f.AsSpan(16, 4), (uint)stride);
 
         var comp = new LedFrameCompositor(scene.Layers);
@@ -90,7 +90,7 @@ public static class RawExporter
             LedExporter.FillFrame(scene, comp, opt, led);
 
             for (var i = 0; i < ports.Count; i++)
-                for (var k = 0; k < uPerFrame; k++)
+                for (var k = 0; k < bytesPerPort; k++)
                     f[p++] = k < ledCount[i] ? led[ledBase[i] + k] : (byte)0;
 
             onFrame?.Invoke(frame + 1);
