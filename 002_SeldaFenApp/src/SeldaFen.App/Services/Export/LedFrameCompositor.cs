@@ -12,7 +12,7 @@ namespace SeldaFen.App.Services.Export;
 public sealed class LedFrameCompositor
 {
     private readonly IReadOnlyList<EffectLayer> layers;
-    private readonly List<LayerSample> tiles = new List<LayerSample>();
+    private readonly List<LayerSample> samples = new List<LayerSample>();
 
     public LedFrameCompositor(IReadOnlyList<EffectLayer> layers)
     {
@@ -25,7 +25,7 @@ public sealed class LedFrameCompositor
     /// </summary>
     public int Prepare(double f)
     {
-        tiles.Clear();
+        samples.Clear();
 
         for (int i = layers.Count - 1; i >= 0; i--)
         {
@@ -40,7 +40,7 @@ public sealed class LedFrameCompositor
             if (b.Width <= 0f || b.Height <= 0f) continue;
 
             Color tint = PlaybackLayerBuilder.EffectiveTint(clip, f);
-            tiles.Add(new LayerSample
+            samples.Add(new LayerSample
             {
                 Center = LayerGeometry.Center(b),
                 // 半尺寸按 0.001 限底, 避免极小图层把反缩放除零.
@@ -71,7 +71,7 @@ public sealed class LedFrameCompositor
                 LedMask = layer.LedMask
             });
         }
-        return tiles.Count;
+        return samples.Count;
     }
 
     /// <summary>
@@ -83,7 +83,7 @@ public sealed class LedFrameCompositor
         // Add 层直接累加; Normal 层按非预乘 over 公式依次叠到底色上.
         float normR = 0f, normG = 0f, normB = 0f;
         float addR = 0f, addG = 0f, addB = 0f;
-        foreach (LayerSample t in tiles)
+        foreach (LayerSample t in samples)
         {
             // LED 级掩码: null 或长度不足时视为所有 LED 都选中; 未选中的 LED 直接跳过该图层.
             if (ledIndex >= 0 && t.LedMask is { } lm && ledIndex < lm.Length && !lm[ledIndex])
