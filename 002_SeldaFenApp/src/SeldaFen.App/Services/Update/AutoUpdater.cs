@@ -52,9 +52,8 @@ public static class AutoUpdater
                     return;
                 }
                 // Đọc bytes, giải mã UTF-8, bỏ BOM nếu có rồi mới parse.
-                Encoding enc = Encoding.UTF8;
                 var bytes = await res.Content.ReadAsByteArrayAsync();
-                string json = enc.GetString(bytes).TrimStart('\uFEFF', ' ', '\t', '\r', '\n');
+                string json = Encoding.UTF8.GetString(bytes).TrimStart('\uFEFF', ' ', '\t', '\r', '\n');
                 info = JsonSerializer.Deserialize<UpdateManifest>(json);
             }
         }
