@@ -1,15 +1,15 @@
 namespace Icons;
 
 
-internal enum CompatCode
+internal enum TimelineIcon
 {
-    Zero,
-    ZeroAlt,
-    One,
-    OneAlt,
-    Two,
-    TwoAlt,
-    Three,
-    ThreeAlt,
-    Four
+    Play,
+    Pause,
+    Plus,
+    Trash,
+    Loop,
+    Magnet,
+    PackLeft,
+    ArrowUp,
+    ArrowDown
 }

@@ -27,22 +27,22 @@ public sealed class frmTimeline : ToolWindow {
         Dpi.ScaleDesigned(this);
         DockAreas = DockAreas.Document | DockAreas.DockBottom | DockAreas.DockTop | DockAreas.Float;
 
-        _btnPlay = CreateToolButton(CompatCode.Zero, "Phát", TogglePlay); transport.Items.Add(_btnPlay);
+        _btnPlay = CreateToolButton(TimelineIcon.Play, "Phát", TogglePlay); transport.Items.Add(_btnPlay);
         transport.Items.Add(new ToolStripSeparator());
-        transport.Items.Add(CreateToolButton(CompatCode.One, "Thêm layer", AddLayer));
-        transport.Items.Add(CreateToolButton(CompatCode.OneAlt, "Xoá layer đang chọn", RemoveSelectedLayer));
-        transport.Items.Add(CreateToolButton(CompatCode.ThreeAlt, "Đưa layer đang chọn lên trên", MoveLayerUp));
-        transport.Items.Add(CreateToolButton(CompatCode.Four, "Đưa layer đang chọn xuống dưới", MoveLayerDown));
+        transport.Items.Add(CreateToolButton(TimelineIcon.Plus, "Thêm layer", AddLayer));
+        transport.Items.Add(CreateToolButton(TimelineIcon.Trash, "Xoá layer đang chọn", RemoveSelectedLayer));
+        transport.Items.Add(CreateToolButton(TimelineIcon.ArrowUp, "Đưa layer đang chọn lên trên", MoveLayerUp));
+        transport.Items.Add(CreateToolButton(TimelineIcon.ArrowDown, "Đưa layer đang chọn xuống dưới", MoveLayerDown));
         transport.Items.Add(_spacer);                        // đệm giữa công cụ và nhãn frame
         transport.Items.Add(_counter);
 
-        _btnRepeat = CreateToolButton(CompatCode.Two, "Lặp lại hiệu ứng đang chọn", ToggleRepeat);
+        _btnRepeat = CreateToolButton(TimelineIcon.Loop, "Lặp lại hiệu ứng đang chọn", ToggleRepeat);
         _btnRepeat.Alignment = ToolStripItemAlignment.Right;
         transport.Items.Add(_btnRepeat);
-        _btnSnap = CreateToolButton(CompatCode.TwoAlt, "Bắt dính (snap) khi kéo hiệu ứng", ToggleSnap);
+        _btnSnap = CreateToolButton(TimelineIcon.Magnet, "Bắt dính (snap) khi kéo hiệu ứng", ToggleSnap);
         _btnSnap.Alignment = ToolStripItemAlignment.Right;
         transport.Items.Add(_btnSnap);
-        ToolStripButton btnCloseGaps = CreateToolButton(CompatCode.Three, "Dồn hiệu ứng sang trái", CloseGaps);
+        ToolStripButton btnCloseGaps = CreateToolButton(TimelineIcon.PackLeft, "Dồn hiệu ứng sang trái", CloseGaps);
         btnCloseGaps.Alignment = ToolStripItemAlignment.Right;
         transport.Items.Add(btnCloseGaps);
         ControlTheme.ApplyToolStripTheme(transport);
@@ -65,7 +65,7 @@ public sealed class frmTimeline : ToolWindow {
 
     private void UpdateSnapIcon() {
         bool on = tv.SnapEnabled;
-        _btnSnap.Image = IconRenderer.CreateIcon(CompatCode.TwoAlt, Dpi.Dp(this, 18), on ? DColor.FromArgb(0, 122, 204) : null);
+        _btnSnap.Image = IconRenderer.CreateIcon(TimelineIcon.Magnet, Dpi.Dp(this, 18), on ? DColor.FromArgb(0, 122, 204) : null);
         _btnSnap.ToolTipText = on ? "Tắt bắt dính (snap)" : "Bật bắt dính (snap)";
     }
 
@@ -77,7 +77,7 @@ public sealed class frmTimeline : ToolWindow {
 
     private void UpdateRepeatIcon() {
         bool on = tv.RepeatSelected;
-        _btnRepeat.Image = IconRenderer.CreateIcon(CompatCode.Two, Dpi.Dp(this, 18), on ? DColor.FromArgb(0, 122, 204) : null);
+        _btnRepeat.Image = IconRenderer.CreateIcon(TimelineIcon.Loop, Dpi.Dp(this, 18), on ? DColor.FromArgb(0, 122, 204) : null);
         _btnRepeat.ToolTipText = on ? "Tắt lặp hiệu ứng" : "Lặp lại hiệu ứng đang chọn";
     }
 
@@ -87,7 +87,7 @@ public sealed class frmTimeline : ToolWindow {
 
     private void UpdatePlayIcon() {
         bool playing = tv.IsPlaying;
-        _btnPlay.Image = IconRenderer.CreateIcon(playing ? CompatCode.ZeroAlt : CompatCode.Zero, Dpi.Dp(this, 18));
+        _btnPlay.Image = IconRenderer.CreateIcon(playing ? TimelineIcon.Pause : TimelineIcon.Play, Dpi.Dp(this, 18));
         _btnPlay.ToolTipText = playing ? "Tạm dừng" : "Phát";
     }
 
@@ -157,7 +157,7 @@ public sealed class frmTimeline : ToolWindow {
     }
 
     /// <summary>Nút công cụ timeline: icon vẽ bằng <see cref="IconRenderer"/> (màu mặc định).</summary>
-    private ToolStripButton CreateToolButton(CompatCode icon, string tip, Action onClick) {
+    private ToolStripButton CreateToolButton(TimelineIcon icon, string tip, Action onClick) {
         ToolStripButton btn = new(IconRenderer.CreateIcon(icon, Dpi.Dp(this, 18)));
         btn.ToolTipText = tip;
         btn.DisplayStyle = ToolStripItemDisplayStyle.Image;
