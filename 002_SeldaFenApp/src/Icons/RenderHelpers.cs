@@ -8,8 +8,8 @@ namespace Icons {
 	internal static class RenderHelpers {
 		public static (int w, int h) GetSize(SeldaFen.App.Services.EffectFrame f) => (Math.Max(1, f.Width), Math.Max(1, f.Height));
 
-		public static int GetScaleFactor(SeldaFen.App.Services.EffectFrame j) {
-			int max = Math.Max(1, Math.Max(j.Width, j.Height));
+		public static int GetScaleFactor(SeldaFen.App.Services.EffectFrame f) {
+			int max = Math.Max(1, Math.Max(f.Width, f.Height));
 			int k = max >= 768 ? 1 : (int)Math.Ceiling(768d / max);
 			k = Math.Clamp(k, 1, 8);
 			while (k > 1 && (long)max * k > 3072)
@@ -19,49 +19,49 @@ namespace Icons {
 
 		public static (int w, int h, int s) GetSizeAndScale(SeldaFen.App.Services.EffectFrame f) => (Math.Max(1, f.Width), Math.Max(1, f.Height), GetScaleFactor(f));
 
-		public static void CopyBitmapToFrame(Bitmap j, SeldaFen.App.Services.EffectFrame k) {
-			if (j.Width == k.Width && j.Height == k.Height) {
-				var bd = j.LockBits(new Rectangle(0, 0, k.Width, k.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
-				Marshal.Copy(bd.Scan0, k.Bgra, 0, k.Width * k.Height * 4);
-				j.UnlockBits(bd);
+		public static void CopyBitmapToFrame(Bitmap bmp, SeldaFen.App.Services.EffectFrame f) {
+			if (bmp.Width == f.Width && bmp.Height == f.Height) {
+				var bd = bmp.LockBits(new Rectangle(0, 0, f.Width, f.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+				Marshal.Copy(bd.Scan0, f.Bgra, 0, f.Width * f.Height * 4);
+				bmp.UnlockBits(bd);
 			}
 			else {
-				using var tmp = new Bitmap(k.Width, k.Height, PixelFormat.Format32bppArgb);
+				using var tmp = new Bitmap(f.Width, f.Height, PixelFormat.Format32bppArgb);
 				using (var g = Graphics.FromImage(tmp)) {
 					g.Clear(Color.Transparent);
 					g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
 					g.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
-					g.DrawImage(j, new Rectangle(0, 0, k.Width, k.Height));
+					g.DrawImage(bmp, new Rectangle(0, 0, f.Width, f.Height));
 				}
-				var bd = tmp.LockBits(new Rectangle(0, 0, k.Width, k.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
-				Marshal.Copy(bd.Scan0, k.Bgra, 0, k.Width * k.Height * 4);
+				var bd = tmp.LockBits(new Rectangle(0, 0, f.Width, f.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+				Marshal.Copy(bd.Scan0, f.Bgra, 0, f.Width * f.Height * 4);
 				tmp.UnlockBits(bd);
 			}
 		}
 
-		public static PointF[] RegularPolygonPoints(double j, double k, double l, int m, double n) {
-			var pts = new PointF[m];
-			for (int i = 0; i < m; i++) {
-				double a = n + i * 2 * Math.PI / m - Math.PI / 2;
-				pts[i] = new PointF((float)(j + l * Math.Cos(a)), (float)(k + l * Math.Sin(a)));
+		public static PointF[] RegularPolygonPoints(double cx, double cy, double radius, int sides, double rotation) {
+			var pts = new PointF[sides];
+			for (int i = 0; i < sides; i++) {
+				double a = rotation + i * 2 * Math.PI / sides - Math.PI / 2;
+				pts[i] = new PointF((float)(cx + radius * Math.Cos(a)), (float)(cy + radius * Math.Sin(a)));
 			}
 			return pts;
 		}
 
-		public static PointF[] StarPoints(double j, double k, double l, int m, double n) {
-			int nn = m * 2; double inner = l / 3.0;
+		public static PointF[] StarPoints(double cx, double cy, double radius, int points, double rotation) {
+			int nn = points * 2; double inner = radius / 3.0;
 			var pts = new PointF[nn];
 
 			for (int i = 0; i < nn; i++) {
-				double r = (i & 1) == 0 ? l : inner;
-				double a = n + i * Math.PI / m - Math.PI / 2;
-				pts[i] = new PointF((float)(j + r * Math.Cos(a)), (float)(k + r * Math.Sin(a)));
+				double r = (i & 1) == 0 ? radius : inner;
+				double a = rotation + i * Math.PI / points - Math.PI / 2;
+				pts[i] = new PointF((float)(cx + r * Math.Cos(a)), (float)(cy + r * Math.Sin(a)));
 			}
 			return pts;
 		}
 
-		public static double HashToUnit(int j, int k, int l) {
-			int h = j * 73856093 ^ k * 19349663 ^ l * 83492791;
+		public static double HashToUnit(int x, int y, int z) {
+			int h = x * 73856093 ^ y * 19349663 ^ z * 83492791;
 			int m = (h ^ (int)((uint)h >> 13)) * unchecked((int)0x85EBCA6B);
 			return ((uint)((m ^ (int)((uint)m >> 16)) & 0xFFFFFF)) / 16777216.0;
 		}
