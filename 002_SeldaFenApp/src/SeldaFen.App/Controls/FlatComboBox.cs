@@ -42,7 +42,7 @@ public class FlatComboBox : ComboBox
         using var g = System.Drawing.Graphics.FromHwnd(Handle);
         g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
         // překrýt nativní tlačítko šipky barvou pozadí
-        var btn = new System.Drawing.Rectangle(Width - 18, 1, 17, Height - 2);
+        var btn = new System.Drawing.Rectangle(Width - ArrowButtonWidth, 1, 17, Height - 2);
         using (var bgb = new SolidBrush(BackColor)) g.FillRectangle(bgb, btn);
         int ax = Width - 9 - 1, ay = Height / 2;
         using var arrow = new Pen(ArrowColor, 1.6f) { StartCap = System.Drawing.Drawing2D.LineCap.Round, EndCap = System.Drawing.Drawing2D.LineCap.Round };
