@@ -33,10 +33,10 @@ public static class ToolIcons
             case ToolType.Pan: // four-way arrows
                 g.DrawLine(pen, mid, p0, mid, p1);
                 g.DrawLine(pen, p0, mid, p1, mid);
-                Dot(g, brush, mid, p0, 0, -1, s);
-                Dot(g, brush, mid, p1, 0, 1, s);
-                Dot(g, brush, p0, mid, -1, 0, s);
-                Dot(g, brush, p1, mid, 1, 0, s);
+                ArrowHead(g, brush, mid, p0, 0, -1, s);
+                ArrowHead(g, brush, mid, p1, 0, 1, s);
+                ArrowHead(g, brush, p0, mid, -1, 0, s);
+                ArrowHead(g, brush, p1, mid, 1, 0, s);
                 break;
             case ToolType.DrawLine: // line with end points
                 g.DrawLine(acc, p0, p1, p1, p0);
@@ -69,14 +69,14 @@ public static class ToolIcons
                 foreach (var y in new[] { p0, mid, p1 })
                 {
                     g.DrawLine(acc, p0, y, p1, y);
-                    Dot(g, accBrush, p1, y, 1, 0, s);
+                    ArrowHead(g, accBrush, p1, y, 1, 0, s);
                 }
                 break;
             case ToolType.RasterV: // 3 stacked vertical
                 foreach (var x in new[] { p0, mid, p1 })
                 {
                     g.DrawLine(acc, x, p0, x, p1);
-                    Dot(g, accBrush, x, p1, 0, 1, s);
+                    ArrowHead(g, accBrush, x, p1, 0, 1, s);
                 }
                 break;
             case ToolType.AddPoint: // segment with a plus sign
@@ -106,7 +106,7 @@ public static class ToolIcons
                     }
                     Dot(g, yellowBrush, x1, baseY, s, 0.095f);
                     Dot(g, yellowBrush, x2, baseY, s, 0.095f);
-                    Dot(g, yellowBrush, s * 0.615f, s * 0.455f, 0.325f, 0.945f, s, 0.10f);
+                    ArrowHead(g, yellowBrush, s * 0.615f, s * 0.455f, 0.325f, 0.945f, s, 0.10f);
                 }
                 break;
             case ToolType.SplitPort: // scissors
@@ -124,9 +124,9 @@ public static class ToolIcons
                 break;
             case ToolType.ReversePort: // two lines pointing opposite ways
                 g.DrawLine(pen, p0, s * 0.38f, p1, s * 0.38f);
-                Dot(g, brush, p0, s * 0.38f, -1, 0, s);
+                ArrowHead(g, brush, p0, s * 0.38f, -1, 0, s);
                 g.DrawLine(acc, p0, s * 0.62f, p1, s * 0.62f);
-                Dot(g, accBrush, p1, s * 0.62f, 1, 0, s);
+                ArrowHead(g, accBrush, p1, s * 0.62f, 1, 0, s);
                 break;
             case ToolType.AutoWire: // polyline through four points
                 PointF start = new PointF(p0, p1);
@@ -156,7 +156,7 @@ public static class ToolIcons
             case ToolType.Paste:
                 g.DrawRectangle(pen, p0, p0, (p1 - p0) * 0.62f, p1 - p0);
                 g.DrawLine(acc, mid, mid, p1, mid);
-                Dot(g, accBrush, p1, mid, 1, 0, s);
+                ArrowHead(g, accBrush, p1, mid, 1, 0, s);
                 break;
         }
         return bmp;
@@ -168,7 +168,7 @@ public static class ToolIcons
         g.FillEllipse(brush, x - r, y - r, r * 2, r * 2);
     }
 
-    private static void Dot(Graphics g, Brush brush, float x, float y, float dx, float dy, float size, float scale = 0.13f)
+    private static void ArrowHead(Graphics g, Brush brush, float x, float y, float dx, float dy, float size, float scale = 0.13f)
     {
         float r = size * scale;
         var normal = new PointF(-dy, dx);
