@@ -39,7 +39,7 @@ public static class MenuIcons
             case MenuIcon.ZoomOut: DrawMagnifier(g, pen, pen2, s, plus: false); break;
             case MenuIcon.FitAll: DrawFitAll(g, pen, s); break;
             case MenuIcon.Export: DrawDoc(g, pen, pen2, s); break;
-            case MenuIcon.ExportData: DrawExportDown(g, pen, s, w); break;
+            case MenuIcon.ExportData: DrawExportUp(g, pen, s, w); break;
             case MenuIcon.LoadData: DrawLoadDown(g, pen, s, w); break;
             case MenuIcon.Firmware: DrawFirmware(g, pen, pen2, baseFill, accentFill, s); break;
             case MenuIcon.HardwareInfo: DrawChip(g, pen, accentFill, s); break;
@@ -48,7 +48,7 @@ public static class MenuIcons
                 DrawNew(g, pen, s);
                 using (var br = new SolidBrush(Red)) g.FillRectangle(br, s * 0.30f, s * 0.55f, s * 0.40f, s * 0.16f);
                 break;
-            case MenuIcon.ImportDxf: DrawExportUpload(g, pen, pen2, s); break;
+            case MenuIcon.ImportDxf: DrawImportDown(g, pen, pen2, s); break;
             case MenuIcon.MapEditor: DrawMapGrid(g, pen, pen2, accentFill, s); break;
             case MenuIcon.ResetLayout: DrawRefresh(g, pen2, s); break;
             case MenuIcon.Settings: DrawGear(g, pen, s); break;
@@ -167,7 +167,7 @@ public static class MenuIcons
         if (plus) g.DrawLine(p2, cx, cy - r2, cx, cy + r2);
     }
 
-    private static void DrawExportUpload(Graphics g, Pen p, Pen p2, float s)
+    private static void DrawImportDown(Graphics g, Pen p, Pen p2, float s)
     {
         float cx = s * 0.5f;
         g.DrawLine(p2, cx, s * 0.18f, cx, s * 0.52f);
@@ -175,7 +175,7 @@ public static class MenuIcons
         g.DrawLines(p, new[] { new PointF(s * 0.26f, s * 0.58f), new PointF(s * 0.26f, s * 0.74f), new PointF(s * 0.74f, s * 0.74f), new PointF(s * 0.74f, s * 0.58f) });
     }
 
-    private static void DrawExportDown(Graphics g, Pen p, float s, float w)
+    private static void DrawExportUp(Graphics g, Pen p, float s, float w)
     {
         g.DrawLines(p, new[] { new PointF(s * 0.24f, s * 0.56f), new PointF(s * 0.24f, s * 0.80f), new PointF(s * 0.76f, s * 0.80f), new PointF(s * 0.76f, s * 0.56f) });
         using var d2 = new Pen(Accent, w * 1.25f) { StartCap = LineCap.Round, EndCap = LineCap.Round, LineJoin = LineJoin.Round };
