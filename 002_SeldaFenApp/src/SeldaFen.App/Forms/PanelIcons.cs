@@ -33,13 +33,10 @@ public static class PanelIcons
             case PanelIcon.Library: // books
                 g.DrawRectangle(pen, s * 0.22f, s * 0.24f, s * 0.16f, s * 0.52f);
                 g.DrawRectangle(pen, s * 0.40f, s * 0.30f, s * 0.16f, s * 0.46f);
-                using (var m1 = new Matrix())
-                {
-                    g.TranslateTransform(s * 0.66f, s * 0.26f);
-                    g.RotateTransform(12f);
-                    g.DrawRectangle(pen, 0, 0, s * 0.15f, s * 0.50f);
-                    g.ResetTransform();
-                }
+                g.TranslateTransform(s * 0.66f, s * 0.26f);
+                g.RotateTransform(12f);
+                g.DrawRectangle(pen, 0, 0, s * 0.15f, s * 0.50f);
+                g.ResetTransform();
                 break;
             case PanelIcon.Properties: // tune sliders
                 for (int i = 0; i < 3; i++)
