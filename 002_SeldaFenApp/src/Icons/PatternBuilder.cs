@@ -25,8 +25,8 @@ internal static class PatternBuilder
     public static Color[] BuildFrames(
         string key, BorderLedFx.OefData fx, int effect, int dir, int tick)
     {
-        var masks = GetScaled($"{key}|M|{effect}|{dir}", fx.Colors, effect, dir);
-        var backs = GetScaled($"{key}|B|{fx.BackEffect}|{fx.BackDir}", fx.BackColors, fx.BackEffect, fx.BackDir);
+        var masks = GetFrames($"{key}|M|{effect}|{dir}", fx.Colors, effect, dir);
+        var backs = GetFrames($"{key}|B|{fx.BackEffect}|{fx.BackDir}", fx.BackColors, fx.BackEffect, fx.BackDir);
         if (masks.Count == 0) return Array.Empty<Color>();
         var m = masks[Mod(tick, masks.Count)];
         if (backs.Count == 0 || backs[0].Length != m.Length) return m;
@@ -38,22 +38,22 @@ internal static class PatternBuilder
     // ------------------------------------------------------------------
     // Frame cache
     // ------------------------------------------------------------------
-    private static readonly object _scaledLock = new();
-    private static readonly Dictionary<string, List<Color[]>> _scaled = new();
+    private static readonly object _frameCacheLock = new();
+    private static readonly Dictionary<string, List<Color[]>> _frameCache = new();
 
     /// <summary>All frames of the selected effect. <paramref name="key"/>
     /// already carries the effect and direction, so different effects never
     /// collide.</summary>
-    private static List<Color[]> GetScaled(string key, Color[] colors, int effect, int dir)
+    private static List<Color[]> GetFrames(string key, Color[] colors, int effect, int dir)
     {
-        lock (_scaledLock)
-            if (_scaled.TryGetValue(key, out var hit)) return hit;
+        lock (_frameCacheLock)
+            if (_frameCache.TryGetValue(key, out var hit)) return hit;
 
-        var frames = ScaleFrames(colors, effect, dir);
-        lock (_scaledLock)
+        var frames = MakeFrames(colors, effect, dir);
+        lock (_frameCacheLock)
         {
-            if (_scaled.Count > 256) _scaled.Clear();
-            _scaled[key] = frames;
+            if (_frameCache.Count > 256) _frameCache.Clear();
+            _frameCache[key] = frames;
         }
         return frames;
     }
@@ -78,7 +78,7 @@ internal static class PatternBuilder
 
     /// <summary>Frame list for one effect over the palette. Direction 0 is a
     /// still frame, direction 1 selects the first variant of each effect.</summary>
-    private static List<Color[]> ScaleFrames(Color[] palette, int effect, int dir)
+    private static List<Color[]> MakeFrames(Color[] palette, int effect, int dir)
     {
         int N = palette.Length;
         var result = new List<Color[]>();
