@@ -22,7 +22,7 @@ internal static class PatternBuilder
 
     /// <summary>One LED frame for the given effect and tick. LEDs that are
     /// black in the effect frame show the back-layer effect instead.</summary>
-    public static Color[] BuildFrames(
+    public static Color[] BuildFrame(
         string key, BorderLedFx.OefData fx, int effect, int dir, int tick)
     {
         var masks = GetFrames($"{key}|M|{effect}|{dir}", fx.Colors, effect, dir);

@@ -167,7 +167,7 @@ public static class BorderLedFx
 			int style = Math.Clamp(fill.Index("runstyle"), 0, 9);
 			int emptyDir = fill.Index("dir") == 0 ? 2 : 1;
 			int emptyStep = (int)Math.Floor(t * Math.Max(0, fill.Num("speed")) * 0.1);
-			Color[] cols = PatternBuilder.BuildFrames(path!, oef, style, emptyDir, emptyStep);
+			Color[] cols = PatternBuilder.BuildFrame(path!, oef, style, emptyDir, emptyStep);
 			int cl = cols.Length;
 			if (cl == 0)
 				return res;
