@@ -12,9 +12,6 @@ public class DarkNumericBox : NumericUpDown
     }
 }
 
-/// <summary>Cùng ô số, tên dùng ở PortEditorForm.</summary>
-public sealed class Number : DarkNumericBox { }
-
 /// <summary>Cùng ô số với giá trị nguyên (frmAdvance).</summary>
 public sealed class NumberBox : DarkNumericBox
 {
