@@ -88,7 +88,7 @@ public static class PlaybackLayerBuilder
                 }
                 return (layer, clip, effectFrame);
             }
-            var effectFrames = EffectDecoder.Decode(clip.SourcePath, 1000);
+            var effectFrames = EffectDecoder.Decode(clip.SourcePath, EffectDecoder.MaxFrames);
             if (effectFrames.Count != 0)
             {
                 int decodedIndex = (int)VideoFrameAt(clip, sampleIndex, effectFrames.Count);
